@@ -440,7 +440,7 @@ namespace QuakeLoader
                 // still go in.
                 foreach (var pick in new[] { typeof(ArmorPatch), typeof(InvisibilityPatch), typeof(QuadPatch), typeof(ExplosionPatch), typeof(GrenadeExplosionPatch), typeof(SwimPatch), typeof(NoReloadPatch) })
                 {
-                    try { harmony.PatchAll(pick); }
+                    try { harmony.CreateClassProcessor(pick).Patch(); }
                     catch (Exception e) { Logger.LogWarning("Patch " + pick.Name + " failed: " + e.Message); }
                 }
                 // The patched method list is logged in "Type.Method" form.

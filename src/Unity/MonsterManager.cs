@@ -486,7 +486,7 @@ namespace QuakeLoader.Unity
             }
             // Movers other than walkers keep their height above the NavMesh point they were
             // snapped to.
-            float height = def.Move == MonsterMove.Walk ? 0f : Mathf.Max(0f, feet.y - hit.position.y);
+            float height = def.Move == MonsterMove.Ground ? 0f : Mathf.Max(0f, feet.y - hit.position.y);
             return QuakeMonster.Spawn(q, this, hit.position, true, height, 0);
         }
 
