@@ -111,6 +111,12 @@ namespace QuakeLoader.Unity
                 try { SpawnItem(it); }
                 catch (Exception e) { Log.LogWarning("Dropped " + it + ": " + e.Message); }
             };
+            // A deathmatch item coming back gets its pickup placed again, the same way.
+            world.ItemRespawned = it =>
+            {
+                try { SpawnItem(it); }
+                catch (Exception e) { Log.LogWarning("Respawned " + it + ": " + e.Message); }
+            };
 
             // Without BoxOptions, the light boost is 1 and the minimum light is 0.
             MdlLibrary.Setup(Fs, Palette, metersPerUnit,
