@@ -1,6 +1,6 @@
 // Stand-in for the Unity 5.6 engine, which can't be had here: JsonUtility.
 // A small JSON reader that fills the public fields of the target type: numbers, strings,
-// bools, enums, arrays, lists and nested serializable classes.
+// bools, arrays, lists and nested serializable classes.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -27,7 +27,6 @@ namespace UnityEngine
             if (v == null) return t.IsValueType ? Activator.CreateInstance(t) : t == typeof(string) ? null : Empty(t);
             if (t == typeof(string)) return v as string ?? System.Convert.ToString(v, CultureInfo.InvariantCulture);
             if (t == typeof(bool)) return v is bool ? v : System.Convert.ToDouble(v, CultureInfo.InvariantCulture) != 0;
-            if (t.IsEnum) return v is string ? Enum.Parse(t, (string)v) : Enum.ToObject(t, (long)(double)v);
             if (t.IsPrimitive) return System.Convert.ChangeType(v, t, CultureInfo.InvariantCulture);
             var list = v as List<object>;
             if (t.IsArray)

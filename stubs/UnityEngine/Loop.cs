@@ -91,7 +91,7 @@ namespace UnityEngine
         public static float unscaledTime { get { return time; } }
         public static float realtimeSinceStartup { get { return time; } }
         public static float fixedDeltaTime { get; set; }
-        public static int frameCount { get; internal set; }
+        internal static int frameCount;
         static Time() { fixedDeltaTime = 0.02f; }
     }
 

@@ -19,8 +19,8 @@ namespace UnityEngine
 
         public string name
         {
-            get { Component c = this as Component; return c != null ? c.gameObject._name : _name; }
-            set { Component c = this as Component; if (c != null) c.gameObject._name = value; else _name = value; }
+            get { Component c = this as Component; return c != null && c._go != null ? c._go._name : _name; }
+            set { Component c = this as Component; if (c != null && c._go != null) c._go._name = value; else _name = value; }
         }
         public int GetInstanceID() { return _id; }
         public override string ToString() { return name + " (" + GetType().FullName + ")"; }
@@ -40,14 +40,12 @@ namespace UnityEngine
         // the object's own teardown; game objects and components override it
         internal virtual void Kill() { Dead = true; }
 
-        public static T Instantiate<T>(T original) where T : Object { return (T)Copier.Copy(original); }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+        public static T Instantiate<T>(T original) where T : Object
         {
-            T t = Instantiate(original);
-            Transform tr = t is GameObject ? ((GameObject)(Object)t).transform : ((Component)(Object)t).transform;
-            tr.SetPositionAndRotation(position, rotation);
-            return t;
+            Transform t = original is GameObject ? ((GameObject)(Object)original).transform : ((Component)(Object)original).transform;
+            return (T)Copier.Copy(original, t.position, t.rotation);
         }
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object { return (T)Copier.Copy(original, position, rotation); }
 
         internal static T[] FindObjectsOfType<T>() where T : Object
         {
@@ -93,7 +91,7 @@ namespace UnityEngine
                 if (Awoken && was != isActiveAndEnabled) Message(value ? "OnEnable" : "OnDisable");
             }
         }
-        public bool isActiveAndEnabled { get { return _enabled && !Dead && _go.activeInHierarchy; } }
+        internal bool isActiveAndEnabled { get { return _enabled && !Dead && _go.activeInHierarchy; } }
 
         static readonly Dictionary<KeyValuePair<Type, string>, MethodInfo> Methods = new Dictionary<KeyValuePair<Type, string>, MethodInfo>();
 
@@ -210,20 +208,13 @@ namespace UnityEngine
     // Instantiate: copies a game object (or a component's game object) with its children and components
     static class Copier
     {
-        public static Object Copy(Object original)
+        public static Object Copy(Object original, Vector3 position, Quaternion rotation)
         {
-            if (!(original is GameObject) && !(original is Component))
-            {
-                var o = (Object)Activator.CreateInstance(original.GetType(), true);
-                CopyFields(original, o, null);
-                o.name = original.name + "(Clone)";
-                return o;
-            }
             GameObject src = original as GameObject ?? ((Component)original).gameObject;
             var map = new Dictionary<Object, Object>();
             GameObject copy = Clone(src, null, map);
             copy._name = src._name + "(Clone)";
-            copy.transform.SetPositionAndRotation(src.transform.position, src.transform.rotation);
+            copy.transform.SetPositionAndRotation(position, rotation);
             copy.transform.localScale = src.transform.lossyScale;
             foreach (var kv in map)
                 if (kv.Key is Component && !(kv.Key is Transform))
@@ -267,7 +258,7 @@ namespace UnityEngine
                 {
                     object v = f.GetValue(from);
                     Object uo = v as Object, m;
-                    if (uo != null && map != null && map.TryGetValue(uo, out m)) v = m;
+                    if (uo != null && map.TryGetValue(uo, out m)) v = m;
                     f.SetValue(to, v);
                 }
         }

@@ -52,19 +52,15 @@ namespace UnityEngine
         }
         internal virtual void Build(Matrix4x4 m) { }
         // sweeps a sphere of radius r (0: a ray) from o along unit d; keeps the nearest hit closer than h.distance
-        internal virtual bool Cast(Vector3 o, Vector3 d, float r, ref RaycastHit h) { return false; }
 
         internal static float Len(Matrix4x4 m, int col)
         {
             return col == 0 ? new Vector3(m.m00, m.m10, m.m20).magnitude : col == 1 ? new Vector3(m.m01, m.m11, m.m21).magnitude : new Vector3(m.m02, m.m12, m.m22).magnitude;
         }
-    }
 
-    // colliders made of triangles: meshes and boxes
-    public abstract class TriCollider : Collider
-    {
+        // meshes and boxes are made of triangles
         internal Tri[] Tris = new Tri[0];
-        protected void SetTris(List<Vector3> v, List<int> idx, Matrix4x4 m, Vector3 inside, bool outward)
+        internal void SetTris(List<Vector3> v, List<int> idx, Matrix4x4 m, Vector3 inside, bool outward)
         {
             var w = new Vector3[v.Count];
             for (int i = 0; i < w.Length; i++) w[i] = m.MultiplyPoint3x4(v[i]);
@@ -87,7 +83,7 @@ namespace UnityEngine
             BuildTree();
         }
 
-        internal override bool Cast(Vector3 o, Vector3 d, float r, ref RaycastHit h)
+        internal virtual bool Cast(Vector3 o, Vector3 d, float r, ref RaycastHit h)
         {
             bool found = false;
             var todo = new Stack<int>();
@@ -108,14 +104,14 @@ namespace UnityEngine
         // a box tree over the triangles, so a query only looks at the few near its path
         struct Node { public Vector3 min, max; public int start, count, right; }
         Node[] _nodes = new Node[0];
-        float[] _key;
+        float[] _keys;
         void BuildTree()
         {
             var l = new List<Node>();
-            _key = new float[Tris.Length];
+            _keys = new float[Tris.Length];
             if (Tris.Length > 0) Split(l, 0, Tris.Length);
             _nodes = l.ToArray();
-            _key = null;
+            _keys = null;
         }
         int Split(List<Node> l, int lo, int hi)
         {
@@ -126,8 +122,8 @@ namespace UnityEngine
             if (hi - lo <= 8) return at;
             Vector3 e = n.max - n.min;
             int axis = e.x >= e.y && e.x >= e.z ? 0 : e.y >= e.z ? 1 : 2;
-            for (int i = lo; i < hi; i++) { Vector3 c = Tris[i].min + Tris[i].max; _key[i] = axis == 0 ? c.x : axis == 1 ? c.y : c.z; }
-            Array.Sort(_key, Tris, lo, hi - lo);
+            for (int i = lo; i < hi; i++) { Vector3 c = Tris[i].min + Tris[i].max; _keys[i] = axis == 0 ? c.x : axis == 1 ? c.y : c.z; }
+            Array.Sort(_keys, Tris, lo, hi - lo);
             Split(l, lo, (lo + hi) / 2);
             n.right = Split(l, (lo + hi) / 2, hi);
             n.count = 0;
@@ -145,7 +141,7 @@ namespace UnityEngine
         }
     }
 
-    public sealed class MeshCollider : TriCollider
+    public sealed class MeshCollider : Collider
     {
         Mesh _mesh;
         public Mesh sharedMesh { get { return _mesh; } set { _mesh = value; Shape++; } }
@@ -158,7 +154,7 @@ namespace UnityEngine
         }
     }
 
-    public sealed class BoxCollider : TriCollider
+    public sealed class BoxCollider : Collider
     {
         Vector3 _center, _size = Vector3.one;
         public Vector3 center { get { return _center; } set { _center = value; Shape++; } }

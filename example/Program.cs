@@ -1,0 +1,110 @@
+// The start: runs the plug-in the way H3VR with BepInEx would, and takes typed lines for what the player's
+// hands and head do. Usage: dotnet run --project example -- FOLDER (BepInEx's config goes in FOLDER/BepInEx/config).
+using System;
+using System.Globalization;
+using FistVR;
+using UnityEngine;
+
+namespace QuakeLoader.Example
+{
+    static class Program
+    {
+        const string Help =
+            "tablet LABEL | wrist LABEL | key KEY | frames N | wait SECONDS | where\n" +
+            "move X Y Z (feet to a world point) | step METERS (forward) | turn DEGREES | stick X Y SECONDS (walk)\n" +
+            "hand L|R X Y Z (hand at a point, from the head) | grip L|R | trigger L|R | drop L|R | quit";
+
+        static void Main(string[] args)
+        {
+            GameHost.Start(args.Length > 0 ? args[0] : "run");
+            Host.Frame();
+            Console.WriteLine(Help);
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                var w = line.Trim().Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
+                if (w.Length == 0 || w[0].StartsWith("#")) continue;
+                Console.WriteLine("> " + line.Trim());
+                string rest = w.Length > 1 ? w[1] : "";
+                if (w[0] == "quit") break;
+                try { Do(w[0], rest); }
+                catch (Exception e) { Console.WriteLine("  " + e.Message); }
+            }
+        }
+
+        static float F(string s) { return float.Parse(s, CultureInfo.InvariantCulture); }
+
+        static FVRViveHand HandOf(string s) { return s.StartsWith("L", StringComparison.OrdinalIgnoreCase) ? GameHost.Left : GameHost.Right; }
+
+        static void Do(string cmd, string rest)
+        {
+            var a = rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            var rig = GM.CurrentPlayerRoot;
+            var head = GameHost.Body.Head;
+            switch (cmd)
+            {
+                case "tablet":
+                    Console.WriteLine("  " + (GameHost.Tablet(rest) ?? "no such button:\n" + GameHost.TabletText()));
+                    break;
+                case "wrist":
+                    if (!GameHost.Wrist(rest)) Console.WriteLine("  no such wrist button");
+                    break;
+                case "key":
+                    Host.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), rest, true));
+                    break;
+                case "frames":
+                    for (int i = int.Parse(rest); i > 0; i--) Host.Frame();
+                    return;
+                case "wait":
+                    Host.Run(F(rest));
+                    return;
+                case "where":
+                    Console.WriteLine("  feet " + rig.position + ", facing " + head.forward + ", health " + GameHost.Body.Health);
+                    break;
+                case "move":
+                    GM.CurrentMovementManager.TeleportToPoint(new Vector3(F(a[0]), F(a[1]), F(a[2])), true, head.forward);
+                    break;
+                case "step":
+                    rig.position += Vector3.ProjectOnPlane(head.forward, Vector3.up).normalized * F(rest);
+                    break;
+                case "turn":
+                    rig.rotation = Quaternion.AngleAxis(F(rest), Vector3.up) * rig.rotation;
+                    break;
+                case "stick":
+                    HandOf("L").Input.TouchpadAxes = new Vector2(F(a[0]), F(a[1]));
+                    Host.Run(F(a[2]));
+                    HandOf("L").Input.TouchpadAxes = Vector2.zero;
+                    return;
+                case "hand":
+                    HandOf(a[0]).transform.position = head.TransformPoint(new Vector3(F(a[1]), F(a[2]), F(a[3])));
+                    break;
+                case "grip":
+                case "trigger":
+                    Press(HandOf(rest), cmd == "grip");
+                    break;
+                case "drop":
+                    var h = HandOf(rest);
+                    if (h.CurrentInteractable != null) h.EndInteractionIfHeld(h.CurrentInteractable);
+                    break;
+                default:
+                    Console.WriteLine(Help);
+                    return;
+            }
+            Host.Frame();
+        }
+
+        /// <summary>A button held for one frame; the trigger on a held gun fires it, as its mechanism would.</summary>
+        static void Press(FVRViveHand hand, bool grip)
+        {
+            if (grip) { hand.Input.GripDown = hand.Input.GripPressed = true; }
+            else
+            {
+                hand.Input.TriggerDown = true;
+                var gun = hand.CurrentInteractable as FVRFireArm;
+                if (gun != null) Console.WriteLine("  " + (gun.Fire() ? "bang" : "click"));
+            }
+            Host.Frame();
+            hand.Input.GripDown = hand.Input.GripPressed = hand.Input.TriggerDown = false;
+        }
+    }
+}
