@@ -64,6 +64,14 @@ namespace QuakeLoader.Example
             return hand;
         }
 
+        /// <summary>Where the prefabs sit: an inactive holder keeps them out of play, as the game's assets are, while
+        /// they stay active themselves, so their copies (Instantiate) come out active.</summary>
+        static Transform Prefabs
+        {
+            get { if (_prefabs == null) { _prefabs = new GameObject("Prefabs").transform; _prefabs.gameObject.SetActive(false); } return _prefabs; }
+        }
+        static Transform _prefabs;
+
         /// <summary>The items the default weapon settings name, with their magazines and rounds.</summary>
         public static void RegisterItems()
         {
@@ -81,7 +89,7 @@ namespace QuakeLoader.Example
             Gun("M79", "M79", FireArmRoundType.a40_46_Grenade, FVRObject.OTagFirearmAction.BreakAction, null, 1);
             Gun("RPG7", "RPG-7", FireArmRoundType.aRPG7Rocket, FVRObject.OTagFirearmAction.None, null, 1);
             var axe = new GameObject("FireAxe");
-            axe.SetActive(false);
+            axe.transform.SetParent(Prefabs, false);
             axe.AddComponent<BoxCollider>().size = new Vector3(0.1f, 0.8f, 0.1f);
             axe.AddComponent<FVRPhysicalObject>().ObjectWrapper = Register("FireAxe", "Fire Axe", FVRObject.ObjectCategory.MeleeWeapon, axe);
         }
@@ -96,7 +104,7 @@ namespace QuakeLoader.Example
         static FVRObject Round(string id, FireArmRoundType type, FireArmRoundClass cls)
         {
             var go = new GameObject(id);
-            go.SetActive(false);
+            go.transform.SetParent(Prefabs, false);
             var r = go.AddComponent<FVRFireArmRound>();
             r.RoundType = type;
             r.RoundClass = cls;
@@ -113,7 +121,7 @@ namespace QuakeLoader.Example
         static FVRObject Magazine(string id, FireArmMagazineType type, FireArmRoundType round, int capacity)
         {
             var go = new GameObject(id);
-            go.SetActive(false);
+            go.transform.SetParent(Prefabs, false);
             var m = go.AddComponent<FVRFireArmMagazine>();
             m.RoundType = round;
             m.m_capacity = capacity;
@@ -129,7 +137,7 @@ namespace QuakeLoader.Example
         static void Gun(string id, string name, FireArmRoundType round, FVRObject.OTagFirearmAction action, FVRObject mag, int chambers)
         {
             var go = new GameObject(id);
-            go.SetActive(false);
+            go.transform.SetParent(Prefabs, false);
             go.AddComponent<BoxCollider>().size = new Vector3(0.05f, 0.15f, 0.5f);
             var gun = go.AddComponent<FVRFireArm>();
             gun.RoundType = round;

@@ -471,10 +471,12 @@ namespace QuakeLoader.Unity
                     if (d < 80) { string a = Def.Melee; Aim(() => StartMelee(a)); return true; }
                     return false;
                 case MonsterKind.Knight:
-                    if (close && d < 90) { string a = R() < 0.6f ? Def.Melee : Def.Melee2; Aim(() => StartMelee(a)); return true; }
+                    if (close && d < 80) { string a = R() < 0.6f ? Def.Melee : Def.Melee2; Aim(() => StartMelee(a)); return true; }
                     return false;
             }
-            if (close && Def.Melee != null && d < Def.MeleeRange + 40f)
+            // A melee starts only within its blow's reach (Bite): the monster stands still while it
+            // swings, so one started farther out would miss again and again.
+            if (close && Def.Melee != null && d < Def.MeleeRange)
             {
                 string anim = Def.Melee2 != null && R() < 0.5f ? Def.Melee2 : Def.Melee;
                 Aim(() => StartMelee(anim));

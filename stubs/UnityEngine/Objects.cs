@@ -19,8 +19,13 @@ namespace UnityEngine
 
         public string name
         {
-            get { Component c = this as Component; return c != null && c._go != null ? c._go._name : _name; }
-            set { Component c = this as Component; if (c != null && c._go != null) c._go._name = value; else _name = value; }
+            get { GameObject g = Owner(); return g != null ? g._name : _name; }
+            set { GameObject g = Owner(); if (g != null) g._name = value; else _name = value; }
+        }
+        GameObject Owner()
+        {
+            Component c = this as Component;
+            return c != null ? c._go : this as GameObject;
         }
         public int GetInstanceID() { return _id; }
         public override string ToString() { return name + " (" + GetType().FullName + ")"; }
