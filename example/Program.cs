@@ -32,6 +32,8 @@ namespace QuakeLoader.Example
             }
         }
 
+        static string Held(FVRViveHand h) { return h.CurrentInteractable != null ? h.CurrentInteractable.name : "empty"; }
+
         static float F(string s) { return float.Parse(s, CultureInfo.InvariantCulture); }
 
         static FVRViveHand HandOf(string s) { return s.StartsWith("L", StringComparison.OrdinalIgnoreCase) ? GameHost.Left : GameHost.Right; }
@@ -59,7 +61,8 @@ namespace QuakeLoader.Example
                     Host.Run(F(rest));
                     return;
                 case "where":
-                    Console.WriteLine("  feet " + rig.position + ", facing " + head.forward + ", health " + GameHost.Body.Health);
+                    Console.WriteLine("  feet " + rig.position + ", facing " + head.forward + ", health " + GameHost.Body.Health
+                        + ", left hand " + Held(GameHost.Left) + ", right hand " + Held(GameHost.Right));
                     break;
                 case "move":
                     GM.CurrentMovementManager.TeleportToPoint(new Vector3(F(a[0]), F(a[1]), F(a[2])), true, head.forward);

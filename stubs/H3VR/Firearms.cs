@@ -130,6 +130,15 @@ namespace FistVR
             m_numRounds = Mathf.Clamp(amount, 0, m_capacity);
         }
 
+        /// <summary>A held magazine brought to a gun of its type (within 0.15 m) goes in, as at the gun's magazine well.</summary>
+        void Update()
+        {
+            if (m_hand == null || FireArm != null) return;
+            foreach (FVRFireArm gun in FindObjectsOfType<FVRFireArm>())
+                if (gun.MagazineType == ObjectWrapper?.MagazineType && Vector3.Distance(gun.transform.position, transform.position) < 0.15f)
+                { Load(gun); return; }
+        }
+
         /// <summary>Puts the magazine into the gun, out of the hand, in place of the gun's own.</summary>
         public void Load(FVRFireArm fireArm)
         {
@@ -191,6 +200,22 @@ namespace FistVR
         public GameObject BallisticProjectilePrefab;
         public GameObject ProjectilePrefab;
         public List<ProxyRound> ProxyRounds = new List<ProxyRound>();
+
+        /// <summary>A held round brought to a gun of its type (within 0.15 m) fills an empty chamber, as at the breech.</summary>
+        void Update()
+        {
+            if (m_hand == null) return;
+            foreach (FVRFireArm gun in FindObjectsOfType<FVRFireArm>())
+                if (gun.RoundType == RoundType && Vector3.Distance(gun.transform.position, transform.position) < 0.15f)
+                    foreach (FVRFireArmChamber c in gun.GetChambers())
+                        if (!c.IsFull || c.IsSpent)
+                        {
+                            c.IsFull = true; c.IsSpent = false;
+                            m_hand.EndInteractionIfHeld(this);
+                            Destroy(gameObject);
+                            return;
+                        }
+        }
     }
 
     /// <summary>A projectile, with the submunitions it releases.</summary>

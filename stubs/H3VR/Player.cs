@@ -185,7 +185,22 @@ namespace FistVR
             obj.m_hand = null;
         }
 
-        void Update() { Follow(); }
+        /// <summary>A grip with an empty hand takes the nearest loose item within reach (0.2 m), as the game's hand does.</summary>
+        void Update()
+        {
+            if (Input.GripDown && CurrentInteractable == null)
+            {
+                FVRPhysicalObject best = null;
+                float bestD = 0.2f;
+                foreach (FVRPhysicalObject o in FindObjectsOfType<FVRPhysicalObject>())
+                {
+                    float d = Vector3.Distance(o.transform.position, transform.position);
+                    if (d < bestD && o.m_hand == null && o.transform.parent == null) { best = o; bestD = d; }
+                }
+                if (best != null) RetrieveObject(best);
+            }
+            Follow();
+        }
 
         void Follow()
         {

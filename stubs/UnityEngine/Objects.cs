@@ -52,7 +52,7 @@ namespace UnityEngine
         }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object { return (T)Copier.Copy(original, position, rotation); }
 
-        internal static T[] FindObjectsOfType<T>() where T : Object
+        public static T[] FindObjectsOfType<T>() where T : Object
         {
             return Live.FindAll(o => o is T && !o.Dead && (!(o is Component) || ((Component)o).gameObject.activeInHierarchy)).ConvertAll(o => (T)o).ToArray();
         }
