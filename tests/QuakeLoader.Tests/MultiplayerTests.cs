@@ -115,7 +115,7 @@ public sealed class MultiplayerTests : IDisposable
     [InlineData(false)]
     public void TakenItemsComeBackAfterTheirTimeOnlyInDeathmatch(bool dm)
     {
-        using var rig = Play(dm);
+        using var rig = Play(dm, "[Monsters]\nEnabled = false\n");   // the soldier may not end the wait with a restart
         var armor = (QItem)Thing(rig, "item_armor1");
         Assert.Equal(1, Shown("Mdl_armor.mdl"));
         Go(-256, -256);
