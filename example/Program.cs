@@ -12,11 +12,17 @@ namespace QuakeLoader.Example
         const string Help =
             "tablet LABEL | wrist LABEL | key KEY | frames N | wait SECONDS | where\n" +
             "move X Y Z (feet to a world point) | step METERS (forward) | turn DEGREES | stick X Y SECONDS (walk)\n" +
-            "hand L|R X Y Z (hand at a point, from the head) | grip L|R | trigger L|R | drop L|R | quit";
+            "hand L|R X Y Z (hand at a point, from the head) | grip L|R | trigger L|R | drop L|R | quit\n" +
+            "mp start MAP [MOD] | mp stop | mp thing INDEX ACTION | mp item INDEX | mp respawn | mp message|print TEXT\n" +
+            "  | mp sound SAMPLE (what a multiplayer mod calls; its events are printed)";
 
         static void Main(string[] args)
         {
             GameHost.Start(args.Length > 0 ? args[0] : "run");
+            QuakeMultiplayer.LevelLoaded += () => Console.WriteLine("  mp: level loaded " + QuakeMultiplayer.LoadedMap);
+            QuakeMultiplayer.LocalThingAction += (i, a) => Console.WriteLine("  mp: thing " + i + " action " + a);
+            QuakeMultiplayer.LocalItemTaken += i => Console.WriteLine("  mp: item " + i + " taken");
+            QuakeMultiplayer.Released += g => Console.WriteLine("  mp: released " + g.name);
             Host.Frame();
             Console.WriteLine(Help);
             string line;
@@ -89,11 +95,32 @@ namespace QuakeLoader.Example
                     var h = HandOf(rest);
                     if (h.CurrentInteractable != null) h.EndInteractionIfHeld(h.CurrentInteractable);
                     break;
+                case "mp":
+                    Multiplayer(a, rest.Length > a[0].Length ? rest.Substring(a[0].Length + 1) : "");
+                    break;
                 default:
                     Console.WriteLine(Help);
                     return;
             }
             Host.Frame();
+        }
+
+        /// <summary>What another mod, a multiplayer one, does through the plug-in's API.</summary>
+        static void Multiplayer(string[] a, string text)
+        {
+            switch (a[0])
+            {
+                case "start": QuakeMultiplayer.StartDeathmatch(a[1], a.Length > 2 ? a[2] : "", QuakeMultiplayer.CurrentScale); break;
+                case "stop": QuakeMultiplayer.StopDeathmatch(); break;
+                case "thing": QuakeMultiplayer.ApplyRemoteThing(int.Parse(a[1]), byte.Parse(a[2])); break;
+                case "item": QuakeMultiplayer.ApplyRemoteItemTaken(int.Parse(a[1])); break;
+                case "respawn": QuakeMultiplayer.Respawned(); break;
+                case "message": QuakeMultiplayer.Message(text); break;
+                case "print": QuakeMultiplayer.CenterPrint(text); break;
+                case "sound": QuakeMultiplayer.Sound(text, GameHost.Body.Head.position); break;
+            }
+            Console.WriteLine("  mp: maps " + string.Join(" ", QuakeMultiplayer.Maps()) + "; mod '" + QuakeMultiplayer.CurrentMod
+                + "', scale " + QuakeMultiplayer.CurrentScale + ", deathmatch " + QuakeMultiplayer.Deathmatch);
         }
 
         /// <summary>A button held for one frame; the trigger on a held gun fires it, as its mechanism would.</summary>
