@@ -7,7 +7,7 @@ namespace FistVR
 {
     public class Damage
     {
-        public enum DamageClass { Abstract, Projectile, Melee, Explosive, Environment }
+        public enum DamageClass { Projectile, Explosive }
 
         public DamageClass Class;
         public float Dam_Blunt;

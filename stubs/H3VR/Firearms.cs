@@ -5,17 +5,13 @@ using UnityEngine;
 
 namespace FistVR
 {
-    public enum FireArmRoundType
-    {
-        a9_19_Parabellum, a45_ACP, a556_45_Nato, a762_39_Soviet, a762_51_Nato, a792_33_Kurz, a792_57_Mauser,
-        a12g_Shotgun, a20g_Shotgun, a410, a40_46_Grenade, aRPG7Rocket, aFlameThrowerFuel
-    }
+    public enum FireArmRoundType { a762_51_Nato, a792_33_Kurz, a792_57_Mauser, a12g_Shotgun, a40_46_Grenade, aRPG7Rocket }
 
-    public enum FireArmRoundClass { FMJ, JHP, AP, Tracer, Buckshot, Slug, Flechette, Frag, HE, Smoke, Flash, EMP }
+    public enum FireArmRoundClass { FMJ, Buckshot, HE }
 
-    public enum FireArmMagazineType { mNone, m9mmPistol, m45ACP, mSTANAG, mAK47, mMauserCarbine, mStG44 }
+    public enum FireArmMagazineType { mNone, mMauserCarbine, mStG44 }
 
-    public enum FireArmClipType { None, Stripper5, EnBloc8 }
+    public enum FireArmClipType { None, Stripper5 }
 
     /// <summary>Anything a hand can hold; m_hand is the hand holding it.</summary>
     public class FVRInteractiveObject : MonoBehaviour
@@ -188,10 +184,7 @@ namespace FistVR
     /// <summary>A loose cartridge; ProxyRounds are more cartridges stacked with it.</summary>
     public class FVRFireArmRound : FVRPhysicalObject
     {
-        public class ProxyRound
-        {
-            public FireArmRoundClass Class;
-        }
+        public class ProxyRound { }
 
         public FireArmRoundType RoundType;
         public FireArmRoundClass RoundClass;
@@ -221,7 +214,7 @@ namespace FistVR
     /// <summary>A projectile, with the submunitions it releases.</summary>
     public class BallisticProjectile : MonoBehaviour
     {
-        public enum SubmunitionType { GameObject, Explosion }
+        public enum SubmunitionType { }
 
         public class Submunition
         {

@@ -23,13 +23,13 @@ namespace FistVR
     /// <summary>An item's description and tags; GetGameObject gives the prefab the host registered.</summary>
     public class FVRObject
     {
-        public enum ObjectCategory { Uncategorized, Firearm, Magazine, Clip, Cartridge, SpeedLoader, Attachment, MeleeWeapon, Thrown, Explosive }
+        public enum ObjectCategory { Uncategorized, Firearm, Magazine, Cartridge, MeleeWeapon }
         public enum OTagSet { Real, GroundedFictional, SciFiFictional, Meme, MeatFortress, Holiday, TNH, NonCombat, Sulfur }
-        public enum OTagFirearmAction { None, BoltAction, PumpAction, BreakAction, LeverAction, Revolver, Automatic }
-        public enum OTagFirearmFiringMode { None, SingleFire, Burst, FullAuto }
-        public enum OTagFirearmRoundPower { None, Tiny, Pistol, Shotgun, Intermediate, FullPower, AntiMaterial, Ordnance }
-        public enum OTagFirearmSize { None, Pocket, Pistol, Compact, Carbine, FullSize, Bulky, Oversize }
-        public enum OTagMeleeStyle { None, Tactical, Tool, Improvised, Medieval, Shield }
+        public enum OTagFirearmAction { None, PumpAction, BreakAction, Automatic }
+        public enum OTagFirearmFiringMode { FullAuto }
+        public enum OTagFirearmRoundPower { None, Pistol, Shotgun, Intermediate, FullPower, Ordnance }
+        public enum OTagFirearmSize { None, Pocket, Pistol, FullSize, Bulky, Oversize }
+        public enum OTagMeleeStyle { None, Shield }
 
         public string ItemID = "";
         public string DisplayName = "";
@@ -126,7 +126,7 @@ namespace FistVR.Ugc
     /// <summary>Workshop content: the items the host added, once ready.</summary>
     public static class UgcManager
     {
-        public enum ReadyStateEnum { NotReady, Loading, Ready }
+        public enum ReadyStateEnum { Ready }
 
         public static ReadyStateEnum State = ReadyStateEnum.Ready;
         public static List<object> Items = new List<object>();

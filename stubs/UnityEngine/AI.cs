@@ -5,8 +5,8 @@ using System.Collections.Generic;
 
 namespace UnityEngine.AI
 {
-    public enum NavMeshBuildSourceShape { Mesh, Terrain, Box, Sphere, Capsule, ModifierBox }
-    public enum ObstacleAvoidanceType { NoObstacleAvoidance, LowQualityObstacleAvoidance, MedQualityObstacleAvoidance, GoodQualityObstacleAvoidance, HighQualityObstacleAvoidance }
+    public enum NavMeshBuildSourceShape { Mesh }
+    public enum ObstacleAvoidanceType { LowQualityObstacleAvoidance }
 
     public struct NavMeshBuildSettings
     {

@@ -7,8 +7,8 @@ using System.Text;
 namespace UnityEngine
 {
     public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
-    public enum AudioType { UNKNOWN = 0, ACC = 1, AIFF = 2, MOD = 12, MPEG = 13, OGGVORBIS = 14, S3M = 17, WAV = 20, XM = 21 }
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioType { OGGVORBIS = 14, WAV = 20 }
+    public enum AudioRolloffMode { Linear }
 
     public sealed class AudioClip : Object
     {

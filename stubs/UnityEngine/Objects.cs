@@ -208,7 +208,7 @@ namespace UnityEngine
         }
     }
 
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Sphere, Cube, Quad }
 
     // Instantiate: copies a game object (or a component's game object) with its children and components
     static class Copier

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
+    public enum RigidbodyInterpolation { None }
 
     public struct RaycastHit
     {
@@ -172,13 +172,12 @@ namespace UnityEngine
 
     public sealed class SphereCollider : Collider
     {
-        Vector3 _center, _c;
-        float _radius = 0.5f, _r;
-        public Vector3 center { get { return _center; } set { _center = value; Shape++; } }
-        public float radius { get { return _radius; } set { _radius = value; Shape++; } }
+        Vector3 _c;
+        const float _radius = 0.5f;   // a primitive's, centred on its transform
+        float _r;
         internal override void Build(Matrix4x4 m)
         {
-            _c = m.MultiplyPoint3x4(_center);
+            _c = m.MultiplyPoint3x4(Vector3.zero);
             _r = _radius * Mathf.Max(Len(m, 0), Mathf.Max(Len(m, 1), Len(m, 2)));
             Box = new Bounds(_c, Vector3.one * (2 * _r));
         }

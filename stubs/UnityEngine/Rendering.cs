@@ -175,7 +175,7 @@ namespace UnityEngine
         public void SetFloat(string n, float v) { _props[n] = v; }
     }
 
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FilterMode { Point, Bilinear }
     public enum TextureWrapMode { Repeat, Clamp }
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
 
@@ -221,9 +221,9 @@ namespace UnityEngine
         public Material material { get { return _mat ?? (_mat = new Material(Shader.Find("GUI/Text Shader")) { name = "Font Material" }); } }
     }
 
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum TextAlignment { Left, Center, Right }
+    public enum FontStyle { Normal, Bold }
+    public enum TextAnchor { MiddleCenter = 4 }     // numbered row * 3 + column, as TextMesh.LocalBounds reads it
+    public enum TextAlignment { Left, Center }
 
     public sealed class TextMesh : Component
     {
@@ -254,7 +254,7 @@ namespace UnityEngine
         }
     }
 
-    public enum LightType { Spot, Directional, Point, Area }
+    public enum LightType { Point }
 
     public sealed class Light : Behaviour
     {
@@ -276,5 +276,5 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off }
 }
