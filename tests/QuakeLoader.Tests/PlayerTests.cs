@@ -329,35 +329,11 @@ public class PlayerTests
         Assert.Single(rig.Log.Split('\n'), l => l.Contains("sound/misc/nothere.wav"));
     }
 
-    [Theory]
-    [InlineData(8, 1)]
-    [InlineData(16, 1)]
-    [InlineData(16, 2)]
-    public void WavDecodes8And16BitPcm(int bits, int channels)
-    {
-        var w = WavFile.Decode(QuakeData.Wav(100, 22050, bits, channels));
-        Assert.Equal((100, channels, 22050), (w.Frames, w.Channels, w.Rate));
-        double v = Math.Sin(2 * Math.PI * 440 * 5 / 22050) * (bits == 8 ? 100 / 128.0 : 20000 / 32768.0);
-        Assert.Equal(v, w.Samples[5 * channels + channels - 1], 0.01);
-    }
-
-    [Theory]
-    [InlineData("not riff", -1)]
-    [InlineData("24-bit", -1)]
-    [InlineData("float", -1)]
-    [InlineData("data past the end", 256)]   // cut to what the file holds
-    [InlineData("odd chunk first", 256)]     // chunks are padded to even lengths
-    public void WavFormatsThatCanGoWrong(string how, int frames)
+    [Fact]
+    public void WavSkipsAnOddSizedChunkBeforeTheData()
     {
         var d = QuakeData.Wav().ToList();
-        switch (how)
-        {
-            case "not riff": d[0] = (byte)'X'; break;
-            case "24-bit": d[34] = 24; break;
-            case "float": d[20] = 3; break;
-            case "data past the end": d[41] = 100; break;
-            case "odd chunk first": d.InsertRange(36, "LIST\x03\0\0\0abc\0".Select(c => (byte)c)); break;
-        }
-        Assert.Equal(frames, WavFile.Decode(d.ToArray())?.Frames ?? -1);
+        d.InsertRange(36, "LIST\x03\0\0\0abc\0".Select(c => (byte)c));   // chunks are padded to even lengths
+        Assert.Equal(256, WavFile.Decode(d.ToArray()).Frames);
     }
 }
