@@ -90,7 +90,7 @@ public class MonsterTests
     }
     /// <summary>The characters (spaces and line breaks dropped) every shown QuakeText spells, read back from its glyph quads.</summary>
     internal static string Shown() => string.Concat(Resources.FindObjectsOfTypeAll<QuakeText>().Where(t => t.gameObject.activeInHierarchy)
-        .SelectMany(t => { var uv = t.GetComponentsInChildren<MeshFilter>()[0].sharedMesh.uv; return Enumerable.Range(0, uv.Length / 4).Select(q => (char)(Mathf.RoundToInt(uv[q * 4 + 1].x * 16) + 16 * Mathf.RoundToInt((1 - uv[q * 4 + 1].y) * 16))); }));
+        .Select(PlayerTests.Glyphs));
 
     [Fact]
     public void SpawnPlacesKnownMonstersWithModelsOnTheNavMeshFloor()

@@ -288,11 +288,14 @@ public class PlayerTests
         Assert.Equal(Pics(face), Drawn(bar, Face));
     }
 
-    /// <summary>The characters a QuakeText under the named parent shows, spaces left out, read back from its quads.</summary>
-    internal static string Shown(string parent)
+    /// <summary>The characters a QuakeText under the named parent shows, spaces left out.</summary>
+    internal static string Shown(string parent) =>
+        Glyphs(Resources.FindObjectsOfTypeAll<QuakeText>().Single(q => q.transform.parent?.name == parent));
+
+    /// <summary>The characters a QuakeText's mesh spells (spaces and line breaks make no quad), read back from its glyph quads.</summary>
+    internal static string Glyphs(QuakeText text)
     {
-        var text = Resources.FindObjectsOfTypeAll<QuakeText>().Single(q => q.transform.parent?.name == parent);
-        var uv = text.GetComponent<MeshFilter>().sharedMesh.uv;
+        var uv = text.GetComponentsInChildren<MeshFilter>()[0].sharedMesh.uv;
         return new string(Enumerable.Range(0, uv.Length / 4)
             .Select(i => (char)(Mathf.RoundToInt(uv[i * 4 + 1].x * 16) + 16 * Mathf.RoundToInt((1 - uv[i * 4 + 1].y) * 16))).ToArray());
     }
