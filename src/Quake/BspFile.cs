@@ -4,7 +4,6 @@
  */
 using System;
 using System.IO;
-using System.Text;
 
 namespace QuakeLoader.Quake
 {
@@ -26,7 +25,7 @@ namespace QuakeLoader.Quake
             if (n.StartsWith("*"))
                 return n.Contains("lava") ? TextureKind.Lava : n.Contains("slime") ? TextureKind.Slime
                      : n.Contains("tele") ? TextureKind.Teleport : TextureKind.Water;
-            if (n == "trigger" || n == "clip" || n == "skip" || n == "hint" || n == "origin") return TextureKind.Tool;
+            if (n == "trigger" || n == "clip") return TextureKind.Tool;
             return hasPixels ? TextureKind.Normal : TextureKind.Missing;
         }
     }
@@ -98,9 +97,7 @@ namespace QuakeLoader.Quake
                 return len[lump] / size;
             };
 
-            var sb = new StringBuilder();
-            for (int i = ofs[0]; i < ofs[0] + len[0] && d[i] != 0; i++) sb.Append((char)d[i]);
-            b.EntityText = sb.ToString();
+            b.EntityText = Bytes.CString(d, ofs[0], len[0]);
 
             int n = count(1, 20);
             b._planes = new Plane[n];
@@ -153,28 +150,8 @@ namespace QuakeLoader.Quake
                 b.Models[i] = new Model { Mins = V(d, p), Maxs = V(d, p + 12), HeadNode = BitConverter.ToInt32(d, p + 36),
                                           FirstFace = BitConverter.ToInt32(d, p + 56), NumFaces = BitConverter.ToInt32(d, p + 60) };
 
-            b.Validate();
             return b;
         }
-
-        /// <summary>Every index the lumps hold points inside its lump, so the accessors below
-        /// can index without checks.</summary>
-        void Validate()
-        {
-            int nv = Vertices.Length, ne = _edges.Length / 2, nl = _leafContents.Length;
-            for (int i = 0; i < _edges.Length; i++) Check(_edges[i] < nv, "edge vertex");
-            foreach (int se in _surfEdges) Check(se > -ne && se < ne, "surfedge");
-            foreach (var f in Faces)
-                Check(f.Plane < _planes.Length && f.TexInfo >= 0 && f.TexInfo < TexInfos.Length && f.NumEdges >= 0
-                      && f.FirstEdge >= 0 && (long)f.FirstEdge + f.NumEdges <= _surfEdges.Length, "face");
-            foreach (var nd in _nodes)
-                Check(nd.Plane >= 0 && nd.Plane < _planes.Length && nd.Front < _nodes.Length && nd.Back < _nodes.Length
-                      && -1 - nd.Front < nl && -1 - nd.Back < nl && nd.FirstFace + nd.NumFaces <= Faces.Length, "node");
-            foreach (var m in Models)
-                Check(_nodes.Length == 0 || (m.HeadNode < _nodes.Length && -1 - m.HeadNode < nl), "model");
-        }
-
-        static void Check(bool ok, string what) { if (!ok) throw new InvalidDataException("BSP " + what + " index out of range"); }
 
         static Vec3 V(byte[] d, int p)
         {

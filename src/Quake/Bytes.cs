@@ -21,6 +21,6 @@ namespace QuakeLoader.Quake
     /// <summary>Leaf contents as PointContents returns them.</summary>
     public static class QContents
     {
-        public const int Empty = -1, Solid = -2, Water = -3, Slime = -4, Lava = -5, Sky = -6;
+        public const int Empty = -1, Water = -3, Slime = -4, Lava = -5;
     }
 }

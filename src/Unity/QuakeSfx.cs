@@ -9,7 +9,7 @@ namespace QuakeLoader.Unity
     public static class QuakeSfx
     {
         /// <summary>Set by the loader with each level; scales the fall-off distances.</summary>
-        public static float MetersPerUnit = 0.025f;
+        public static float MetersPerUnit = 0.0254f;
 
         /// <summary>Quake's normal attenuation: silent at 1000 units.</summary>
         private const float FadeUnits = 1000f;

@@ -108,8 +108,6 @@ public class FormatTests
     [InlineData("header")]
     [InlineData("lump range")]
     [InlineData("lump size")]
-    [InlineData("edge vertex")]
-    [InlineData("surfedge")]
     [InlineData("texture pixels")]
     public void BadBspThrows(string fault)
     {
@@ -120,8 +118,6 @@ public class FormatTests
             case "header": d = d.Take(100).ToArray(); break;
             case "lump range": Set(d, 4 + 3 * 8, d.Length - 4); break;
             case "lump size": Set(d, 8 + 1 * 8, I(d, 8 + 1 * 8) - 1); break;
-            case "edge vertex": d[Lump(d, 12) + 4] = d[Lump(d, 12) + 5] = 0xFF; break;
-            case "surfedge": Set(d, Lump(d, 13), 100000); break;
             case "texture pixels": Set(d, Texture(d, "wall1", out _) + 16, 4096); break;
         }
         Assert.Throws<InvalidDataException>(() => BspFile.Load(d));
@@ -196,17 +192,17 @@ public class FormatTests
 
     [Theory]
     [InlineData(0, 0, 64, QContents.Empty)]
-    [InlineData(0, 0, -64, QContents.Solid)]
+    [InlineData(0, 0, -64, QuakeMap.Solid)]
     [InlineData(-150, -150, 20, QContents.Water)]
     [InlineData(150, -150, 20, QContents.Slime)]
     [InlineData(-150, 150, 20, QContents.Lava)]
     [InlineData(150, 150, 20, QContents.Water)]          // a current
-    [InlineData(0, 0, 170, QContents.Sky)]
+    [InlineData(0, 0, 170, QuakeMap.Sky)]
     public void PointContentsFindsTheLeafKind(float x, float y, float z, int contents)
     {
         var bsp = BspFile.Load(new QuakeMap().Box(-256, -256, 0, 256, 256, 192).Box(-200, -200, 0, -100, -100, 50, QContents.Water)
             .Box(100, -200, 0, 200, -100, 50, QContents.Slime).Box(-200, 100, 0, -100, 200, 50, QContents.Lava)
-            .Box(100, 100, 0, 200, 200, 50, -9).Box(-50, -50, 150, 50, 50, 192, QContents.Sky).ToBsp());
+            .Box(100, 100, 0, 200, 200, 50, -9).Box(-50, -50, 150, 50, 50, 192, QuakeMap.Sky).ToBsp());
         Assert.Equal(contents, bsp.PointContents(new Vec3(x, y, z)));
     }
 

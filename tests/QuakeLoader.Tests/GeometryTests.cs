@@ -93,7 +93,7 @@ public class GeometryTests
     [Fact]
     public void SkyShowsItsBackWhereTheCloudsAreIndexZero()
     {
-        var geo = Build(new QuakeMap().Box(-64, -64, 0, 64, 64, 128).Box(-32, -32, 128, 32, 32, 160, QContents.Sky));
+        var geo = Build(new QuakeMap().Box(-64, -64, 0, 64, 64, 128).Box(-32, -32, 128, 32, 32, 160, QuakeMap.Sky));
         Assert.True(geo.SkyFaces > 0);
         var sky = geo.Tiles["sky:sky1"];
         Assert.Equal((16, 16, TextureKind.Sky), (sky.Width, sky.Height, sky.Kind));

@@ -113,7 +113,7 @@ public class MonsterTests
     public void SightWakesAMonsterThatSeesThePlayer(float angle, string what, bool wakes)
     {
         var map = Room(Mon("army", 0, 0, 24, angle));
-        if (what == "wall") map.Box(-200, -64, 0, -150, 64, 256, QContents.Solid);
+        if (what == "wall") map.Box(-200, -64, 0, -150, 64, 256, QuakeMap.Solid);
         if (what == "ring") map.Entity("classname", "item_artifact_invisibility", "origin", "-384 0 24");
         using var rig = Play(map);
         if (what == "shot") Shoot(At(-500, 0, 60));
@@ -335,7 +335,7 @@ public class MonsterTests
     public void AMonsterWakesWhenAnotherItFacesSightsThePlayer(int flags, bool wakes)
     {
         using var rig = Play(Room(Mon("army", 0), Mon("enforcer", 0, 300, 24, 270, "spawnflags", flags.ToString()))
-            .Box(-250, 100, 0, -150, 400, 256, QContents.Solid));        // hides the player from the enforcer
+            .Box(-250, 100, 0, -150, 400, 256, QuakeMap.Solid));        // hides the player from the enforcer
         Assert.True(The("army").Q.Awake);
         Host.Run(1f);
         Assert.Equal(wakes, The("enforcer").Q.Awake);

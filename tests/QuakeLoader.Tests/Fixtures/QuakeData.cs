@@ -181,7 +181,7 @@ public static class QuakeData
     public static QuakeMap StartMap()
     {
         return new QuakeMap()
-            .Box(-256, -256, 0, 256, 256, 192).Box(128, 128, -64, 256, 256, 0, QContents.Water).Box(-64, -64, 192, 64, 64, 224, QContents.Sky)
+            .Box(-256, -256, 0, 256, 256, 192).Box(128, 128, -64, 256, 256, 0, QContents.Water).Box(-64, -64, 192, 64, 64, 224, QuakeMap.Sky)
             .Entity("classname", "worldspawn", "message", "Test Start", "sounds", "4", "worldtype", "0")
             .Entity("classname", "info_player_start", "origin", "-128 -128 24", "angle", "90")
             .Entity("classname", "info_intermission", "origin", "0 0 150", "mangle", "20 45 0")
@@ -212,7 +212,7 @@ public static class QuakeData
     /// <summary>A maps/b_*.bsp pickup box: a 32x32 solid box of this height in open space.</summary>
     public static QuakeMap ItemBox(string texture, float height)
     {
-        return new QuakeMap { Outside = QContents.Empty }.Box(0, 0, 0, 32, 32, height, QContents.Solid, texture);
+        return new QuakeMap { Outside = QContents.Empty }.Box(0, 0, 0, 32, 32, height, QuakeMap.Solid, texture);
     }
 
     /// <summary>The samples the default maps' items, doors, soldier and water play.</summary>

@@ -19,11 +19,14 @@ namespace QuakeLoader.Tests;
 
 public sealed class QuakeMap
 {
+    /// <summary>Leaf contents the level code never names: solid and sky.</summary>
+    public const int Solid = -2, Sky = -6;
+
     internal sealed class Vol { public float[] Min, Max; public int Contents, Light = -1; public string Tex; }
 
     /// <summary>Contents of everything outside the boxes: Solid, or Empty for a free-standing model
     /// such as the maps/b_*.bsp item boxes.</summary>
-    public int Outside = QContents.Solid;
+    public int Outside = QuakeMap.Solid;
     /// <summary>Lightmap value of every lit face (a box's own light wins for faces seen from inside
     /// it); below 0 the map has no lighting lump.</summary>
     public int Light = 150;
@@ -49,7 +52,7 @@ public sealed class QuakeMap
     /// ("classname", "func_door", ...); it gets "model" "*N" in the order added.</summary>
     public QuakeMap Brush(string texture, float x0, float y0, float z0, float x1, float y1, float z1, params string[] keyValues)
     {
-        Brushes.Add((new Vol { Min = new[] { x0, y0, z0 }, Max = new[] { x1, y1, z1 }, Contents = QContents.Solid, Tex = texture }, keyValues));
+        Brushes.Add((new Vol { Min = new[] { x0, y0, z0 }, Max = new[] { x1, y1, z1 }, Contents = QuakeMap.Solid, Tex = texture }, keyValues));
         return this;
     }
 
@@ -138,11 +141,11 @@ sealed class BspWriter
     List<QuakeMap.Vol> _vols; BspGrid _g; float[] _bmin, _bmax; Dictionary<int, int> _cellLeaf;
     static readonly float[][] Hulls = { new float[] { -16, -16, -24, 16, 16, 32 }, new float[] { -32, -32, -24, 32, 32, 64 } };
 
-    public BspWriter(QuakeMap m) { _m = m; _leafs.Add(new[] { QContents.Solid, 0, 0, 0, 0, 0, 0, 0, 0 }); }
+    public BspWriter(QuakeMap m) { _m = m; _leafs.Add(new[] { QuakeMap.Solid, 0, 0, 0, 0, 0, 0, 0, 0 }); }
 
     public byte[] Write()
     {
-        if (_m.Vols.Count > 0) Model(_m.Vols, _m.Outside, _m.Outside == QContents.Solid ? 16 : 0);
+        if (_m.Vols.Count > 0) Model(_m.Vols, _m.Outside, _m.Outside == QuakeMap.Solid ? 16 : 0);
         foreach (var b in _m.Brushes) Model(new List<QuakeMap.Vol> { b.box }, QContents.Empty, 0);
         foreach (var t in _m.ExtraTex) Ix(_tex, t);
         var w = new BinaryWriter(new MemoryStream());
@@ -245,11 +248,11 @@ sealed class BspWriter
             var cl = new float[3][];
             for (int a = 0; a < 3; a++) cl[a] = g.L[a].SelectMany(c => new[] { c - h[a + 3], c - h[a] }).Distinct().OrderBy(x => x).ToArray();
             // origins where the hull's box overlaps solid or sky (liquids are open)
-            var cg = new BspGrid(cl, def == QContents.Solid ? QContents.Solid : QContents.Empty, p =>
+            var cg = new BspGrid(cl, def == QuakeMap.Solid ? QuakeMap.Solid : QContents.Empty, p =>
             {
                 int[] lo = new int[3], hi = new int[3];
                 for (int a = 0; a < 3; a++) { lo[a] = g.L[a].Count(c => c <= p[a] + h[a]); hi[a] = g.L[a].Count(c => c < p[a] + h[a + 3]) + 1; }
-                return (g.Cells(lo, hi).Any(i => g.C[i] == QContents.Solid || g.C[i] == QContents.Sky) ? QContents.Solid : QContents.Empty, -1);
+                return (g.Cells(lo, hi).Any(i => g.C[i] == QuakeMap.Solid || g.C[i] == QuakeMap.Sky) ? QuakeMap.Solid : QContents.Empty, -1);
             });
             heads.Add(Split(cg, new[] { 0, 0, 0 }, cg.N, true));
         }
@@ -269,7 +272,7 @@ sealed class BspWriter
         {
             int c = 0; while ((mask >> -c) != 1) c--;
             if (clip) return c;
-            if (c == QContents.Solid) return -1;             // leaf 0, the shared solid leaf
+            if (c == QuakeMap.Solid) return -1;             // leaf 0, the shared solid leaf
             _leafs.Add(new[] { c }.Concat(Bounds(g, lo, hi)).Concat(new[] { 0, 0 }).ToArray());
             foreach (int i in g.Cells(lo, hi)) _cellLeaf[i] = _leafs.Count - 1;
             return -_leafs.Count;
@@ -321,7 +324,7 @@ sealed class BspWriter
                 for (int side = 0; side < 2; side++)
                 {
                     int cell = side == 0 ? front : back, other = side == 0 ? back : front;
-                    if (_g.C[cell] == QContents.Solid || _g.C[cell] == QContents.Sky) continue;
+                    if (_g.C[cell] == QuakeMap.Solid || _g.C[cell] == QuakeMap.Sky) continue;
                     string tex = TexFor(cell, other, a, side);
                     foreach (var u in Chop(_g.Lo(b, j), _g.Hi(b, j)))
                         foreach (var v in Chop(_g.Lo(d, l), _g.Hi(d, l)))
@@ -339,8 +342,8 @@ sealed class BspWriter
         int tc = _g.C[cell], oc = _g.C[other];
         var tv = _g.V[cell] >= 0 ? _vols[_g.V[cell]] : null;
         var ov = _g.V[other] >= 0 ? _vols[_g.V[other]] : null;
-        if (oc == QContents.Sky) return ov?.Tex ?? "sky1";
-        if (oc != QContents.Solid && (Liquid(tc) || Liquid(oc)))
+        if (oc == QuakeMap.Sky) return ov?.Tex ?? "sky1";
+        if (oc != QuakeMap.Solid && (Liquid(tc) || Liquid(oc)))
         {
             int lc = Liquid(oc) ? oc : tc;
             return (Liquid(oc) ? ov : tv)?.Tex ?? (lc == QContents.Water ? "*water0" : lc == QContents.Slime ? "*slime0" : "*lava0");
