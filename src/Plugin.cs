@@ -836,7 +836,7 @@ namespace QuakeLoader
                 if (mod.Length > 0)
                 {
                     // the mod folder next to id1: mounted on top (the dir may hold id1, or be id1 itself)
-                    string sibling = Path.GetFileName(QuakeFs.FindGameDir(dir, defaultGame) ?? "") == defaultGame ? dir : Path.GetDirectoryName(dir);
+                    string sibling = Path.GetDirectoryName(QuakeFs.FindGameDir(dir, defaultGame) ?? dir);
                     if (sibling == null) sibling = dir;
                     string modDir = Path.Combine(sibling, mod);
                     if (Directory.Exists(modDir)) fs.MountGame(modDir);

@@ -36,15 +36,17 @@ namespace QuakeLoader.Tests
         [Theory]
         [InlineData("\"{0}\"")]
         [InlineData("{0}/id1")]
-        public void QuakeDirPointsAtTheQuakeFolderOrItsId1(string value)
+        public void QuakeDirPointsAtTheQuakeFolderOrItsId1AndTheModBesideId1IsFound(string value)
         {
             using var rig = Quick();
             var root = Path.Combine(rig.Dir.Path, "My Quake");
             QuakeData.WriteGameDir(root);
-            rig.Config(File.ReadAllText(rig.ConfigFile) + "QuakeDir = " + string.Format(value, root) + "\n").Start(data: false);
+            Directory.CreateDirectory(Path.Combine(root, "mymod"));
+            File.WriteAllBytes(Path.Combine(root, "mymod", "pak0.pak"), QuakeData.Pak(new Dictionary<string, byte[]> { { "maps/modmap.bsp", QuakeData.E1m1Map().ToBsp() } }));
+            rig.Config(File.ReadAllText(rig.ConfigFile) + "QuakeDir = " + string.Format(value, root) + "\nMod = mymod\nMap = modmap\n").Start(data: false);
             Assert.EndsWith("Quake data: " + Path.Combine(root, "id1") + " (pak0.pak)", Ready(rig));
-            rig.Press("Load start");
-            Assert.Contains("Built start", rig.Log);
+            rig.Press("Load modmap");
+            Assert.Contains("Built modmap", rig.Log);
         }
 
         /// <summary>Makes the game's folder (rig.Dir) sit in a Steam library whose libraryfolders.vdf lists another
