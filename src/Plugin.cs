@@ -949,7 +949,7 @@ namespace QuakeLoader
                     _loadButton.Text = "Load " + names[0];
                 }
             }
-            Logger.LogInfo("Game: " + GameLabel() + ". Press Load to play.");
+            Logger.LogInfo(GameLabel() + ". Press Load to play.");
         }
 
         // --- level loading ---

@@ -142,6 +142,7 @@ public class PluginTests
         File.WriteAllBytes(Path.Combine(mod, "pak0.pak"), QuakeData.Pak(new Dictionary<string, byte[]> { { "maps/modmap.bsp", QuakeData.E1m1Map().ToBsp() } }));
         Directory.CreateDirectory(Path.Combine(rig.DataFolder, "nothing"));
         rig.Start().Press("Game: id1", 0);
+        Assert.Contains("] Game: mymod. Press Load to play.", rig.Log);
         Assert.Contains("Game: mymod |", GameHost.TabletText());
         Assert.Contains("Load start |", GameHost.TabletText());
         rig.Load("modmap");
