@@ -131,12 +131,12 @@ namespace QuakeLoader.Quake
 
         public bool Exists(string path) { return path != null && _files.ContainsKey(Key(path)); }
 
-        /// <summary>Names of maps/*.bsp, lower case, sorted.</summary>
+        /// <summary>Names of maps/*.bsp but the b_* item boxes, lower case, sorted.</summary>
         public List<string> MapNames()
         {
             var names = new List<string>();
             foreach (var k in _files.Keys)
-                if (k.StartsWith("maps/") && k.EndsWith(".bsp") && k.IndexOf('/', 5) < 0) names.Add(k.Substring(5, k.Length - 9));
+                if (k.StartsWith("maps/") && k.EndsWith(".bsp") && k.IndexOf('/', 5) < 0 && !k.StartsWith("maps/b_")) names.Add(k.Substring(5, k.Length - 9));
             names.Sort(StringComparer.Ordinal);
             return names;
         }

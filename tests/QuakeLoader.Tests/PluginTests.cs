@@ -69,7 +69,7 @@ public class PluginTests
     [Fact]
     public void NextAndPrevMapStepThroughTheMapsBothWaysAndWrap()
     {
-        var maps = new Dictionary<string, byte[]> { { "start", QuakeData.StartMap().ToBsp() }, { "e1m1", QuakeData.E1m1Map().ToBsp() }, { "e1m2", QuakeData.E1m1Map().ToBsp() } };
+        var maps = new Dictionary<string, byte[]> { { "start", QuakeData.StartMap().ToBsp() }, { "e1m1", QuakeData.E1m1Map().ToBsp() }, { "e1m2", QuakeData.E1m1Map().ToBsp() }, { "b_batt0", QuakeData.ItemBox("batt0", 24).ToBsp() } };
         using var rig = Quick().Start(maps: maps);
         foreach (var (button, want) in new[] { ("Next map", "e1m1"), ("Prev map", "start"), ("Prev map", "e1m2"), ("Next map", "start"), ("Prev map", "e1m2") })
         {
