@@ -72,22 +72,24 @@ namespace QuakeLoader.Example
         }
         static Transform _prefabs;
 
-        /// <summary>The items the default weapon settings name, with their magazines and rounds.</summary>
+        /// <summary>The items the default weapon settings name or search for, with their magazines and rounds.</summary>
         public static void RegisterItems()
         {
             Round("Shell_12g", FireArmRoundType.a12g_Shotgun, FireArmRoundClass.Buckshot);
-            Round("Round_9mm", FireArmRoundType.a792_33_Kurz, FireArmRoundClass.FMJ);
+            Round("Round_792x33Kurz", FireArmRoundType.a792_33_Kurz, FireArmRoundClass.FMJ);
             Round("Round_792", FireArmRoundType.a792_57_Mauser, FireArmRoundClass.FMJ);
             Round("Grenade_40mm", FireArmRoundType.a40_46_Grenade, FireArmRoundClass.HE);
             Round("Rocket_RPG7", FireArmRoundType.aRPG7Rocket, FireArmRoundClass.HE);
+            Round("Round_762x51", FireArmRoundType.a762_51_Nato, FireArmRoundClass.FMJ);
             Gun("I37Shorty", "Ithaca 37 Shorty", FireArmRoundType.a12g_Shotgun, FVRObject.OTagFirearmAction.PumpAction, null, 1);
             Gun("BreakActionShorty", "Break Action Shorty", FireArmRoundType.a12g_Shotgun, FVRObject.OTagFirearmAction.BreakAction, null, 2);
             Gun("MauserAssaultCarbine", "Mauser Assault Carbine", FireArmRoundType.a792_57_Mauser, FVRObject.OTagFirearmAction.Automatic,
-                Magazine("MagazineMauserCarbine", FireArmMagazineType.mMauserCarbine, FireArmRoundType.a792_57_Mauser, 20), 1);
+                Magazine("MagazineMauser20Rnd", FireArmMagazineType.mMauserCarbine, FireArmRoundType.a792_57_Mauser, 20), 1);
             Gun("StG44", "StG 44", FireArmRoundType.a792_33_Kurz, FVRObject.OTagFirearmAction.Automatic,
-                Magazine("MagazineStG44", FireArmMagazineType.mStG44, FireArmRoundType.a792_33_Kurz, 30), 1);
+                Magazine("StG44_Magazine", FireArmMagazineType.mStG44, FireArmRoundType.a792_33_Kurz, 30), 1);
             Gun("M79", "M79", FireArmRoundType.a40_46_Grenade, FVRObject.OTagFirearmAction.BreakAction, null, 1);
             Gun("RPG7", "RPG-7", FireArmRoundType.aRPG7Rocket, FVRObject.OTagFirearmAction.None, null, 1);
+            Gun("M134", "M134 Minigun", FireArmRoundType.a762_51_Nato, FVRObject.OTagFirearmAction.Automatic, null, 1);
             var axe = new GameObject("FireAxe");
             axe.transform.SetParent(Prefabs, false);
             axe.AddComponent<BoxCollider>().size = new Vector3(0.1f, 0.8f, 0.1f);

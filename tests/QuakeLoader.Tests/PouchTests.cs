@@ -111,7 +111,7 @@ public class PouchTests
         using var rig = PlayerTests.Arena("[Gameplay]\nNoReload = true\n");
         var inv = PlayerTests.Inv(rig);
         var gun = Hold("StG44");
-        Object.Instantiate(IM.OD["MagazineStG44"].Prefab).GetComponent<FVRFireArmMagazine>().Load(gun);
+        Object.Instantiate(IM.OD["StG44_Magazine"].Prefab).GetComponent<FVRFireArmMagazine>().Load(gun);
         inv.Ammo[1] = nails;
         Host.Frame();
         for (int i = 0; i < shots; i++) Assert.True(gun.Fire());
