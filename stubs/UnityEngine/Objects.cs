@@ -283,7 +283,7 @@ namespace UnityEngine
 
     public static class LayerMask
     {
-        static readonly string[] Names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
+        static readonly string[] Names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "Environment" };
         public static int NameToLayer(string name) { return Array.IndexOf(Names, name); }
     }
 

@@ -220,6 +220,7 @@ public class PlayerTests
         Host.Run(1f);                                      // sinks slowly instead of falling
         Assert.InRange(y - feet.position.y, 0.3f, 0.65f);
         var at = feet.position;
+        GameHost.Right.transform.position = Body.Head.TransformPoint(new Vector3(0f, -0.1f, 0.42f));   // the shotgun up at the face
         GameHost.Left.Input.TouchpadAxes = new Vector2(0f, 1f);
         Host.Run(0.3f);
         GameHost.Left.Input.TouchpadAxes = Vector2.zero;
