@@ -69,7 +69,7 @@ public class PluginTests
     [Fact]
     public void NextAndPrevMapStepThroughTheMapsBothWaysAndWrap()
     {
-        var maps = new Dictionary<string, byte[]> { { "start", QuakeData.StartMap().ToBsp() }, { "e1m1", QuakeData.E1m1Map().ToBsp() }, { "e1m2", QuakeData.E1m1Map().ToBsp() } };
+        var maps = new Dictionary<string, byte[]> { { "start", QuakeData.StartMap().ToBsp() }, { "e1m1", QuakeData.E1m1Map().ToBsp() }, { "e1m2", QuakeData.E1m1Map().ToBsp() }, { "b_batt0", QuakeData.ItemBox("batt0", 24).ToBsp() } };
         using var rig = Quick().Start(maps: maps);
         foreach (var (button, want) in new[] { ("Next map", "e1m1"), ("Prev map", "start"), ("Prev map", "e1m2"), ("Next map", "start"), ("Prev map", "e1m2") })
         {
@@ -142,6 +142,7 @@ public class PluginTests
         File.WriteAllBytes(Path.Combine(mod, "pak0.pak"), QuakeData.Pak(new Dictionary<string, byte[]> { { "maps/modmap.bsp", QuakeData.E1m1Map().ToBsp() } }));
         Directory.CreateDirectory(Path.Combine(rig.DataFolder, "nothing"));
         rig.Start().Press("Game: id1", 0);
+        Assert.Contains("] Game: mymod. Press Load to play.", rig.Log);
         Assert.Contains("Game: mymod |", GameHost.TabletText());
         Assert.Contains("Load start |", GameHost.TabletText());
         rig.Load("modmap");
