@@ -14,18 +14,18 @@ namespace QuakeLoader.Tests;
 
 public class PouchTests
 {
-    /// <summary>Where the pouch hangs: 0.4 m below and 0.18 m ahead of the head, in its level facing.</summary>
-    static Vector3 Pouch()
+    /// <summary>Where the pouch hangs: by default 0.4 m below and 0.18 m ahead of the head, in its level facing.</summary>
+    static Vector3 Pouch(float x = 0f, float y = -0.4f, float z = 0.18f)
     {
         var head = GM.CurrentPlayerBody.Head;
-        return head.position + Quaternion.LookRotation(Vector3.ProjectOnPlane(head.forward, Vector3.up)) * new Vector3(0f, -0.4f, 0.18f);
+        return head.position + Quaternion.LookRotation(Vector3.ProjectOnPlane(head.forward, Vector3.up)) * new Vector3(x, y, z);
     }
 
-    /// <summary>The left hand at the pouch grips for one frame.</summary>
-    static FVRInteractiveObject Grip()
+    /// <summary>The left hand at the pouch (or the given spot) grips for one frame.</summary>
+    static FVRInteractiveObject Grip(Vector3? at = null)
     {
         var hand = GameHost.Left;
-        hand.transform.position = Pouch();
+        hand.transform.position = at ?? Pouch();
         hand.Input.GripDown = true;
         Host.Frame();
         hand.Input.GripDown = false;
@@ -100,6 +100,23 @@ public class PouchTests
         Release();
         Assert.Equal(ammo, inv.Ammo[a]);
         Assert.True(got == null);                    // destroyed once credited
+    }
+
+    [Fact]
+    public void AMagazineOverrideIsTheMagazineThePouchHandsOut()
+    {
+        using var rig = PlayerTests.Arena("[Gameplay]\nMagazineOverrides = bad, =MagB, a=b=c, stg44 = MagazineMauserCarbine\n");
+        Hold("StG44");
+        PlayerTests.Inv(rig).Ammo[1] = 50;
+        Assert.Equal("MagazineMauserCarbine", Assert.IsAssignableFrom<FVRPhysicalObject>(Grip()).ObjectWrapper.ItemID);
+    }
+
+    [Fact]
+    public void AGripTakesAmmoWhereThePouchOffsetPutsThePouch()
+    {
+        using var rig = PlayerTests.Arena("[Gameplay]\nPouchOffset = 0.3, -0.2,0.3\n");
+        Assert.Null(Grip());                                // nothing at the default spot
+        Assert.IsType<FVRFireArmRound>(Grip(Pouch(0.3f, -0.2f, 0.3f)));
     }
 
     [Theory]

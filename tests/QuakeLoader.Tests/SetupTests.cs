@@ -1,6 +1,5 @@
 // The plug-in's setup: finding the Quake data (QuakeDir, the data folder, Steam's libraries), the config it
 // reads at start and writes back, the Harmony patches, and the post-processing it turns off in a level.
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using QuakeLoader.Example;
@@ -108,15 +107,6 @@ namespace QuakeLoader.Tests
             Assert.Contains("SuperNailgun = AKM47\n", cfg);
             rig.Press("Load start");
             Assert.Contains("Shotgun is BreakActionShorty", rig.Log);
-        }
-
-        [Fact]
-        public void MagazineOverridesAndPouchOffsetAreReadFromTheConfig()
-        {
-            using var rig = new Rig().Config("[Gameplay]\nMagazineOverrides = StG44=MagA, bad, =MagB, a=b=c, stg44 = MagazineStG44 ,M79=\nPouchOffset = 0.1, -0.2,0.3\n").Start();
-            var pouch = rig.Plugin.GetComponent<AmmoPouch>();
-            Assert.Equal(new Dictionary<string, string> { { "StG44", "MagazineStG44" }, { "M79", "" } }, pouch.MagazineOverrides);
-            Assert.Equal(new Vector3(0.1f, -0.2f, 0.3f), pouch.PouchOffset);
         }
 
         [Fact]
