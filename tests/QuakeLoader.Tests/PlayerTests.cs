@@ -253,18 +253,19 @@ public class PlayerTests
         Assert.Equal(Hurts(hurts), got);
     }
 
-    static readonly int[] Face = { 112 }, HealthDigits = { 136, 160, 184 };
+    static readonly int[] Face = { 112 }, HealthDigits = { 136, 160, 184 }, Armour = { 0, 24, 48, 72 };
 
     /// <summary>The pics drawn at these x on the sbar row, told by their fill colour.</summary>
     static byte[] Drawn(StatusBar bar, int[] xs) => xs.Select(x => bar.Pixels[36 * StatusBar.Width + x + 12]).ToArray();
     static byte[] Pics(string names) => names.Split(' ').Select(QuakeData.PicColor).ToArray();
 
     [Fact]
-    public void TheStatusBarShowsHealthAndAWincingFace()
+    public void TheStatusBarShowsHealthArmourAndAWincingFace()
     {
         using var rig = Arena();
         Body.RegisterPlayerHit(2500f, false, 0);
-        Host.Run(0.1f);
+        Touch(1);                                          // yellow armour, 150
+        Assert.Equal(Pics("sb_armor2 num_1 num_5 num_0"), Drawn(QuakeGfx.Bar, Armour));
         Assert.Equal(Pics("sbar num_5 num_0"), Drawn(QuakeGfx.Bar, HealthDigits));
         Assert.Equal(Pics("face_p3"), Drawn(QuakeGfx.Bar, Face));
         Host.Run(0.3f);
