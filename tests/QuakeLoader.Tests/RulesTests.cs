@@ -438,11 +438,14 @@ public class RulesTests
         GM.CurrentMovementManager.TeleportToPoint(Q(start, -208, 208, 0), true, Vector3.forward);
         Host.Run(0.5f);
         Assert.Contains("Exit to e1m1", rig.Log);
-        Assert.Contains("Intermission: time", rig.Log);
+        var screen = Resources.FindObjectsOfTypeAll<MeshRenderer>().Single(r => r.name == "QuakeIntermission");
+        var head = GameHost.Body.Head;
+        Assert.InRange(Vector3.Dot(screen.transform.position - head.position, head.forward), 1.5f, 1.7f);
         Host.Run(2f);
         Assert.DoesNotContain("Built e1m1", rig.Log);
         Host.PressKey(KeyCode.Space);
         Host.Run(1f);
+        Assert.True(screen == null);
         Assert.Contains("Built e1m1", rig.Log);
     }
 
