@@ -456,14 +456,15 @@ public class RulesTests
         rig.Load("start");
         var start = GM.CurrentPlayerRoot.position;
         var door = rig.Plugin.GetComponent<WorldRunner>().World.Movers.OfType<QDoor>().Single();
-        Assert.True(Physics.Raycast(Q(start, 0, 128, 20), Vector3.right, out RaycastHit before, 20f));
+        // Quake units to what a ray along +x from 0 128 at this height hits: the door's face at 64, or the wall at 256
+        float Ray(float z) => Physics.Raycast(Q(start, 0, 128, z), Vector3.right, out RaycastHit hit, 20f) ? Mathf.Round(hit.distance / 0.0254f) : -1;
+        Assert.Equal((64f, 256f), (Ray(20), Ray(150)));
         GM.CurrentMovementManager.TeleportToPoint(Q(start, -200, 0, 0), true, Vector3.forward);
         Host.Frame();
         GameHost.Right.transform.position = Q(start, -252, 0, 56);
         Host.Run(2f);
         Assert.Equal(MoverState.Top, door.State);
-        Assert.True(Physics.Raycast(Q(start, 0, 128, 20), Vector3.right, out RaycastHit after, 20f));
-        Assert.True(after.distance > before.distance + 2f, before.distance + " then " + after.distance);
+        Assert.Equal((256f, 64f), (Ray(20), Ray(150)));   // raised 120: open below, in the way above
     }
 
     /// <summary>A "start" with a plat (low at z 0..8, rising 120), a teleporter in the -x+y corner to 200 -200 facing
