@@ -341,40 +341,6 @@ public class RulesTests
     }
 
     [Theory]
-    [InlineData("90", 0, 1, true)]
-    [InlineData("90", 0, -1, false)]
-    [InlineData("0", 0, -1, true)]
-    public void TriggerWithAnAngleFiresOnlyForAPlayerFacingAlongIt(string angle, float fx, float fy, bool fires)
-    {
-        var w = World(Trigger(Probe(Room(), "p"), 0, 0, "classname", "trigger_once", "target", "p", "angle", angle));
-        w.PlayerForward = new Vec3(fx, fy, 0);
-        Stand(w, 32, 32); Run(w, 0.5f);
-        Assert.Equal(fires ? 1 : 0, Fired("p"));
-    }
-
-    [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public void OnlyRegisteredFiresOnceForTheRegisteredGameAndOtherwiseShowsItsMessage(bool registered)
-    {
-        var w = World(Trigger(Probe(Room(), "p"), 0, 0, "classname", "trigger_onlyregistered", "target", "p", "message", "Registered only"));
-        w.Registered = registered;
-        Stand(w, 32, 32); Run(w, 3f);
-        Assert.Equal(registered ? 1 : 0, Fired("p"));
-        Assert.Equal(!registered, _said.Contains("Registered only"));
-        Assert.Equal(registered, w.Triggers[0].Dead);
-    }
-
-    [Fact]
-    public void SetskillSetsTheSkillNamedInItsMessage()
-    {
-        var w = World(Trigger(Room(), 0, 0, "classname", "trigger_setskill", "message", "2"));
-        var skills = new List<int>(); w.SetSkill = skills.Add;
-        Stand(w, 32, 32); w.Tick(0.02f);
-        Assert.Equal(new[] { 2 }, skills);
-    }
-
-    [Theory]
     [InlineData(false, 30f)]
     [InlineData(true, 0f)]
     public void HurtTriggerHurtsItsDamageOnceASecondButNotThroughThePentagram(bool pent, float hurt)
@@ -476,6 +442,51 @@ public class RulesTests
         .Entity("classname", "info_teleport_destination", "targetname", "dest", "origin", "200 -200 40", "angle", "180")
         .Brush("plat", 0, 0, 120, 128, 128, 128, "classname", "func_plat", "height", "120")
         .Brush("trigger", -240, 176, 0, -176, 240, 64, "classname", "trigger_teleport", "target", "dest").ToBsp() } };
+
+    /// <summary>The plug-in started on a "start" room with a trigger of these fields at 0 0 (64 across), a door "d" at
+    /// x 200..216, an item_health left out on easy and the player start at -128 -128; then the player is sent into
+    /// the trigger facing along facing.</summary>
+    static Rig InTrigger(Vector3 facing, bool registered, params string[] trigger)
+    {
+        var map = Trigger(Room(), 0, 0, trigger).Entity("classname", "info_player_start", "origin", "-128 -128 24", "angle", "90")
+            .Entity("classname", "item_health", "origin", "-64 -192 8", "spawnflags", "256")
+            .Brush("door", 200, -64, 0, 216, 64, 128, "classname", "func_door", "angle", "-1", "targetname", "d");
+        var rig = PluginTests.Quick().Start(maps: new Dictionary<string, byte[]> { { "start", map.ToBsp() } }, registered: registered).Press("Load start");
+        GM.CurrentMovementManager.TeleportToPoint(Q(GM.CurrentPlayerRoot.position, 32, 32, 0), true, facing);
+        Host.Run(0.5f);
+        return rig;
+    }
+
+    static bool DoorOpened(Rig rig) => PlayerTests.World(rig).Movers.Single().State != MoverState.Bottom;
+
+    [Theory]
+    [InlineData("90", 1, true)]
+    [InlineData("90", -1, false)]
+    [InlineData("0", -1, true)]
+    public void PluginTriggerWithAnAngleFiresOnlyForAPlayerFacingAlongIt(string angle, float facing, bool fires)
+    {
+        using var rig = InTrigger(new Vector3(0, 0, facing), false, "classname", "trigger_once", "target", "d", "angle", angle);
+        Assert.Equal(fires, DoorOpened(rig));
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void PluginOnlyRegisteredFiresForTheRegisteredDataAndOtherwiseShowsItsMessage(bool registered)
+    {
+        using var rig = InTrigger(Vector3.forward, registered, "classname", "trigger_onlyregistered", "target", "d", "message", "Registered only");
+        Assert.Equal(registered, DoorOpened(rig));
+        if (!registered) Assert.Equal("Registeredonly", PlayerTests.Shown("QuakeCenterPrint"));
+    }
+
+    [Fact]
+    public void PluginSetskillSetsTheSkillTheNextLoadUses()
+    {
+        using var rig = InTrigger(Vector3.forward, false, "classname", "trigger_setskill", "message", "0");
+        Assert.Single(PlayerTests.World(rig).Items);
+        rig.Press("Load start");
+        Assert.Empty(PlayerTests.World(rig).Items);          // easy leaves out the item flagged 256
+    }
 
     [Fact]
     public void PluginCarriesThePlayerUpOnAPlat()
