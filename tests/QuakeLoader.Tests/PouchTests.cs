@@ -105,10 +105,10 @@ public class PouchTests
     [Fact]
     public void AMagazineOverrideIsTheMagazineThePouchHandsOut()
     {
-        using var rig = PlayerTests.Arena("[Gameplay]\nMagazineOverrides = bad, =MagB, a=b=c, stg44 = MagazineMauserCarbine\n");
+        using var rig = PlayerTests.Arena("[Gameplay]\nMagazineOverrides = bad, =MagB, a=b=c, stg44 = MagazineMauser20Rnd\n");
         Hold("StG44");
         PlayerTests.Inv(rig).Ammo[1] = 50;
-        Assert.Equal("MagazineMauserCarbine", Assert.IsAssignableFrom<FVRPhysicalObject>(Grip()).ObjectWrapper.ItemID);
+        Assert.Equal("MagazineMauser20Rnd", Assert.IsAssignableFrom<FVRPhysicalObject>(Grip()).ObjectWrapper.ItemID);
     }
 
     [Fact]

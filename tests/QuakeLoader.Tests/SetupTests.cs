@@ -1,5 +1,6 @@
 // The plug-in's setup: finding the Quake data (QuakeDir, the data folder, Steam's libraries), the config it
 // reads at start and writes back, the Harmony patches, and the post-processing it turns off in a level.
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using QuakeLoader.Example;
