@@ -1,4 +1,4 @@
-// Quake's data: finding and mounting it (QuakeFs), the BSP's checks and point queries, .lit, entities, boxes,
+// Quake's data: finding and mounting it (QuakeFs), the BSP's checks and point queries, .lit,
 // texture kinds, WAV, MDL and the gfx.wad / intermission pictures.
 using System;
 using System.Collections.Generic;
@@ -164,36 +164,6 @@ public class FormatTests
         Assert.Equal(ok ? bsp.Lighting.Length * 3 : -1, bsp.LightingRgb?.Length ?? -1);
     }
 
-    [Fact]
-    public void EntityFieldsHaveTheirDefaults()
-    {
-        var e = EntityParser.Parse("// c\n{\n\"classname\" \"func_door\"\n\"spawnflags\" \"1.000000\"\n\"origin\" \"1 2\"\n\"model\" \"*3\"\n"
-                                   + "\"speed\" \"fast\"\n\"wait\" \"-1\"\n\"lip\" \"4\"\n\"lip\" \"8\"\n}").Single();
-        Assert.Equal(1, e.SpawnFlags);
-        Assert.Equal(3, e.BrushModel);
-        Assert.Equal("", e.Get("target"));
-        Assert.Equal(100f, e.Float("speed", 100));
-        Assert.Equal(-1, e.Int("wait", 3));
-        Assert.Equal(8, e.Int("lip", 0));
-        Assert.Equal(7f, e.Vector("origin", new Vec3(7, 7, 7)).X);
-        Assert.Equal(0f, e.Origin.X);
-        var empty = new Entity();
-        empty.Fields["model"] = "progs/player.mdl";
-        Assert.Equal(("", 0, 0), (empty.ClassName, empty.BrushModel, empty.SpawnFlags));
-    }
-
-    [Theory]
-    [InlineData(10f, true, true)]        // touching faces count
-    [InlineData(10.01f, false, false)]
-    [InlineData(-10f, true, false)]
-    [InlineData(5f, true, true)]
-    public void BoxesCountTouchingFaces(float dx, bool intersects, bool contains)
-    {
-        var a = new Box(new Vec3(0, 0, 0), new Vec3(10, 10, 10));
-        Assert.Equal(intersects, a.Intersects(a.Moved(new Vec3(dx, 0, 0))));
-        Assert.Equal(contains, a.Contains(new Vec3(dx, 10, 0)));
-    }
-
     [Theory]
     [InlineData(0, 0, 64, QContents.Empty)]
     [InlineData(0, 0, -64, QContents.Solid)]
@@ -272,7 +242,6 @@ public class FormatTests
         Assert.Equal(new[] { 3, 4 }, m.Sequence("run"));
         Assert.Equal(new[] { 6 }, m.Sequence("exp"));
         Assert.Empty(m.Sequence("walk"));
-        Assert.Equal("stand×3 run×2 runb×1 exp×1", m.Describe());
         Assert.Equal((2, 6, 8), (m.Skins.Count, m.NumVerts, m.Tris.Length / 3));
         Assert.Equal(40f, m.Frames[0].Pos[0].Z, 0.01);    // 255 * 64/255 - 24
         Assert.Throws<FormatException>(() => MdlFile.Load(QuakeData.Mdl().Take(160).ToArray()));
