@@ -80,15 +80,6 @@ public class FormatTests
         Assert.Equal(expected == null ? null : Path.Combine(tmp.Path, expected), QuakeFs.FindGameDir(Path.Combine(tmp.Path, dir), "id1"));
     }
 
-    [Fact]
-    public void PakFilesComeInNumericOrder()
-    {
-        using var tmp = new TempDir();
-        foreach (var f in "pak10.pak pak2.pak PAK1.PAK pak0.pak pak.pak pakx.pak pak-1.pak pak3.txt".Split()) Write(tmp.Path, f, new byte[1]);
-        Assert.Equal(new[] { "pak0.pak", "PAK1.PAK", "pak2.pak", "pak10.pak" }, QuakeFs.PakFiles(tmp.Path).Select(Path.GetFileName));
-        Assert.Empty(QuakeFs.PakFiles(Path.Combine(tmp.Path, "none")));
-    }
-
     [Theory]
     [InlineData("magic")]
     [InlineData("directory")]

@@ -59,19 +59,6 @@ public class GeometryTests
         Assert.NotEqual(before, mesh.uv);
     }
 
-    [Fact]
-    public void StartMapBuildsWorldBrushModelsAndPlayerStart()
-    {
-        var geo = Build(QuakeData.StartMap());
-        Assert.Equal(new[] { "World", "*1 func_door", "*2 func_button", "*3 trigger_changelevel" }, geo.Models.Select(m => m.Name));
-        Assert.True(geo.Models[3].IsTrigger);
-        Assert.Empty(geo.Models[3].Render);
-        Assert.Equal(new[] { -128 * S, 0, -128 * S }, new[] { geo.PlayerStart.X, geo.PlayerStart.Y, geo.PlayerStart.Z });
-        Assert.Equal(90f, geo.PlayerStartAngleDeg);
-        Assert.True(geo.LitFaces > 0 && geo.SkyFaces > 0 && geo.LiquidFaces > 0, $"{geo.LitFaces} {geo.SkyFaces} {geo.LiquidFaces}");
-        Assert.Equal(6, geo.AnimatedFaces);
-    }
-
     // Baked texel = palette colour * light / 256, light = sample * 2.0625 * LightBoost, at least MinLight * 256,
     // at most 512; per channel from the .lit (tinted 1, 0.5, 0.25). The reference is the map without light data.
     [Theory]

@@ -351,6 +351,7 @@ public class MonsterTests
             .Entity("classname", "info_teleport_destination", "targetname", "out", "origin", "-128 256 24", "angle", "90"));
         var want = moved ? At(-128, 256, 0) : At(256, 0, 0);
         Assert.True((The("army").Feet - want).magnitude < 0.1f, The("army").Feet.ToString());
+        Assert.Equal(moved ? 90f : 0f, The("army").Q.Yaw);         // facing the destination's angle
     }
 
     [Theory]

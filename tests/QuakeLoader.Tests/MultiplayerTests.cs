@@ -189,12 +189,14 @@ public sealed class MultiplayerTests : IDisposable
         using var rig = Play(dm);
         var door = (QDoor)Thing(rig, "func_door");
         QuakeMultiplayer.ApplyRemoteThing(World(rig).NumberOf(door.Field), QuakeWorld.ActTouch);   // a peer walked up to it
+        QuakeMultiplayer.ApplyRemoteThing(Index(rig, "trigger_once"), QuakeWorld.ActTouch);        // and through the trigger
         QuakeMultiplayer.ApplyRemoteItemTaken(Index(rig, "item_armor1"));
         QuakeMultiplayer.ApplyRemoteItemTaken(Index(rig, "weapon_supershotgun"));     // a weapon stays for everyone
         Host.Run(1f);
         Assert.False(Thing(rig, "weapon_supershotgun").Dead);
         Assert.Equal(dm, door.Origin.Z > 0);
         Assert.Equal(dm, Thing(rig, "item_armor1").Dead);
+        Assert.Equal(dm, Thing(rig, "trigger_once").Dead);
         Assert.Equal(dm ? 0 : 1, Shown("Mdl_armor.mdl"));
         Assert.DoesNotContain(_ev, e => !e.StartsWith("loaded"));
     }

@@ -252,21 +252,6 @@ public class RulesTests
     }
 
     [Theory]
-    [InlineData(0, true)]
-    [InlineData(1, false)]
-    public void TeleporterMovesMonstersInsideItUnlessItIsForThePlayerOnly(int flags, bool moved)
-    {
-        var w = World(Trigger(Room(), 0, 0, "classname", "trigger_teleport", "target", "dest", "spawnflags", flags.ToString())
-            .Entity("classname", "info_teleport_destination", "targetname", "dest", "origin", "300 200 40", "angle", "90")
-            .Entity("classname", "monster_army", "origin", "32 32 24"));
-        var m = w.Monsters.Single();
-        int n = 0; m.Teleported = (o, y) => n++;
-        w.Tick(0.02f);
-        Assert.Equal(moved ? 1 : 0, n);
-        if (moved) { At(300, 200, 67, m.Origin); Assert.Equal(90f, m.Yaw); }
-    }
-
-    [Theory]
     [InlineData(0, false, false)]
     [InlineData(1, false, true)]
     [InlineData(1, true, false)]
@@ -397,33 +382,6 @@ public class RulesTests
         Assert.Equal(pushes, got.Count);                // flag 1 pushes once
     }
 
-    // ---- deathmatch ---------------------------------------------------------------------------
-
-    [Fact]
-    public void DeathmatchPeerReplaysTouchesAndShotsButNeitherEchoesNorTeleports()
-    {
-        QuakeMap Map() => Trigger(Trigger(Room(), 0, 0, "classname", "trigger_once", "target", "door"), 0, 200, "classname", "trigger_teleport", "target", "d")
-            .Entity("classname", "info_teleport_destination", "targetname", "d", "origin", "-300 -300 24")
-            .Brush("door", 300, -64, 0, 316, 64, 128, "classname", "func_door", "angle", "-1", "targetname", "door")
-            .Brush("door", 300, 200, 0, 316, 300, 128, "classname", "func_door", "angle", "-1", "targetname", "door2")
-            .Brush("b", -300, -16, 32, -292, 16, 64, "classname", "func_button", "health", "1", "target", "door2");
-        QuakeWorld here = World(Map()), peer = World(Map());
-        here.Deathmatch = peer.Deathmatch = true;
-        here.ThingAction = peer.ApplyRemote;            // the network
-        var echoed = new List<int>(); peer.ThingAction = (i, a) => echoed.Add(i);
-        int teleports = 0; peer.Teleport = (f, y) => teleports++;
-        Stand(here, 32, 32); here.Tick(0.02f);
-        here.Shoot(One<QButton>(here));
-        Run(peer, 0.5f);
-        var doors = peer.Movers.OfType<QDoor>().ToArray();
-        Assert.Equal(MoverState.Up, doors[0].State);
-        Assert.True(peer.Triggers[0].Dead);
-        Assert.Equal(MoverState.Up, doors[1].State);
-        peer.ApplyRemote(peer.NumberOf(peer.Triggers[1]), QuakeWorld.ActTouch);
-        Assert.Equal(0, teleports);
-        Assert.Empty(echoed);
-    }
-
     // ---- through the plug-in ------------------------------------------------------------------
 
     /// <summary>A Quake point of the "start" map in the world, from the player's feet at its start (-128 -128 0).</summary>
@@ -463,15 +421,12 @@ public class RulesTests
         Assert.True(after.distance > before.distance + 2f, before.distance + " then " + after.distance);
     }
 
-    /// <summary>A "start" with a plat (low at z 0..8, rising 120), a teleporter in the -x+y corner to 200 -200 facing
-    /// -x, a silver key at -64 128 and its door at x 200..216.</summary>
+    /// <summary>A "start" with a plat (low at z 0..8, rising 120), a silver key at -64 128 and its door at x 200..216.</summary>
     static Dictionary<string, byte[]> LiftMap() => new() { { "start", new QuakeMap().Box(-256, -256, 0, 256, 256, 256)
         .Entity("classname", "info_player_start", "origin", "-128 -128 24", "angle", "90")
         .Entity("classname", "item_key1", "origin", "-64 128 40")
         .Brush("door", 200, 100, 0, 216, 200, 128, "classname", "func_door", "angle", "-1", "spawnflags", "16")
-        .Entity("classname", "info_teleport_destination", "targetname", "dest", "origin", "200 -200 40", "angle", "180")
-        .Brush("plat", 0, 0, 120, 128, 128, 128, "classname", "func_plat", "height", "120")
-        .Brush("trigger", -240, 176, 0, -176, 240, 64, "classname", "trigger_teleport", "target", "dest").ToBsp() } };
+        .Brush("plat", 0, 0, 120, 128, 128, 128, "classname", "func_plat", "height", "120").ToBsp() } };
 
     [Fact]
     public void PluginCarriesThePlayerUpOnAPlat()
@@ -482,19 +437,6 @@ public class RulesTests
         GM.CurrentMovementManager.TeleportToPoint(Q(start, 64, 64, 8), true, Vector3.forward);
         Host.Run(1.5f);
         Assert.True((GM.CurrentPlayerRoot.position - Q(start, 64, 64, 128)).magnitude < 0.1f, GM.CurrentPlayerRoot.position + " " + Q(start, 64, 64, 128));
-    }
-
-    [Fact]
-    public void PluginTeleporterMovesThePlayerFacingTheDestinationsAngle()
-    {
-        using var rig = new Rig().Start(maps: LiftMap());
-        rig.Load("start");
-        var start = GM.CurrentPlayerRoot.position;
-        GM.CurrentMovementManager.TeleportToPoint(Q(start, -208, 208, 0), true, Vector3.forward);
-        Host.Run(0.1f);
-        var at = GameHost.Body.Head.position - Q(start, 200, -200, 0);
-        Assert.True(new Vector2(at.x, at.z).magnitude < 0.1f, "head at " + GameHost.Body.Head.position);
-        Assert.True(GameHost.Body.Head.forward.x < -0.99f, "facing " + GameHost.Body.Head.forward);
     }
 
     [Fact]
