@@ -62,7 +62,7 @@ public class MonsterTests
     static string Frame(QuakeMonster m) { var mdl = m.GetComponentsInChildren<MdlModel>()[0]; return mdl.Asset.File.Frames[mdl.Frame].Name; }
 
     /// <summary>Fires the gun in the right hand (the start's shotgun) at a point, with a fresh round chambered.</summary>
-    static void Shoot(Vector3 at)
+    internal static void Shoot(Vector3 at)
     {
         var gun = (FVRFireArm)GameHost.Right.CurrentInteractable;
         GameHost.Right.transform.rotation = Quaternion.LookRotation(at - GameHost.Right.transform.position);

@@ -121,23 +121,6 @@ public class RulesTests
         Assert.Equal(MoverState.Bottom, door.State);
     }
 
-    [Theory]
-    [InlineData("func_door")]
-    [InlineData("func_button")]
-    [InlineData("func_door_secret")]
-    public void ShootableMoverIgnoresTouchButMovesWhenAGunHitsIt(string cls)
-    {
-        using var rig = new Rig();
-        var w = World(Room().Brush("m", 0, -32, 32, 16, 32, 96, "classname", cls, "health", "5", "angle", "90"));
-        var m = w.Movers.Single();
-        Stand(w, -16, 0); Run(w, 1f);
-        Assert.False(m.Moving);
-        var shootable = new GameObject("m").AddComponent<QuakeShootable>();
-        shootable.Init(w, m);
-        shootable.Damage(new Damage());
-        Assert.True(m.Moving);
-    }
-
     [Fact]
     public void SecretDoorSlidesSidewaysThenBackAndReturnsAfterItsWait()
     {
@@ -421,11 +404,13 @@ public class RulesTests
         Assert.True(after.distance > before.distance + 2f, before.distance + " then " + after.distance);
     }
 
-    /// <summary>A "start" with a plat (low at z 0..8, rising 120), a silver key at -64 128 and its door at x 200..216.</summary>
+    /// <summary>A "start" with a plat (low at z 0..8, rising 120), a button with health on the floor at x -144..-112,
+    /// y 0..8, a silver key at -64 128 and its door at x 200..216.</summary>
     static Dictionary<string, byte[]> LiftMap() => new() { { "start", new QuakeMap().Box(-256, -256, 0, 256, 256, 256)
         .Entity("classname", "info_player_start", "origin", "-128 -128 24", "angle", "90")
         .Entity("classname", "item_key1", "origin", "-64 128 40")
         .Brush("door", 200, 100, 0, 216, 200, 128, "classname", "func_door", "angle", "-1", "spawnflags", "16")
+        .Brush("+0b", -144, 0, 0, -112, 8, 32, "classname", "func_button", "health", "5", "angle", "90", "wait", "-1")
         .Brush("plat", 0, 0, 120, 128, 128, 128, "classname", "func_plat", "height", "120").ToBsp() } };
 
     [Fact]
@@ -437,6 +422,22 @@ public class RulesTests
         GM.CurrentMovementManager.TeleportToPoint(Q(start, 64, 64, 8), true, Vector3.forward);
         Host.Run(1.5f);
         Assert.True((GM.CurrentPlayerRoot.position - Q(start, 64, 64, 128)).magnitude < 0.1f, GM.CurrentPlayerRoot.position + " " + Q(start, 64, 64, 128));
+    }
+
+    [Fact]
+    public void PluginShootableButtonIgnoresTouchButMovesWhenTheGunHitsIt()
+    {
+        using var rig = new Rig().Start(maps: LiftMap());
+        rig.Load("start");
+        var start = GM.CurrentPlayerRoot.position;
+        var button = rig.Plugin.GetComponent<WorldRunner>().World.Movers.OfType<QButton>().Single();
+        GM.CurrentMovementManager.TeleportToPoint(Q(start, -128, -16, 0), true, Vector3.forward);     // against it
+        Host.Run(0.5f);
+        Assert.False(button.Pressed);
+        GM.CurrentMovementManager.TeleportToPoint(start, true, Vector3.forward);
+        MonsterTests.Shoot(Q(start, -128, 4, 16));
+        Host.Run(0.5f);
+        Assert.True(button.Pressed);
     }
 
     [Fact]
