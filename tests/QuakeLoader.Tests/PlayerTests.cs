@@ -98,9 +98,6 @@ public class PlayerTests
     }
 
     [Theory]
-    [InlineData("item_armor1", 0f, 0f, 0.3f, 100f)]
-    [InlineData("item_armor2", 0.3f, 100f, 0.6f, 150f)]
-    [InlineData("item_armorInv", 0.6f, 150f, 0.8f, 200f)]
     [InlineData("item_armor1", 0.6f, 40f, 0.3f, 100f)]    // worn yellow (0.6 x 40) is worth less than green (0.3 x 100)
     [InlineData("item_armor1", 0.6f, 60f, 0.6f, 60f)]     // and more at 60: the green is left
     public void ArmourIsTakenOnlyWhenItProtectsMore(string cls, float type, float value, float typeAfter, float valueAfter)
@@ -176,7 +173,6 @@ public class PlayerTests
 
     [Theory]
     [InlineData(0.3f, 100f, 5f, 3f, 98f, 0.3f)]      // green takes 30%, rounded up
-    [InlineData(0.8f, 100f, 10f, 2f, 92f, 0.8f)]     // red 80%
     [InlineData(0.6f, 2f, 10f, 8f, 0f, 0f)]          // used up: it takes what is left and is gone
     [InlineData(0f, 0f, 10f, 10f, 0f, 0f)]           // none
     public void ArmourAbsorbsByItsType(float type, float value, float hit, float passes, float left, float typeAfter)

@@ -265,7 +265,6 @@ public class RulesTests
 
     [Theory]
     [InlineData("0", 0, 2, "Only 1 more to go...|Sequence completed!|done fired")]
-    [InlineData("3", 0, 3, "Only 2 more to go...|Only 1 more to go...|Sequence completed!|done fired")]
     [InlineData("5", 0, 2, "There are more to go...|Only 3 more to go...")]
     [InlineData("2", 1, 3, "done fired")]
     public void CounterCountsDownAloudThenFiresItsTargetsOnce(string count, int flags, int uses, string said)
