@@ -198,7 +198,9 @@ public class FormatTests
         var w = WavFile.Decode(d.Take(d.Length - cut).ToArray());
         Assert.Equal((channels, 11025, frames), (w.Channels, w.Rate, w.Frames));
         Assert.Equal(peak, w.Samples.Max(), 0.01);
-        Assert.Equal(w.Samples[10 * channels], w.Samples[10 * channels + channels - 1]);
+        double v = Math.Sin(2 * Math.PI * 440 * 10 / 11025);                  // frame 10 as QuakeData.Wav writes it, in every channel
+        float at10 = bits == 8 ? (int)(100 * v) / 128f : (short)(20000 * v) / 32768f;
+        Assert.Equal(Enumerable.Repeat(at10, channels), w.Samples.Skip(10 * channels).Take(channels));
         Assert.InRange(w.Samples[0], -0.01f, 0.01f);
     }
 

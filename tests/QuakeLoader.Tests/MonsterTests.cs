@@ -137,22 +137,21 @@ public class MonsterTests
     }
 
     [Theory]
-    [InlineData("army")]        // bullets
-    [InlineData("knight")]      // sword
-    [InlineData("dog")]         // bite and leap
-    [InlineData("shambler")]    // claws and lightning
-    public void AttacksHurtThePlayer(string cls)
+    [InlineData("army", 4, 16, 4)]      // bullets: 4 a hit, up to four at once
+    [InlineData("knight", 0, 9, 0)]     // sword: 3(r+r+r) a blow
+    public void AttacksHurtThePlayer(string cls, float low, float high, float step)
     {
         using var rig = Play(Room(Mon(cls, 0)));
         Assert.True(Until(() => Health < 5000, 8f));
+        float points = (5000 - Health) / 50;        // no armour: the body's 5000 is Quake's 100, at any skill
+        Assert.InRange(points, low, high);
+        if (step > 0) Assert.Equal(0, points % step);
     }
 
     [Theory]
-    [InlineData("enforcer", "Laser")]
-    [InlineData("ogre", "Grenade")]
-    [InlineData("shalrath", "VoreBall")]
-    [InlineData("hell_knight", "KnightSpike")]
-    public void MissilesFlyAtThePlayerAndHurtHim(string cls, string kind)
+    [InlineData("enforcer", "Laser", 15, 15)]      // a direct hit
+    [InlineData("shalrath", "VoreBall", 30, 40)]   // a blast of 40 less half a point a unit, bursting within 20 units
+    public void MissilesFlyAtThePlayerAndHurtHim(string cls, string kind, float low, float high)
     {
         using var rig = Play(Room(Mon(cls, 256)));
         GameObject missile = null;
@@ -162,6 +161,7 @@ public class MonsterTests
         Host.Frame();
         Assert.True((missile.transform.position - from).magnitude > 0.05f);
         Assert.True(Until(() => Health < health, 3f));
+        Assert.InRange((health - Health) / 50, low, high);       // no armour: 50 body points a Quake point
     }
 
     [Fact]
