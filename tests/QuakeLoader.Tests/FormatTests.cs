@@ -215,6 +215,14 @@ public class FormatTests
     }
 
     [Fact]
+    public void WavSkipsAnOddSizedChunkBeforeTheData()
+    {
+        var d = QuakeData.Wav().ToList();
+        d.InsertRange(36, "LIST\x03\0\0\0abc\0".Select(c => (byte)c));   // chunks are padded to even lengths
+        Assert.Equal(256, WavFile.Decode(d.ToArray()).Frames);
+    }
+
+    [Fact]
     public void MdlReadsFramesAndSequences()
     {
         var m = MdlFile.Load(QuakeData.Mdl("stand*3 run*2 runb*1 exp*0", 2, MdlFile.EfRotate));

@@ -327,12 +327,4 @@ public class PlayerTests
         QuakeSfx.Play("misc/nothere.wav", Vector3.zero, 1f);
         Assert.Single(rig.Log.Split('\n'), l => l.Contains("sound/misc/nothere.wav"));
     }
-
-    [Fact]
-    public void WavSkipsAnOddSizedChunkBeforeTheData()
-    {
-        var d = QuakeData.Wav().ToList();
-        d.InsertRange(36, "LIST\x03\0\0\0abc\0".Select(c => (byte)c));   // chunks are padded to even lengths
-        Assert.Equal(256, WavFile.Decode(d.ToArray()).Frames);
-    }
 }
