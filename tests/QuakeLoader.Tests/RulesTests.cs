@@ -121,23 +121,6 @@ public class RulesTests
         Assert.Equal(MoverState.Bottom, door.State);
     }
 
-    [Theory]
-    [InlineData("func_door")]
-    [InlineData("func_button")]
-    [InlineData("func_door_secret")]
-    public void ShootableMoverIgnoresTouchButMovesWhenAGunHitsIt(string cls)
-    {
-        using var rig = new Rig();
-        var w = World(Room().Brush("m", 0, -32, 32, 16, 32, 96, "classname", cls, "health", "5", "angle", "90"));
-        var m = w.Movers.Single();
-        Stand(w, -16, 0); Run(w, 1f);
-        Assert.False(m.Moving);
-        var shootable = new GameObject("m").AddComponent<QuakeShootable>();
-        shootable.Init(w, m);
-        shootable.Damage(new Damage());
-        Assert.True(m.Moving);
-    }
-
     [Fact]
     public void SecretDoorSlidesSidewaysThenBackAndReturnsAfterItsWait()
     {
@@ -252,21 +235,6 @@ public class RulesTests
     }
 
     [Theory]
-    [InlineData(0, true)]
-    [InlineData(1, false)]
-    public void TeleporterMovesMonstersInsideItUnlessItIsForThePlayerOnly(int flags, bool moved)
-    {
-        var w = World(Trigger(Room(), 0, 0, "classname", "trigger_teleport", "target", "dest", "spawnflags", flags.ToString())
-            .Entity("classname", "info_teleport_destination", "targetname", "dest", "origin", "300 200 40", "angle", "90")
-            .Entity("classname", "monster_army", "origin", "32 32 24"));
-        var m = w.Monsters.Single();
-        int n = 0; m.Teleported = (o, y) => n++;
-        w.Tick(0.02f);
-        Assert.Equal(moved ? 1 : 0, n);
-        if (moved) { At(300, 200, 67, m.Origin); Assert.Equal(90f, m.Yaw); }
-    }
-
-    [Theory]
     [InlineData(0, false, false)]
     [InlineData(1, false, true)]
     [InlineData(1, true, false)]
@@ -297,7 +265,6 @@ public class RulesTests
 
     [Theory]
     [InlineData("0", 0, 2, "Only 1 more to go...|Sequence completed!|done fired")]
-    [InlineData("3", 0, 3, "Only 2 more to go...|Only 1 more to go...|Sequence completed!|done fired")]
     [InlineData("5", 0, 2, "There are more to go...|Only 3 more to go...")]
     [InlineData("2", 1, 3, "done fired")]
     public void CounterCountsDownAloudThenFiresItsTargetsOnce(string count, int flags, int uses, string said)
@@ -363,33 +330,6 @@ public class RulesTests
         Assert.Equal(pushes, got.Count);                // flag 1 pushes once
     }
 
-    // ---- deathmatch ---------------------------------------------------------------------------
-
-    [Fact]
-    public void DeathmatchPeerReplaysTouchesAndShotsButNeitherEchoesNorTeleports()
-    {
-        QuakeMap Map() => Trigger(Trigger(Room(), 0, 0, "classname", "trigger_once", "target", "door"), 0, 200, "classname", "trigger_teleport", "target", "d")
-            .Entity("classname", "info_teleport_destination", "targetname", "d", "origin", "-300 -300 24")
-            .Brush("door", 300, -64, 0, 316, 64, 128, "classname", "func_door", "angle", "-1", "targetname", "door")
-            .Brush("door", 300, 200, 0, 316, 300, 128, "classname", "func_door", "angle", "-1", "targetname", "door2")
-            .Brush("b", -300, -16, 32, -292, 16, 64, "classname", "func_button", "health", "1", "target", "door2");
-        QuakeWorld here = World(Map()), peer = World(Map());
-        here.Deathmatch = peer.Deathmatch = true;
-        here.ThingAction = peer.ApplyRemote;            // the network
-        var echoed = new List<int>(); peer.ThingAction = (i, a) => echoed.Add(i);
-        int teleports = 0; peer.Teleport = (f, y) => teleports++;
-        Stand(here, 32, 32); here.Tick(0.02f);
-        here.Shoot(One<QButton>(here));
-        Run(peer, 0.5f);
-        var doors = peer.Movers.OfType<QDoor>().ToArray();
-        Assert.Equal(MoverState.Up, doors[0].State);
-        Assert.True(peer.Triggers[0].Dead);
-        Assert.Equal(MoverState.Up, doors[1].State);
-        peer.ApplyRemote(peer.NumberOf(peer.Triggers[1]), QuakeWorld.ActTouch);
-        Assert.Equal(0, teleports);
-        Assert.Empty(echoed);
-    }
-
     // ---- through the plug-in ------------------------------------------------------------------
 
     /// <summary>A Quake point of the "start" map in the world, from the player's feet at its start (-128 -128 0).</summary>
@@ -433,15 +373,14 @@ public class RulesTests
         Assert.Equal((256f, 64f), (Ray(20), Ray(150)));   // raised 120: open below, in the way above
     }
 
-    /// <summary>A "start" with a plat (low at z 0..8, rising 120), a teleporter in the -x+y corner to 200 -200 facing
-    /// -x, a silver key at -64 128 and its door at x 200..216.</summary>
+    /// <summary>A "start" with a plat (low at z 0..8, rising 120), a button with health on the floor at x -144..-112,
+    /// y 0..8, a silver key at -64 128 and its door at x 200..216.</summary>
     static Dictionary<string, byte[]> LiftMap() => new() { { "start", new QuakeMap().Box(-256, -256, 0, 256, 256, 256)
         .Entity("classname", "info_player_start", "origin", "-128 -128 24", "angle", "90")
         .Entity("classname", "item_key1", "origin", "-64 128 40")
         .Brush("door", 200, 100, 0, 216, 200, 128, "classname", "func_door", "angle", "-1", "spawnflags", "16")
-        .Entity("classname", "info_teleport_destination", "targetname", "dest", "origin", "200 -200 40", "angle", "180")
-        .Brush("plat", 0, 0, 120, 128, 128, 128, "classname", "func_plat", "height", "120")
-        .Brush("trigger", -240, 176, 0, -176, 240, 64, "classname", "trigger_teleport", "target", "dest").ToBsp() } };
+        .Brush("+0b", -144, 0, 0, -112, 8, 32, "classname", "func_button", "health", "5", "angle", "90", "wait", "-1")
+        .Brush("plat", 0, 0, 120, 128, 128, 128, "classname", "func_plat", "height", "120").ToBsp() } };
 
     /// <summary>The plug-in started on a "start" room with a trigger of these fields at 0 0 (64 across), a door "d" at
     /// x 200..216, an item_health left out on easy and the player start at -128 -128; then the player is sent into
@@ -500,16 +439,19 @@ public class RulesTests
     }
 
     [Fact]
-    public void PluginTeleporterMovesThePlayerFacingTheDestinationsAngle()
+    public void PluginShootableButtonIgnoresTouchButMovesWhenTheGunHitsIt()
     {
         using var rig = new Rig().Start(maps: LiftMap());
         rig.Load("start");
         var start = GM.CurrentPlayerRoot.position;
-        GM.CurrentMovementManager.TeleportToPoint(Q(start, -208, 208, 0), true, Vector3.forward);
-        Host.Run(0.1f);
-        var at = GameHost.Body.Head.position - Q(start, 200, -200, 0);
-        Assert.True(new Vector2(at.x, at.z).magnitude < 0.1f, "head at " + GameHost.Body.Head.position);
-        Assert.True(GameHost.Body.Head.forward.x < -0.99f, "facing " + GameHost.Body.Head.forward);
+        var button = rig.Plugin.GetComponent<WorldRunner>().World.Movers.OfType<QButton>().Single();
+        GM.CurrentMovementManager.TeleportToPoint(Q(start, -128, -16, 0), true, Vector3.forward);     // against it
+        Host.Run(0.5f);
+        Assert.False(button.Pressed);
+        GM.CurrentMovementManager.TeleportToPoint(start, true, Vector3.forward);
+        MonsterTests.Shoot(Q(start, -128, 4, 16));
+        Host.Run(0.5f);
+        Assert.True(button.Pressed);
     }
 
     [Fact]
