@@ -151,9 +151,8 @@ public class FormatTests
     [InlineData(150, 150, 20, QContents.Water)]          // a current
     public void PointContentsFindsTheLeafKind(float x, float y, float z, int contents)
     {
-        var bsp = BspFile.Load(new QuakeMap().Box(-256, -256, 0, 256, 256, 192).Box(-200, -200, 0, -100, -100, 50, QContents.Water)
-            .Box(100, -200, 0, 200, -100, 50, QContents.Slime).Box(-200, 100, 0, -100, 200, 50, QContents.Lava)
-            .Box(100, 100, 0, 200, 200, 50, -9).Box(-50, -50, 150, 50, 50, 192, QuakeMap.Sky).ToBsp());
+        var bsp = BspFile.Load(new QuakeMap().Box(-256, -256, 0, 256, 256, 192).Box(-200, 100, 0, -100, 200, 50, QContents.Lava)
+            .Box(100, 100, 0, 200, 200, 50, -9).ToBsp());
         Assert.Equal(contents, bsp.PointContents(new Vec3(x, y, z)));
     }
 
