@@ -623,10 +623,9 @@ namespace QuakeLoader
                 QuakeFs fs = QuakeFs.OpenGameDir(dir, game);
                 if (mod.Length > 0)
                 {
-                    // When the found game folder is named like the game, the mod is looked up
-                    // under dir; otherwise it is looked up next to dir. A root dir with no parent
-                    // falls back to dir itself.
-                    string parent = Path.GetFileName(QuakeFs.FindGameDir(dir, game) ?? "") == game ? dir : Path.GetDirectoryName(dir);
+                    // The mod is looked up next to the found game folder (dir may hold it, or be it).
+                    // A root dir with no parent falls back to dir itself.
+                    string parent = Path.GetDirectoryName(QuakeFs.FindGameDir(dir, game) ?? dir);
                     if (parent == null) parent = dir;
                     string modDir = Path.Combine(parent, mod);
                     if (Directory.Exists(modDir)) fs.MountGame(modDir);
