@@ -294,8 +294,10 @@ namespace QuakeLoader.Unity
             string[] labels = active != null ? ((Func<string[]>)active[1]).Invoke() : new string[0];
             Action<int> onClick = active != null ? (Action<int>)active[2] : null;
 
-            int cols = Columns, rows = RowsPerPage, perPage = cols * rows;
-            // Ceiling division with at least one page: 15 labels at 14 per page give 2 pages, and
+            // A section that needs paging gives its last row to the pager: 14 labels fit on one
+            // page, more are shown 12 to a page.
+            int cols = Columns, rows = labels.Length > Columns * RowsPerPage ? RowsPerPage - 1 : RowsPerPage, perPage = cols * rows;
+            // Ceiling division with at least one page: 15 labels at 12 per page give 2 pages, and
             // 0 labels give 1.
             int pages = Mathf.Max(1, (labels.Length + perPage - 1) / perPage);
             // A page beyond the end, for example after the label list shrank, falls back to the

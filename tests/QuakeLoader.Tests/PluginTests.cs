@@ -296,6 +296,34 @@ public class PluginTests
     }
 
     [Fact]
+    public void ATabletSectionOfMoreThanFourteenButtonsIsPagedAndItsPagerIsPressedNotTheGridBehindIt()
+    {
+        using var rig = Quick().Start();
+        var sec = LionLoader.CreateSection("Other mod");
+        var pressed = new List<int>();
+        for (int i = 0; i < 15; i++) { int n = i; sec.Buttons.Add(new LionButton("Item " + i, (s, e) => pressed.Add(n))); }
+        Assert.True(GameHost.Wrist("Spawn tablet"));
+        Host.Frame();
+        var tablet = Resources.FindObjectsOfTypeAll<LionTablet>().Single();
+        void Point(string text)
+        {
+            var label = Resources.FindObjectsOfTypeAll<TextMesh>().Single(t => t.text == text && t.gameObject.activeInHierarchy);
+            GameHost.Left.transform.position = label.transform.position - tablet.transform.forward * 0.2f;
+            GameHost.Left.transform.rotation = tablet.transform.rotation;
+            GameHost.Left.Input.TriggerDown = true;
+            Host.Frame();
+            GameHost.Left.Input.TriggerDown = false;
+            Host.Run(0.3f);
+        }
+        Point("Other mod");
+        Point("Next >");
+        Assert.Empty(pressed);
+        Assert.Contains(Resources.FindObjectsOfTypeAll<TextMesh>(), t => t.text == "2 / 2" && t.gameObject.activeInHierarchy);
+        Point("Item 12");
+        Assert.Equal(new[] { 12 }, pressed);
+    }
+
+    [Fact]
     public void AMissingMapIsReportedAndAnUnknownMapNameSelectsTheFirstMap()
     {
         using var rig = Quick("Map = nomap\n").Start();
