@@ -68,8 +68,9 @@ namespace QuakeLoader.Unity
             if (Asset == null) return;
             frame = Mathf.Clamp(frame, 0, Asset.Frames.Length - 1);
             // A call made during a blend starts the new blend from the previous target frame, not
-            // from the pose being shown.
-            if (frame == _to && _dur <= 0) return;
+            // from the pose being shown. A call for the frame already targeted leaves its blend
+            // running.
+            if (frame == _to) return;
             _from = _to; _to = frame;
             _start = Time.time; _dur = blend;
             _dirty = true;
@@ -117,7 +118,7 @@ namespace QuakeLoader.Unity
             {
                 Array.Copy(b, _buf, _buf.Length);
                 _dirty = false;
-                // Clearing _dur lets SetFrame skip repeated calls for the same frame.
+                // The blend is over, and _dur is cleared with it.
                 _dur = 0;
             }
             else

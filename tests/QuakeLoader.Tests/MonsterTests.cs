@@ -215,6 +215,20 @@ public class MonsterTests
     }
 
     [Fact]
+    public void AModelKeepsBlendingTowardsAFrameThatIsSetAgainMidBlend()
+    {
+        using var rig = Play(Room(Mon("army", 0)));
+        var asset = MdlLibrary.Get("progs/soldier.mdl");
+        var mdl = MdlModel.Create(asset, null, 0);
+        mdl.SetFrame(1, 0.1f);
+        Host.Run(0.04f);
+        mdl.SetFrame(1, 0.1f);
+        Host.Frame();
+        var shown = mdl.GetComponent<MeshFilter>().sharedMesh.vertices[2];
+        Assert.InRange(Vector3.Distance(shown, asset.Frames[1][2]) / Vector3.Distance(asset.Frames[0][2], asset.Frames[1][2]), 0.3f, 0.5f);
+    }
+
+    [Fact]
     public void ASoldierDropsABackpackOfShellsWhereHeFalls()
     {
         using var rig = Play(Room(Mon("army", 0, 0, 24, 0)));
