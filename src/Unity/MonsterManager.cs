@@ -358,6 +358,8 @@ namespace QuakeLoader.Unity
                 Log.LogError("Monsters: no level collision for a NavMesh.");
                 yield break;
             }
+            // The first build counts as a rebuild running, so Update starts none before it ends.
+            _navRebuilding = true;
             _navData = new NavMeshData(settings.agentTypeID);
             _nav = NavMesh.AddNavMeshData(_navData);
             var op = NavMeshBuilder.UpdateNavMeshDataAsync(_navData, settings, sources, bounds);
@@ -388,6 +390,7 @@ namespace QuakeLoader.Unity
             }
             _navSettings = settings;
             _navBounds = bounds;
+            _navRebuilding = false;
             RecordPoses(_builtPose);
             RecordPoses(_lastPose);
             Log.LogInfo($"Monsters: NavMesh built in {sw.ElapsedMilliseconds} ms ({sources.Count} sources, {_movers.Count} moving brushes at their start positions).");
