@@ -161,6 +161,7 @@ namespace QuakeLoader.Quake
             // Names are lower-cased here, so Sequence only matches lower-case prefixes.
             var f = new MdlFrame { Name = Bytes.CString(d, p, 16).ToLowerInvariant(), Pos = new Vec3[m.NumVerts], Normal = new byte[m.NumVerts] };
             p += 16;
+            if ((long)m.NumVerts * 4 > d.Length - p) throw new FormatException("MDL frames run past the end");
             for (int i = 0; i < m.NumVerts; i++, p += 4)
             {
                 // Packed bytes 0..255 are expanded per axis; byte 128 with scale 0.5 and translate
@@ -170,7 +171,6 @@ namespace QuakeLoader.Quake
                                     d[p + 2] * m.Scale.Z + m.Translate.Z);
                 f.Normal[i] = d[p + 3];
             }
-            if (p > d.Length) throw new FormatException("MDL frames run past the end");
             return f;
         }
 
