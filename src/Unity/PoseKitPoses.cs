@@ -31,7 +31,7 @@ namespace QuakeLoader.Unity {
                 // _stamp starts null, so a missing folder is warned about once. It is then marked
                 // "none" so later calls stay quiet.
                 if (_stamp != "none") {
-                    Posed.Clear(); Cache.Clear(); _stamp = "none";
+                    Posed.Clear(); AutoCopySources.Clear(); Cache.Clear(); _stamp = "none"; Version++;
                     log.LogWarning("PoseKit pose folder not found: " + dir);
                 }
                 return;
