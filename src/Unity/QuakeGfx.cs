@@ -40,6 +40,7 @@ namespace QuakeLoader.Unity {
             SbarMat = null;
             Bar = null;
             BarMat = null;
+            SbarAspect = 1f;
             try {
                 byte[] wad = fs != null ? fs.Read("gfx.wad") : null;
                 if (wad == null || pal == null) {
