@@ -140,6 +140,7 @@ namespace QuakeLoader.Unity
             if (clip.loadState == AudioDataLoadState.Failed)
             {
                 Log.LogWarning("Music: couldn't decode " + file);
+                Destroy(clip);
                 _www.Dispose(); _www = null; _file = null;
                 yield break;
             }
