@@ -146,11 +146,11 @@ namespace QuakeLoader.Quake
                     {
                         int n = frames[0].Length + frames[1].Length;
                         // The frames are laid out in a grid no wider than a page. If the grid is
-                        // too tall, Frames stays null and the face is baked as one static cell
-                        // from its own texture.
+                        // too tall or a frame is wider than a page, Frames stays null and the face
+                        // is baked as one static cell from its own texture.
                         int cols = Math.Max(1, Math.Min(n, _opt.PageSize / j.W));
                         int rows = (n + cols - 1) / cols;
-                        if (rows * j.H <= _opt.PageSize)
+                        if (rows * j.H <= _opt.PageSize && j.W <= _opt.PageSize)
                         {
                             j.Frames = new MipTex[n];
                             Array.Copy(frames[0], j.Frames, frames[0].Length);

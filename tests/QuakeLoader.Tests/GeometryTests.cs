@@ -128,6 +128,13 @@ public class GeometryTests
         if (frames > 0) Assert.Equal((primary, tex.Substring(2)), (anim[0].AnimPrimary, anim[0].AnimName));
     }
 
+    [Fact]
+    public void AnAnimatedFaceWiderThanAPageBakesAsOneClippedCell()
+    {
+        var map = new QuakeMap().Box(-128, -128, 0, 128, 128, 128).Brush("+0wide", 0, 0, 0, 192, 16, 16, "classname", "func_wall").Textures("+1wide");
+        Assert.NotEmpty(Baked(map, new BuildOptions { PageSize = 128 }));
+    }
+
     [Theory]
     [InlineData("func_wall", true, true, false)]
     [InlineData("func_illusionary", true, false, false)]
