@@ -864,12 +864,12 @@ namespace QuakeLoader.Unity
                 // physics presence. The template stays inactive and each copy is activated.
                 foreach (Collider c in t.GetComponentsInChildren<Collider>(true))
                 {
-                    Destroy(c);
+                    DestroyImmediate(c);
                 }
 
                 foreach (Rigidbody r in t.GetComponentsInChildren<Rigidbody>(true))
                 {
-                    Destroy(r);
+                    DestroyImmediate(r);
                 }
 
                 t.SetActive(false);

@@ -78,6 +78,16 @@ public class PlayerTests
             Assert.Contains(m, rig.Log);
     }
 
+    [Fact]
+    public void PickupsSharingABoxModelHaveNoColliders()
+    {
+        var arena = ArenaMap().Entity("classname", "item_shells", "origin", "0 -100 8", "spawnflags", "1");
+        using var rig = new Rig().Start(maps: new Dictionary<string, byte[]> { { "arena", arena.ToBsp() }, { "b_shell1", QuakeData.ItemBox("shell", 24).ToBsp() } }).Load("arena");
+        var boxes = Resources.FindObjectsOfTypeAll<GameObject>().Where(g => g.name == "Item_item_shells").ToList();
+        Assert.Equal(2, boxes.Count);
+        Assert.All(boxes, b => Assert.Empty(b.GetComponentsInChildren<Collider>(true)));
+    }
+
     static ItemDef Item(string cls, int flags = 0) =>
         ItemDef.For(new Entity { Fields = { ["classname"] = cls, ["spawnflags"] = flags.ToString() } });
 
