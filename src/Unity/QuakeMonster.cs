@@ -258,7 +258,7 @@ namespace QuakeLoader.Unity
                 case St.Melee: case St.Missile: case St.Pain: HuntTarget(false); break;
                 // After rising, the boss goes straight to Run with the walk loop and an enemy set.
                 case St.Rise: _st = St.Run; _hasEnemy = true; SetAnim(Def.Walk, true); break;
-                case St.Dead: break; // hold last frame
+                case St.Dead: case St.Leap: break; // hold last frame
                 // For Stand, Walk and Run a finished non-looping sequence replays from the start.
                 default: _k = 0; break;
             }
