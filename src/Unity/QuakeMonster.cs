@@ -1039,6 +1039,7 @@ namespace QuakeLoader.Unity
             if (IsDead) return;
             // IsDead is set first so re-entrant Die, Hurt and Damage calls return immediately.
             IsDead = true;
+            bool leaping = _st == St.Leap;
             _st = St.Dead;
             _aimThen = null;
             _pendingDamage = 0;
@@ -1086,8 +1087,8 @@ namespace QuakeLoader.Unity
             }
             Sound(Def.Death, 1f);
 
-            // hovering and flying corpses fall to the floor
-            if (hover > 0f || Def.Move == MonsterMove.Fly)
+            // hovering, leaping and flying corpses fall to the floor
+            if (hover > 0f || leaping || Def.Move == MonsterMove.Fly)
             {
                 RaycastHit fh;
                 // The corpse only falls if floor is found within 30 m below.
