@@ -285,6 +285,32 @@ public class MonsterTests
     }
 
     [Fact]
+    public void ADogLeapingOverAChasmFallsStraightToItsFloorEvenWhenKilledInMidAir()
+    {
+        // a chasm 256 units wide and 768 deep across the room, the player at its west rim; the stand-in
+        // NavMesh lets the dog run over it
+        using var rig = Play(Room(Mon("dog", 200)).Box(-376, -512, -768, -120, 512, 0));
+        var m = The("dog");
+        var rims = new[] { At(-384, 0, 0), At(-112, 0, 0) };
+        // until it leaps, the player steps to the other rim whenever the dog comes within 94 units
+        Assert.True(Until(() =>
+        {
+            if (Frame(m).StartsWith("leap")) return true;
+            if ((m.Feet - GM.CurrentPlayerRoot.position).magnitude < 2.4f)
+                GM.CurrentMovementManager.TeleportToPoint(rims.OrderBy(r => (r - m.Feet).sqrMagnitude).Last(), true, Vector3.right);
+            return false;
+        }, 20f));
+        // it hits him at the rim and drops in, and is not launched again on the way down
+        Assert.True(Until(() => m.Feet.y < At(0, 0, -40).y, 2f), m.Feet.ToString());
+        var ys = new List<float>();
+        Assert.True(Until(() => { ys.Add(m.Feet.y); return m.Feet.y < At(0, 0, -300).y; }, 2f));
+        Assert.Equal(ys.OrderByDescending(y => y), ys);
+        Hit(m, 30);                         // killed in mid-air
+        Assert.True(m.IsDead);
+        Assert.True(Until(() => m.Feet.y < At(0, 0, -768).y + 0.02f, 2f), m.Feet.ToString());
+    }
+
+    [Fact]
     public void AFishStaysInTheWaterAndBitesAPlayerWhoComesIn()
     {
         using var rig = Play(Room(Mon("fish", 0, 0, -64)).Box(-128, -128, -128, 128, 128, 0, QContents.Water));
