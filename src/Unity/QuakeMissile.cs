@@ -156,10 +156,10 @@ namespace QuakeLoader.Unity
             Vector3 from = transform.position;
             float radius = (_kind == MissileKind.LavaBall ? 8f : 4f) * S;
 
-            // the player check only runs for missiles without a monster target, and it comes
-            // before the wall cast, so a player within radius + 16 of the next position is hit
-            // even if a wall also lies in this step
-            if (_homeOn == null && FistVR.GM.CurrentPlayerBody != null && FistVR.GM.CurrentPlayerBody.Head != null &&
+            // the player check only runs for missiles without a living monster target, and it
+            // comes before the wall cast, so a player within radius + 16 of the next position is
+            // hit even if a wall also lies in this step
+            if ((_homeOn == null || _homeOn.IsDead) && FistVR.GM.CurrentPlayerBody != null && FistVR.GM.CurrentPlayerBody.Head != null &&
                 !FistVR.GM.IsDead() && MonsterManager.DistToPlayer(from + step) < radius + 16f * S)
             {
                 HitPlayer(from + step);
