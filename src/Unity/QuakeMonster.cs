@@ -1154,14 +1154,15 @@ namespace QuakeLoader.Unity
         {
             var origin = new Vector3(transform.position.x, y + 0.1f, transform.position.z);
             // The cast starts 0.1 m above y and is capped at 30 m. Other monsters are not treated
-            // as ceilings.
+            // as ceilings. The hits come in no order, so the lowest is kept.
+            float top = origin.y + 30f;
             foreach (var h in Physics.RaycastAll(origin, Vector3.up, 30f, 1 << M.Layer, QueryTriggerInteraction.Ignore))
             {
                 if (h.collider == _col) continue;
                 if (h.collider.GetComponent<QuakeMonster>() != null) continue; // another monster is not a ceiling
-                return Mathf.Min(origin.y + 30f, h.point.y);
+                top = Mathf.Min(top, h.point.y);
             }
-            return origin.y + 30f;
+            return top;
         }
 
         void TurnTowards(Vector3 p, float speedScale)
