@@ -258,7 +258,7 @@ namespace QuakeLoader.Unity
                 case St.Melee: case St.Missile: case St.Pain: HuntTarget(false); break;
                 // After rising, the boss goes straight to Run with the walk loop and an enemy set.
                 case St.Rise: _st = St.Run; _hasEnemy = true; SetAnim(Def.Walk, true); break;
-                case St.Dead: break; // hold last frame
+                case St.Dead: case St.Leap: break; // hold last frame
                 // For Stand, Walk and Run a finished non-looping sequence replays from the start.
                 default: _k = 0; break;
             }
@@ -1039,6 +1039,7 @@ namespace QuakeLoader.Unity
             if (IsDead) return;
             // IsDead is set first so re-entrant Die, Hurt and Damage calls return immediately.
             IsDead = true;
+            bool leaping = _st == St.Leap;
             _st = St.Dead;
             _aimThen = null;
             _pendingDamage = 0;
@@ -1086,8 +1087,8 @@ namespace QuakeLoader.Unity
             }
             Sound(Def.Death, 1f);
 
-            // hovering and flying corpses fall to the floor
-            if (hover > 0f || Def.Move == MonsterMove.Fly)
+            // hovering, leaping and flying corpses fall to the floor
+            if (hover > 0f || leaping || Def.Move == MonsterMove.Fly)
             {
                 RaycastHit fh;
                 // The corpse only falls if floor is found within 30 m below.
@@ -1153,14 +1154,15 @@ namespace QuakeLoader.Unity
         {
             var origin = new Vector3(transform.position.x, y + 0.1f, transform.position.z);
             // The cast starts 0.1 m above y and is capped at 30 m. Other monsters are not treated
-            // as ceilings.
+            // as ceilings. The hits come in no order, so the lowest is kept.
+            float top = origin.y + 30f;
             foreach (var h in Physics.RaycastAll(origin, Vector3.up, 30f, 1 << M.Layer, QueryTriggerInteraction.Ignore))
             {
                 if (h.collider == _col) continue;
                 if (h.collider.GetComponent<QuakeMonster>() != null) continue; // another monster is not a ceiling
-                return Mathf.Min(origin.y + 30f, h.point.y);
+                top = Mathf.Min(top, h.point.y);
             }
-            return origin.y + 30f;
+            return top;
         }
 
         void TurnTowards(Vector3 p, float speedScale)
