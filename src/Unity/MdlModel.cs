@@ -118,8 +118,6 @@ namespace QuakeLoader.Unity
             {
                 Array.Copy(b, _buf, _buf.Length);
                 _dirty = false;
-                // The blend is over, and _dur is cleared with it.
-                _dur = 0;
             }
             else
             {
