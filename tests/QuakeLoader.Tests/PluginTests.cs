@@ -272,6 +272,19 @@ public class PluginTests
         Assert.False(GameHost.Body.IsInfiniteAmmo);
     }
 
+    /// <summary>Points the left hand at the shown tablet label and pulls the trigger once; then lets the tablet relabel.</summary>
+    static void PointAndPress(LionTablet tablet, string text)
+    {
+        var label = Resources.FindObjectsOfTypeAll<TextMesh>().Single(t => t.text == text && t.gameObject.activeInHierarchy);
+        var hand = GameHost.Left;
+        hand.transform.position = label.transform.position - tablet.transform.forward * 0.2f;
+        hand.transform.rotation = tablet.transform.rotation;
+        hand.Input.TriggerDown = true;
+        Host.Frame();
+        hand.Input.TriggerDown = false;
+        Host.Run(0.3f);
+    }
+
     [Fact]
     public void WristMenuSummonsTheTabletAndPointingWithTheTriggerPressesItsButtons()
     {
@@ -281,15 +294,8 @@ public class PluginTests
         var tablet = Resources.FindObjectsOfTypeAll<LionTablet>().Single();
         var head = GameHost.Body.Head;
         Assert.InRange(Vector3.Distance(tablet.transform.position, head.position), 0.4f, 0.55f);
-        var label = Resources.FindObjectsOfTypeAll<TextMesh>().Single(t => t.text == "Next map");
-        var hand = GameHost.Left;
-        hand.transform.position = label.transform.position - tablet.transform.forward * 0.2f;
-        hand.transform.rotation = tablet.transform.rotation;
-        hand.Input.TriggerDown = true;
-        Host.Frame();
-        hand.Input.TriggerDown = false;
+        PointAndPress(tablet, "Next map");
         Assert.Contains("Load e1m1 |", GameHost.TabletText());
-        Host.Run(0.3f);
         Assert.Contains(Resources.FindObjectsOfTypeAll<TextMesh>(), t => t.text == "Load e1m1");
         Assert.True(GameHost.Wrist("Hide tablet"));
         Assert.False(tablet.gameObject.activeSelf);
@@ -305,21 +311,11 @@ public class PluginTests
         Assert.True(GameHost.Wrist("Spawn tablet"));
         Host.Frame();
         var tablet = Resources.FindObjectsOfTypeAll<LionTablet>().Single();
-        void Point(string text)
-        {
-            var label = Resources.FindObjectsOfTypeAll<TextMesh>().Single(t => t.text == text && t.gameObject.activeInHierarchy);
-            GameHost.Left.transform.position = label.transform.position - tablet.transform.forward * 0.2f;
-            GameHost.Left.transform.rotation = tablet.transform.rotation;
-            GameHost.Left.Input.TriggerDown = true;
-            Host.Frame();
-            GameHost.Left.Input.TriggerDown = false;
-            Host.Run(0.3f);
-        }
-        Point("Other mod");
-        Point("Next >");
+        PointAndPress(tablet, "Other mod");
+        PointAndPress(tablet, "Next >");
         Assert.Empty(pressed);
         Assert.Contains(Resources.FindObjectsOfTypeAll<TextMesh>(), t => t.text == "2 / 2" && t.gameObject.activeInHierarchy);
-        Point("Item 12");
+        PointAndPress(tablet, "Item 12");
         Assert.Equal(new[] { 12 }, pressed);
     }
 
