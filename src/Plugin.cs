@@ -45,7 +45,7 @@ namespace QuakeLoader
         /// values at each build, so edits to them apply from the next load.
         /// </summary>
         ConfigEntry<string> _quakeDir, _mod, _mapName, _firstScene;
-        ConfigEntry<float> _scale, _originHeight, _originSide, _surfaceDetail, _lightBoost, _minLight;
+        ConfigEntry<float> _scale, _originHeight, _originOffset, _surfaceDetail, _lightBoost, _minLight;
         ConfigEntry<int> _skill;
         ConfigEntry<bool> _noPostFx, _deathRestart, _giveAxe, _monsterTargets, _randomModded, _noReload;
         /// <summary>
@@ -142,7 +142,7 @@ namespace QuakeLoader
         /// </summary>
         GameObject _level;
         LevelGeometry _geo;
-        LevelBuilder _unity;
+        LevelBuilder _levelBuilder;
         WorldRunner _runner;
         AmmoPouch _pouch;
         WeaponCatalog _catalog;
@@ -220,7 +220,7 @@ namespace QuakeLoader
             // puts the same offset on x and z.
             _originHeight = Config.Bind("General", "OriginHeight", 500f,
                 "Height (m) at which the map is built, to keep it clear of the host scene.");
-            _originSide = Config.Bind("General", "OriginOffset", 3000f,
+            _originOffset = Config.Bind("General", "OriginOffset", 3000f,
                 "How far (m) east and north of the host scene the map is built, so its NavMesh stays apart from the scene's.");
             // This is read only by the first eligible LoadMap call. Rebuilds that keep the
             // player's position never trigger the scene switch.
@@ -1043,10 +1043,10 @@ namespace QuakeLoader
                 _runner.Fs = _fs;
                 _runner.Palette = _palette;
                 _runner.BoxOptions = opts;
-                _unity = new LevelBuilder(Logger);
+                _levelBuilder = new LevelBuilder(Logger);
                 // The level root is placed at (OriginOffset, OriginHeight, OriginOffset), away
                 // from the host scene and its NavMesh.
-                _level = _unity.Build(geo, builder, new Vector3(_originSide.Value, _originHeight.Value, _originSide.Value));
+                _level = _levelBuilder.Build(geo, builder, new Vector3(_originOffset.Value, _originHeight.Value, _originOffset.Value));
                 _geo = geo;
                 _mapName.Value = mapName;
 
@@ -1069,7 +1069,7 @@ namespace QuakeLoader
                 if (!keepPosition) _inv.SaveParms();
                 QuakeSfx.Load(_fs);
                 QuakeSfx.MetersPerUnit = geo.MetersPerUnit;
-                _runner.Init(world, _level.transform, _unity.Models, geo.MetersPerUnit, _unity.Layer);
+                _runner.Init(world, _level.transform, _levelBuilder.Models, geo.MetersPerUnit, _levelBuilder.Layer);
 
                 _loadButton.Text = "Load " + mapName;
                 // The title and CD track come from worldspawn's "message" and "sounds" keys. A
@@ -1237,10 +1237,10 @@ namespace QuakeLoader
             if (_inter != null) _inter.Stop();
             if (_pouch != null) _pouch.OnLevelUnloaded();
             if (_level != null) Destroy(_level);
-            if (_unity != null) _unity.Dispose();
+            if (_levelBuilder != null) _levelBuilder.Dispose();
             _level = null;
             _geo = null;
-            _unity = null;
+            _levelBuilder = null;
             _postFx.Restore();
         }
 
