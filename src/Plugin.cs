@@ -304,7 +304,7 @@ namespace QuakeLoader
                 "H3VR item sets random weapons may come from: Real, GroundedFictional, SciFiFictional, Meme, MeatFortress, Holiday, TNH, NonCombat, Sulfur.");
             // Maps each configurable slot to its description. The default value itself comes from
             // WeaponDefaults, and slots not listed here get no config entry.
-            var weaponDefaults = new Dictionary<QuakeSlot, string>
+            var weaponDescriptions = new Dictionary<QuakeSlot, string>
             {
                 { QuakeSlot.Axe, "H3VR item IDs for the axe (melee). Empty = a melee weapon named like 'axe', else the first melee weapon." },
                 { QuakeSlot.Shotgun, "H3VR item IDs for the starting shotgun (pump-action), uses shells. Default:" +
@@ -326,7 +326,7 @@ namespace QuakeLoader
             // Nailgun becomes "MauserAssaultCarbine". Because SuperShotgun lists "" among its
             // earlier defaults, an empty SuperShotgun value is reset to "BreakActionShorty" at
             // every start.
-            foreach (var slot in weaponDefaults)
+            foreach (var slot in weaponDescriptions)
             {
                 var entry = Config.Bind("Weapons", slot.Key.ToString(), string.Join(",", WeaponDefaults(slot.Key)), slot.Value);
                 string[] old;
@@ -438,10 +438,10 @@ namespace QuakeLoader
                 var harmony = new HarmonyLib.Harmony(Guid);
                 // Each patch class is applied on its own, so one that fails is logged and the rest
                 // still go in.
-                foreach (var pick in new[] { typeof(ArmorPatch), typeof(InvisibilityPatch), typeof(QuadPatch), typeof(ExplosionPatch), typeof(GrenadeExplosionPatch), typeof(SwimPatch), typeof(NoReloadPatch) })
+                foreach (var patch in new[] { typeof(ArmorPatch), typeof(InvisibilityPatch), typeof(QuadPatch), typeof(ExplosionPatch), typeof(GrenadeExplosionPatch), typeof(SwimPatch), typeof(NoReloadPatch) })
                 {
-                    try { harmony.CreateClassProcessor(pick).Patch(); }
-                    catch (Exception e) { Logger.LogWarning("Patch " + pick.Name + " failed: " + e.Message); }
+                    try { harmony.CreateClassProcessor(patch).Patch(); }
+                    catch (Exception e) { Logger.LogWarning("Patch " + patch.Name + " failed: " + e.Message); }
                 }
                 // The patched method list is logged in "Type.Method" form.
                 var names = new List<string>();
@@ -458,8 +458,7 @@ namespace QuakeLoader
             catch (Exception e) { Logger.LogError("LionLoader tablet setup failed: " + e); }
 
             // Resolving the folder here may already run the one-time Steam lookup.
-            string dataDirs = GameFolderDescription();
-            Logger.LogInfo("QLH3VR " + Version + " ready. Quake data: " + dataDirs);
+            Logger.LogInfo("QLH3VR " + Version + " ready. Quake data: " + GameFolderDescription());
         }
 
         /// <summary>
@@ -651,8 +650,7 @@ namespace QuakeLoader
         }
 
         string RandomLabel() {
-            var m = _randomWeapons.Value;
-            return "Random guns " + m;
+            return "Random guns " + _randomWeapons.Value;
         }
         void CycleRandom()
         {
