@@ -921,16 +921,16 @@ namespace QuakeLoader
         void CycleMod()
         {
             // mods are the folders next to id1 that hold PAKs or a maps folder
-            string quakeDir, current;
-            ResolveGameDir(out quakeDir, out current);
-            string gameDir = QuakeFs.FindGameDir(quakeDir, current);
+            string quakeDir, defaultGame;
+            ResolveGameDir(out quakeDir, out defaultGame);
+            string gameDir = QuakeFs.FindGameDir(quakeDir, defaultGame);
             var options = new System.Collections.Generic.List<string> { "" };
-            if (gameDir != null && Path.GetFileName(gameDir).Equals(current, StringComparison.OrdinalIgnoreCase))
+            if (gameDir != null && Path.GetFileName(gameDir).Equals(defaultGame, StringComparison.OrdinalIgnoreCase))
             {
                 foreach (var sub in Directory.GetDirectories(Path.GetDirectoryName(gameDir)))
                 {
                     string name = Path.GetFileName(sub);
-                    if (name.Equals(current, StringComparison.OrdinalIgnoreCase)) continue;
+                    if (name.Equals(defaultGame, StringComparison.OrdinalIgnoreCase)) continue;
                     if (QuakeFs.PakFiles(sub).Count > 0 || Directory.Exists(Path.Combine(sub, "maps")))
                         options.Add(name);
                 }
