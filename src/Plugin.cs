@@ -1024,7 +1024,7 @@ namespace QuakeLoader
                 var parsed = EntityParser.Parse(bsp.EntityText);
                 // Deathmatch keeps its own entity set. Single player filters the entities by the
                 // current skill.
-                var rules = dm ? QuakeWorld.FilterDeathmatch(parsed) : QuakeWorld.FilterSkill(parsed, _skill.Value);
+                var entities = dm ? QuakeWorld.FilterDeathmatch(parsed) : QuakeWorld.FilterSkill(parsed, _skill.Value);
                 // The build options are taken fresh from the config at each load. The runner keeps
                 // them as BoxOptions.
                 var opts = new BuildOptions
@@ -1035,7 +1035,7 @@ namespace QuakeLoader
                     MinLight = _minLight.Value,
                 };
                 var builder = new LevelGeometryBuilder(bsp, _palette, opts);
-                var geo = builder.Build(mapName, rules);
+                var geo = builder.Build(mapName, entities);
                 var buildMs = sw.ElapsedMilliseconds;
 
                 _runner.Fs = _fs;
@@ -1048,7 +1048,7 @@ namespace QuakeLoader
                 _geo = geo;
                 _mapName.Value = mapName;
 
-                var world = QuakeWorld.Create(bsp, rules);
+                var world = QuakeWorld.Create(bsp, entities);
                 // Registered is set from whether gfx/pop.lmp exists in the mounted data.
                 world.Registered = _fs.Exists("gfx/pop.lmp");
                 // In deathmatch, both monsters and the approach-triggered monster targets are off,
@@ -1060,7 +1060,7 @@ namespace QuakeLoader
                 QuakeMultiplayer.HookWorld(world);
                 // CollectSpawns converts points through _level.transform, so it must run after
                 // _level is assigned.
-                CollectSpawns(rules, opts.MetersPerUnit);
+                CollectSpawns(entities, opts.MetersPerUnit);
                 // Only a fresh entry saves the inventory. After a rebuild in place, dying still
                 // restores what the player had when they first entered the level.
                 _pouch.OnLevelLoaded(_level.transform, world, !keepPosition);
@@ -1074,7 +1074,7 @@ namespace QuakeLoader
                 // missing "sounds" gives 0, and a later worldspawn would overwrite an earlier one.
                 string title = "";
                 int track = 0;
-                foreach (var e in rules)
+                foreach (var e in entities)
                     if (e.ClassName == "worldspawn")
                     {
                         title = e.Get("message").Replace("\n", " ");
@@ -1083,7 +1083,7 @@ namespace QuakeLoader
                 // Each intermission spot keeps its origin and the Y component of mangle, which is
                 // the yaw in Quake's pitch-yaw-roll order.
                 _interSpots.Clear();
-                foreach (var e in rules)
+                foreach (var e in entities)
                     if (e.ClassName == "info_intermission")
                         _interSpots.Add(new KeyValuePair<Vec3, float>(e.Vector("origin", new Vec3(0, 0, 0)), e.Vector("mangle", new Vec3(0, 0, 0)).Y));
                 // The music folders are recomputed at each load, so a changed mod or MusicDir is
@@ -1094,7 +1094,7 @@ namespace QuakeLoader
                 Logger.LogInfo(string.Format(
                     "Built {0}{1} in {2} ms (geometry {3} ms): {4} faces ({5} lit, {6} sky, {7} liquid, " + geo.AnimatedFaces + " animated), {8} textures, {9} entities, {10} brush models, atlas {11} pages / {12:0.0} M texels{13}",
                     mapName, title.Length > 0 ? " \"" + title + "\"" : "", sw.ElapsedMilliseconds, buildMs,
-                    bsp.Faces.Length, geo.LitFaces, geo.SkyFaces, geo.LiquidFaces, bsp.Textures.Length, rules.Count,
+                    bsp.Faces.Length, geo.LitFaces, geo.SkyFaces, geo.LiquidFaces, bsp.Textures.Length, entities.Count,
                     geo.Models.Count - 1, geo.AtlasPages.Count, geo.AtlasTexels / 1e6, colored ? ", colored light (.lit)" : ""));
 
                 // Placement follows a fixed priority. A rebuild returns the player to the saved
