@@ -864,9 +864,9 @@ namespace QuakeLoader
 
         // Places to look for the CD-track audio (trackNN.ogg / .wav). Looked in the rerelease mod
         // folders too.
-        System.Collections.Generic.List<string> MusicFolders()
+        List<string> MusicFolders()
         {
-            var folders = new System.Collections.Generic.List<string>();
+            var folders = new List<string>();
             string extra = _musicDir.Value.Trim().Trim('"');
             if (extra.Length > 0) folders.Add(extra);
             string quakeDir, defaultGame;
@@ -875,7 +875,7 @@ namespace QuakeLoader
             // root is the parent folder when the game directory is named id1 (ignoring case).
             // Otherwise it is the game directory itself.
             string root = Path.GetFileName(gameDir).Equals(defaultGame, StringComparison.OrdinalIgnoreCase) ? Path.GetDirectoryName(gameDir) : gameDir;
-            var mods = new System.Collections.Generic.List<string>();
+            var mods = new List<string>();
             if (_mod.Value.Trim().Length > 0) mods.Add(_mod.Value.Trim());
             mods.Add(defaultGame);
             foreach (var m in mods)
@@ -887,7 +887,7 @@ namespace QuakeLoader
             folders.Add(Path.Combine(gameDir, "music"));
             folders.Add(Path.Combine(root, "music"));
             folders.Add(Path.Combine(DataFolder, "music"));
-            var seen = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // Duplicates are dropped by full path, ignoring case, and the first occurrence is
             // kept, so the priority order survives.
             return folders.FindAll(p => seen.Add(Path.GetFullPath(p)));
@@ -924,7 +924,7 @@ namespace QuakeLoader
             string quakeDir, defaultGame;
             ResolveGameDir(out quakeDir, out defaultGame);
             string gameDir = QuakeFs.FindGameDir(quakeDir, defaultGame);
-            var options = new System.Collections.Generic.List<string> { "" };
+            var options = new List<string> { "" };
             if (gameDir != null && Path.GetFileName(gameDir).Equals(defaultGame, StringComparison.OrdinalIgnoreCase))
             {
                 foreach (var sub in Directory.GetDirectories(Path.GetDirectoryName(gameDir)))
@@ -1167,7 +1167,7 @@ namespace QuakeLoader
         /// feet, converted to level-local meters with a 5 cm lift, and the Quake angle is turned
         /// into a forward vector. For example, angle 90 gives (0, 0, 1), which is Quake's +Y.
         /// </summary>
-        void CollectSpawns(System.Collections.Generic.List<Entity> ents, float s)
+        void CollectSpawns(List<Entity> ents, float s)
         {
             QuakeMultiplayer.Spawns.Clear();
             foreach (var className in new[] { "info_player_deathmatch", "info_player_start", "info_player_coop", "info_player_start2" })
