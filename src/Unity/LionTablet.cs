@@ -197,11 +197,11 @@ namespace QuakeLoader.Unity
             // Projects the world-space bounds onto the parent's right axis: the sum of each |axis
             // component| times the matching extent is the half-width, and doubling it gives the
             // full width. With right = world x and extents.x = 0.05 the result is 0.1.
-            float half = 2f * (Mathf.Abs(ax.x) * ext.x + Mathf.Abs(ax.y) * ext.y + Mathf.Abs(ax.z) * ext.z);
+            float width = 2f * (Mathf.Abs(ax.x) * ext.x + Mathf.Abs(ax.y) * ext.y + Mathf.Abs(ax.z) * ext.z);
             // Dividing by the parent's x scale converts world units into parent-local units, so
             // the width compares directly with maxW. The 1e-5 floor avoids dividing by zero.
             float scale = tm.transform.parent != null ? tm.transform.parent.lossyScale.x : 1f;
-            return half / Mathf.Max(1e-5f, scale);
+            return width / Mathf.Max(1e-5f, scale);
         }
 
         // --- hits list helpers ------------------------------------------------
@@ -320,10 +320,10 @@ namespace QuakeLoader.Unity
                 object[] sec = active;
                 AddButton(cx, cy, cellW, BtnH, Btn,
                     () => {
-                        string[] L = ((Func<string[]>)sec[1]).Invoke();
+                        string[] current = ((Func<string[]>)sec[1]).Invoke();
                         // Labels are fetched again on every relabel. If the list shrank since the
                         // last build, out-of-range slots show empty text.
-                        return capture < L.Length ? L[capture] : "";
+                        return capture < current.Length ? current[capture] : "";
                     },
                     () => { if (onClick != null) onClick(capture); },
                     false);
