@@ -599,7 +599,7 @@ namespace QuakeLoader.Unity
             tex.Apply(false, true);
             Material m = new Material(MdlLibrary.Shader) { name = tex.name, mainTexture = tex };
             _mats[key] = m;
-            return cached = m;
+            return m;
         }
 
         /// <summary>Brightness 0..2 of a level.</summary>
