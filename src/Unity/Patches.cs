@@ -35,11 +35,11 @@ namespace QuakeLoader.Unity {
             return e != null && IsBlast(e.gameObject.name, e.ExplosionRadius, e.MaxDam > 0f || e.ExplosiveForce > 0f);
         }
 
-        private static bool IsBlast(string n, float radius, bool hurts) {
+        private static bool IsBlast(string name, float radius, bool hurts) {
             return radius > 0.1f && hurts
-                && n.IndexOf("Smoke", StringComparison.OrdinalIgnoreCase) < 0
-                && n.IndexOf("Flash", StringComparison.OrdinalIgnoreCase) < 0
-                && n.IndexOf("Gas", StringComparison.OrdinalIgnoreCase) < 0;
+                && name.IndexOf("Smoke", StringComparison.OrdinalIgnoreCase) < 0
+                && name.IndexOf("Flash", StringComparison.OrdinalIgnoreCase) < 0
+                && name.IndexOf("Gas", StringComparison.OrdinalIgnoreCase) < 0;
         }
 
         // Shared so the log and the applied damage are produced from the same test.
