@@ -1,4 +1,5 @@
 using System;
+using QuakeLoader.Quake;
 using UnityEngine;
 
 namespace QuakeLoader.Unity
@@ -36,7 +37,7 @@ namespace QuakeLoader.Unity
             var m = go.AddComponent<MdlModel>();
             m.Asset = asset;
             m.Skin = skin;
-            m.Spin = (asset.File.Flags & 8) != 0;
+            m.Spin = (asset.File.Flags & MdlFile.EfRotate) != 0;
 
             m._mesh = new Mesh { name = asset.Name };
             m._mesh.MarkDynamic();
