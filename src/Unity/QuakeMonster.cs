@@ -846,7 +846,7 @@ namespace QuakeLoader.Unity
             // With no BSP loaded, every point counts as liquid.
             if (M.Bsp == null) return true;
             int c = M.Bsp.PointContents(M.W2Q(world));
-            return c <= -3 && c >= -5;
+            return c <= QContents.Water && c >= QContents.Lava;
         }
 
         // player damage: collected here and applied on the next Update
@@ -856,7 +856,7 @@ namespace QuakeLoader.Unity
             // The larger of total kinetic damage and the blunt, piercing and cutting sum, plus
             // thermal and energetic damage.
             float dmg = Mathf.Max(d.Dam_TotalKinetic,
-                (float)(d.Dam_Blunt + d.Dam_Piercing + d.Dam_Cutting)) + d.Dam_Thermal + d.Dam_TotalEnergetic;
+                d.Dam_Blunt + d.Dam_Piercing + d.Dam_Cutting) + d.Dam_Thermal + d.Dam_TotalEnergetic;
             bool explosive = d.Class == FistVR.Damage.DamageClass.Explosive;
             // Explosive player damage only marks the player hostile for 1 s. It never hurts
             // monsters through this path.
