@@ -31,7 +31,7 @@ namespace QuakeLoader.Unity
         St _st;
         string _anim;
         int[] _seq = new int[0];
-        int _k;
+        int _seqPos;
         bool _loop;
         float _nextThink;
         float _health;
@@ -226,25 +226,25 @@ namespace QuakeLoader.Unity
             _anim = prefix ?? Def.Stand;
             _seq = _model != null ? _model.Asset.Sequence(_anim) : new int[0];
             if (_seq.Length == 0 && _model != null) _seq = _model.Asset.Sequence(Def.Stand);
-            _loop = loop; _k = 0;
+            _loop = loop; _seqPos = 0;
         }
 
         void Animate()
         {
             if (_seq.Length == 0) return;
-            if (_k >= _seq.Length)
+            if (_seqPos >= _seq.Length)
             {
                 if (_st == St.Dead) return;
-                if (_loop) _k = 0;
-                else { AnimDone(); if (_k >= _seq.Length) return; }
+                if (_loop) _seqPos = 0;
+                else { AnimDone(); if (_seqPos >= _seq.Length) return; }
             }
-            // _k is 1-based after this increment, and OnFrame frame numbers depend on it.
-            _k++;
-            _model.SetFrame(_seq[_k - 1], 0.1f);
-            OnFrame(_anim, _k);
+            // _seqPos is 1-based after this increment, and OnFrame frame numbers depend on it.
+            _seqPos++;
+            _model.SetFrame(_seq[_seqPos - 1], 0.1f);
+            OnFrame(_anim, _seqPos);
             // The idle check runs at most every 2 s, once per loop start, and makes a sound 20% of
             // the time.
-            if (_k == 1 && _loop && (_st == St.Stand || _st == St.Walk) && Def.Idle != null && Time.time > _idleSoundAt)
+            if (_seqPos == 1 && _loop && (_st == St.Stand || _st == St.Walk) && Def.Idle != null && Time.time > _idleSoundAt)
             {
                 _idleSoundAt = Time.time + 2f;
                 if (R() < 0.2f) Sound(Def.Idle2 != null && R() < 0.5f ? Def.Idle2 : Def.Idle, 0.6f);
@@ -260,7 +260,7 @@ namespace QuakeLoader.Unity
                 case St.Rise: _st = St.Run; _hasEnemy = true; SetAnim(Def.Walk, true); break;
                 case St.Dead: case St.Leap: break; // hold last frame
                 // For Stand, Walk and Run a finished non-looping sequence replays from the start.
-                default: _k = 0; break;
+                default: _seqPos = 0; break;
             }
         }
 
