@@ -71,14 +71,14 @@ namespace QuakeLoader.Unity
             col.center = new Vector3(0, def.Height * s * 0.5f, 0);
             m._col = col;
 
-            var modelGo = new GameObject("Model").transform;
-            modelGo.gameObject.layer = mm.Layer;
-            modelGo.SetParent(go.transform, false);
+            var modelT = new GameObject("Model").transform;
+            modelT.gameObject.layer = mm.Layer;
+            modelT.SetParent(go.transform, false);
             // The transform sits at the feet. The model is raised by -Mins.Z so its origin lands
             // where Origin reports it.
-            modelGo.localPosition = new Vector3(0, -def.Mins.Z * s, 0);
-            m._modelT = modelGo;
-            m._model = MdlModel.Create(asset, modelGo, mm.Layer);
+            modelT.localPosition = new Vector3(0, -def.Mins.Z * s, 0);
+            m._modelT = modelT;
+            m._model = MdlModel.Create(asset, modelT, mm.Layer);
             m._model.Spin = false;
 
             if (onNav)
@@ -295,7 +295,7 @@ namespace QuakeLoader.Unity
         {
             if (!PlayerAlive) return false;
             bool heardStepping = false;
-            Vector3 eye, orgn;
+            Vector3 targetEye, targetOrigin;
             // A monster that spotted the player within the last 0.15 s lets this one wake on it.
             // This relay is skipped when either of the two low spawn-flag bits is set. The relay
             // path also ignores the Ring check below.
@@ -303,21 +303,21 @@ namespace QuakeLoader.Unity
                 && Time.time - MonsterManager.SightTime < 0.15f
                 && (Q.E.SpawnFlags & 3) == 0
                 && !MonsterManager.SightEntity.IsDead)
-            { heardStepping = true; eye = MonsterManager.SightEntity.Eye; orgn = MonsterManager.SightEntity.Origin; }
+            { heardStepping = true; targetEye = MonsterManager.SightEntity.Eye; targetOrigin = MonsterManager.SightEntity.Origin; }
             else
             {
                 if (M.World.Inv.Has(QPowerup.Ring, M.World.Time)) return false;
-                eye = PlayerEye; orgn = PlayerOrigin;
+                targetEye = PlayerEye; targetOrigin = PlayerOrigin;
             }
-            float range = Vector3.Distance(Eye, eye) / S;
+            float range = Vector3.Distance(Eye, targetEye) / S;
             if (range >= 1000f) return false;
-            if (!M.Clear(Eye, eye, null, false)) return false;
+            if (!M.Clear(Eye, targetEye, null, false)) return false;
             // Under 120 units no facing check is made. From 120 to 500 units an unfaced target
             // counts only while the player has been hostile within the last second. At 500 units
             // or more the target must be in front.
             if (range >= 120f)
             {   // fov check
-                bool front = InFront(orgn);
+                bool front = InFront(targetOrigin);
                 if (range < 500f)
                 { if (Time.time > MonsterManager.PlayerHostileUntil && !front) return false; }
                 else if (!front) return false;
@@ -744,14 +744,14 @@ namespace QuakeLoader.Unity
             // Gravity is 800 units/s², applied before the step.
             _leapVel.y -= 800f * dt;
             Vector3 d = _leapVel * (dt * S);
-            float rr = Mathf.Min(Def.Radius, 24f) * S;
+            float radius = Mathf.Min(Def.Radius, 24f) * S;
             Vector3 c = Center;
             // touch = damage (leap_touch)
             if (!_leapTouched)
             {
                 bool hit = EnemyIsMonster
-                    ? Vector3.Distance(c + d, _enemyMonster.Center) < rr + _enemyMonster.Def.Radius * S
-                    : MonsterManager.DistToPlayer(c + d) < rr + 16f * S;
+                    ? Vector3.Distance(c + d, _enemyMonster.Center) < radius + _enemyMonster.Def.Radius * S
+                    : MonsterManager.DistToPlayer(c + d) < radius + 16f * S;
                 if (hit)
                 {
                     _leapTouched = true;
@@ -762,7 +762,7 @@ namespace QuakeLoader.Unity
                 }
             }
             RaycastHit h;
-            if (Physics.SphereCast(c, rr * 0.9f, d.normalized, out h, d.magnitude + 0.02f, 1 << M.Layer, QueryTriggerInteraction.Ignore)
+            if (Physics.SphereCast(c, radius * 0.9f, d.normalized, out h, d.magnitude + 0.02f, 1 << M.Layer, QueryTriggerInteraction.Ignore)
                 && h.collider != _col)
             {
                 // A surface with normal.y above 0.7, flatter than about 45°, counts as a landing.
@@ -771,7 +771,7 @@ namespace QuakeLoader.Unity
                 _leapVel.x = 0; _leapVel.z = 0;
                 d = new Vector3(0, d.y, 0);
                 // After a wall hit, a downward cast checks for floor under the remaining fall.
-                if (Physics.SphereCast(c, rr * 0.9f, Vector3.down, out h, Mathf.Max(0, -d.y) + 0.02f, 1 << M.Layer, QueryTriggerInteraction.Ignore)
+                if (Physics.SphereCast(c, radius * 0.9f, Vector3.down, out h, Mathf.Max(0, -d.y) + 0.02f, 1 << M.Layer, QueryTriggerInteraction.Ignore)
                     && h.collider != _col) { Land(); return; }
             }
             transform.position += d;
@@ -807,20 +807,20 @@ namespace QuakeLoader.Unity
             float feet = transform.position.y - _agent.baseOffset;
             // Flyers aim 0.6 body heights below the enemy's eye, or 48 units above their feet when
             // idle.
-            float tz = (_hasEnemy ? EnemyEye.y - Def.Height * 0.6f * S : feet + 48f * S) - feet;
+            float targetOffset = (_hasEnemy ? EnemyEye.y - Def.Height * 0.6f * S : feet + 48f * S) - feet;
             // Highest offset that keeps the head 0.05 m under the ceiling. A negative gap pins the
             // flyer to 0.
             float cap = CeilingAbove(feet) - Def.Height * S - feet - 0.05f;  // stay below ceiling
-            tz = Mathf.Clamp(tz, 0, Mathf.Max(0, cap));
+            targetOffset = Mathf.Clamp(targetOffset, 0, Mathf.Max(0, cap));
             // Height changes at up to 80 units per second.
-            _agent.baseOffset = Mathf.MoveTowards(_agent.baseOffset, tz, 80f * S * Time.deltaTime);
+            _agent.baseOffset = Mathf.MoveTowards(_agent.baseOffset, targetOffset, 80f * S * Time.deltaTime);
         }
 
         void UpdateSwim()
         {
             if (!_agent.isOnNavMesh) return;
             float feet = transform.position.y - _agent.baseOffset;
-            float tz = (_hasEnemy ? EnemyOrigin.y - Def.Height * 0.4f * S : feet + 24f * S) - feet;
+            float targetOffset = (_hasEnemy ? EnemyOrigin.y - Def.Height * 0.4f * S : feet + 24f * S) - feet;
             // highest wet point above the feet
             float top = feet;
             // Scans upward in 0.25 m steps, up to 20 m, for the highest offset whose head point is
@@ -830,8 +830,8 @@ namespace QuakeLoader.Unity
                 if (!InLiquid(new Vector3(transform.position.x, feet + v + Def.Height * S, transform.position.z))) break;
                 top = feet + v;
             }
-            tz = Mathf.Clamp(tz, 0, Mathf.Max(0, top - feet));
-            _agent.baseOffset = Mathf.MoveTowards(_agent.baseOffset, tz, 80f * S * Time.deltaTime);
+            targetOffset = Mathf.Clamp(targetOffset, 0, Mathf.Max(0, top - feet));
+            _agent.baseOffset = Mathf.MoveTowards(_agent.baseOffset, targetOffset, 80f * S * Time.deltaTime);
             if (!InLiquid(Center))
             {
                 var back = _lastWet;
@@ -883,10 +883,10 @@ namespace QuakeLoader.Unity
         {
             if (_pelletHits > 0)
             {
-                float que = _pelletHits * _pelletDmg * (QuadPatch.Quad ? 4f : 1f);
-                M.LogPellets(this, que, _pelletHits, _pelletDmg);
+                float pelletTotal = _pelletHits * _pelletDmg * (QuadPatch.Quad ? 4f : 1f);
+                M.LogPellets(this, pelletTotal, _pelletHits, _pelletDmg);
                 _pelletHits = 0;
-                Hurt(que, null, false);
+                Hurt(pelletTotal, null, false);
             }
             if (_shotHits == 0) return;
             int shots = _shotHits; float best = _shotMax; bool expl = _shotExplosive;
@@ -894,9 +894,9 @@ namespace QuakeLoader.Unity
             // Several hits in one frame count as the strongest one scaled by the square root of
             // the hit count. For example, four hits with a best of 10 give round(10 × 2) = 20, not
             // 40.
-            float praw = Mathf.Round(best * Mathf.Sqrt(shots));
-            M.LogHit(this, praw, shots, best, _shotRaw, expl);
-            Hurt(praw, null, expl);
+            float total = Mathf.Round(best * Mathf.Sqrt(shots));
+            M.LogHit(this, total, shots, best, _shotRaw, expl);
+            Hurt(total, null, expl);
         }
 
         public void Hurt(float damage, QuakeMonster from, bool explosive)
