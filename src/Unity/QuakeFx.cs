@@ -131,13 +131,13 @@ namespace QuakeLoader.Unity
         private static void Specks(Vector3 at, int n, Color c, float gravityScale)
         {
             if (_cube == null) { _cube = Prim(PrimitiveType.Cube); }
-            MonsterManager j = MonsterManager.Instance;
-            if (j == null) { return; }
-            float S = j.S;
-            Material wet = ColorMat(c);
+            MonsterManager mm = MonsterManager.Instance;
+            if (mm == null) { return; }
+            float S = mm.S;
+            Material mat = ColorMat(c);
             for (int i = 0; i < n; i++)
             {
-                QuakeFx fx = Make("Speck", _cube, wet, at, 0.4f + (float)Rng.NextDouble() * 0.4f);
+                QuakeFx fx = Make("Speck", _cube, mat, at, 0.4f + (float)Rng.NextDouble() * 0.4f);
                 // when the cap is reached the rest are skipped, so fewer specks may appear
                 if (fx == null) { return; }
                 fx.transform.localScale = Vector3.one * 1.5f * S;
