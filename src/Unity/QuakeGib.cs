@@ -36,16 +36,16 @@ namespace QuakeLoader.Unity
 
             QuakeGib g = go.AddComponent<QuakeGib>();
             // sideways pushes between -100 and 100, upward between 200 and 300
-            Vector3 up = new Vector3(100f * Cr(), 200f + 100f * (float)Rng.NextDouble(), 100f * Cr());
+            Vector3 push = new Vector3(100f * Cr(), 200f + 100f * (float)Rng.NextDouble(), 100f * Cr());
             // scaled by damage: under 50 by 0.7, under 200 by 2, otherwise by 4, so a 120-damage
             // gib rises at 400 to 600
-            up *= damage < 50 ? 0.7f : damage < 200 ? 2f : 4f;
-            g._vel = up * M.S;
+            push *= damage < 50 ? 0.7f : damage < 200 ? 2f : 4f;
+            g._vel = push * M.S;
             // up to 600 degrees per second on each axis
             g._spin = new Vector3(Cr(), Cr(), Cr()) * 600f;
             // heads stay for two minutes, the other chunks for 10 to 20 seconds
-            bool forever = model.StartsWith("progs/h_");
-            g._dieAt = Time.time + (forever ? 120f : 10f + 10f * (float)Rng.NextDouble());
+            bool head = model.StartsWith("progs/h_");
+            g._dieAt = Time.time + (head ? 120f : 10f + 10f * (float)Rng.NextDouble());
             All.Add(g);
         }
 
