@@ -260,7 +260,7 @@ namespace QuakeLoader.Unity
                 case MissileKind.Grenade:
                     // only half of the velocity into the surface comes back: v = (300, -100, 0) on
                     // a floor becomes (300, 50, 0)
-                    _vel = (_vel - 1.5f * Vector3.Dot(_vel, normal) * normal);
+                    _vel = _vel - 1.5f * Vector3.Dot(_vel, normal) * normal;
                     // lifted 0.02 off the surface so the next cast does not start inside it
                     transform.position = at + normal * 0.02f;
                     // on a floor (normal.y above 0.7) and slower than 60 times M.S the grenade
@@ -312,22 +312,22 @@ namespace QuakeLoader.Unity
     // steps a model through its frames every tenth of a second
     public sealed class FrameCycler : MonoBehaviour
     {
-        private MdlModel _m;
-        private int _n;
-        private int _f;
+        private MdlModel _model;
+        private int _frames;
+        private int _frame;
         private float _next;
         /// <summary>
         /// frames must be above zero; Fire only adds this for models with two or more
         /// </summary>
-        public void Init(MdlModel m, int frames) { _m = m; _n = frames; }
+        public void Init(MdlModel model, int frames) { _model = model; _frames = frames; }
 
         private void Update()
         {
             // _next starts at zero, so the first Update already moves on to frame 1
-            if (_m == null || Time.time < _next) { return; }
+            if (_model == null || Time.time < _next) { return; }
             _next = Time.time + 0.1f;
-            _f = (_f + 1) % _n;
-            _m.SetFrame(_f, 0);
+            _frame = (_frame + 1) % _frames;
+            _model.SetFrame(_frame, 0);
         }
     }
 }
