@@ -184,7 +184,7 @@ namespace QuakeLoader.Unity
             if (_lastSlot != QuakeSlot.GrenadeLauncher && _lastSlot != QuakeSlot.RocketLauncher) return false;
             QuakeFx.Explosion(at);
             // The blast deals 120 Quake damage, or 480 with quad.
-            mm.PlayerBlast(at, 120f * (QuadPatch.Quad ? 4f : 1f));
+            mm.PlayerBlast(at, ExplosionPatch.QuakeDamage * (QuadPatch.Quad ? 4f : 1f));
             return true;
         }
 
