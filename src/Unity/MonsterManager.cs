@@ -142,10 +142,10 @@ namespace QuakeLoader.Unity
             // twice.
             if (_hooked != null) { try { _hooked.ShotFiredEvent -= OnShotFired; } catch (System.Exception) { } _hooked = null; }
             if (!on) return;
-            var s = GM.CurrentSceneSettings;
-            if (s == null) return;
-            s.ShotFiredEvent += OnShotFired;
-            _hooked = s;
+            var scene = GM.CurrentSceneSettings;
+            if (scene == null) return;
+            scene.ShotFiredEvent += OnShotFired;
+            _hooked = scene;
         }
         FVRSceneSettings _hooked;
 
@@ -321,14 +321,14 @@ namespace QuakeLoader.Unity
             foreach (var mc in colliders)
             {
                 if (mc.sharedMesh == null) continue;
-                var m = mc.transform.localToWorldMatrix;
-                sources.Add(new NavMeshBuildSource { shape = NavMeshBuildSourceShape.Mesh, sourceObject = mc.sharedMesh, transform = m, area = 0 });
+                var toWorld = mc.transform.localToWorldMatrix;
+                sources.Add(new NavMeshBuildSource { shape = NavMeshBuildSourceShape.Mesh, sourceObject = mc.sharedMesh, transform = toWorld, area = 0 });
                 var b = mc.sharedMesh.bounds;
                 // The eight corners of the mesh's local box are moved into world space, so the
                 // bounds enclose rotated brushes.
                 for (int i = 0; i < 8; i++)
                 {
-                    var p = m.MultiplyPoint3x4(new Vector3((i & 1) == 0 ? b.min.x : b.max.x, (i & 2) == 0 ? b.min.y : b.max.y, (i & 4) == 0 ? b.min.z : b.max.z));
+                    var p = toWorld.MultiplyPoint3x4(new Vector3((i & 1) == 0 ? b.min.x : b.max.x, (i & 2) == 0 ? b.min.y : b.max.y, (i & 4) == 0 ? b.min.z : b.max.z));
                     if (!any) { bounds = new Bounds(p, Vector3.zero); any = true; }
                     else bounds.Encapsulate(p);
                 }
@@ -646,7 +646,7 @@ namespace QuakeLoader.Unity
             var offset = new Vector2(from.x - head.x, from.z - head.z);
             var flat = new Vector2(dir.x, dir.z);
             float flatSq = flat.sqrMagnitude;
-            if (flatSq < 1e-06f) return false;
+            if (flatSq < 1e-6f) return false;
             // The XZ circle test is centred on the head's x and z, with radius 16 × 0.0254 = 0.41
             // m. A nearly vertical ray never hits. A ray whose closest approach lies behind its
             // start never hits either.
