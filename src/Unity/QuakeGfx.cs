@@ -97,7 +97,7 @@ namespace QuakeLoader.Unity {
                     _pal = pal;
                     // Must match the 320 by 48 used in DrawBar. RGBA32 is 4 bytes a pixel, so each
                     // upload must be exactly 61,440 bytes.
-                    BarTex = new Texture2D(320, 48, TextureFormat.RGBA32, false) { name = "QuakeStatusBar", filterMode = FilterMode.Point, wrapMode = TextureWrapMode.Clamp };
+                    BarTex = new Texture2D(StatusBar.Width, StatusBar.Height, TextureFormat.RGBA32, false) { name = "QuakeStatusBar", filterMode = FilterMode.Point, wrapMode = TextureWrapMode.Clamp };
                     Shader sh = LevelBuilder.OpaqueShader ?? Shader.Find("Unlit/Texture");
                     if (sh != null) BarMat = new Material(sh) { name = "QuakeStatusBar", mainTexture = BarTex };
                     if (log != null) log.LogInfo("Quake status bar: gfx.wad" + (bar.Missing.Count > 0 ? ", missing " + string.Join(", ", bar.Missing.ToArray()) : ""));
@@ -122,7 +122,7 @@ namespace QuakeLoader.Unity {
         public static void DrawBar(StatusBarState s) {
             if (Bar == null || BarTex == null) return;
             Bar.Draw(s);
-            _barRgba = GfxWad.ToRgba(Bar.Pixels, 320, 48, _pal, -1);
+            _barRgba = GfxWad.ToRgba(Bar.Pixels, StatusBar.Width, StatusBar.Height, _pal, -1);
             BarTex.LoadRawTextureData(_barRgba);
             // The texture is left readable, unlike Make's textures, because it is uploaded again
             // on every draw.
