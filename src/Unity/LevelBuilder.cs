@@ -139,7 +139,7 @@ namespace QuakeLoader.Unity
                     {
                         MeshChunk cc = m.Collision[c];
                         if (cc.Tris.Count == 0) continue;
-                        var col = new GameObject("Collision" + c) { };
+                        var col = new GameObject("Collision" + c);
                         col.layer = Layer;
                         col.transform.SetParent(go.transform, false);
                         var mesh = new Mesh();
