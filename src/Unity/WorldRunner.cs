@@ -60,7 +60,7 @@ namespace QuakeLoader.Unity
         private readonly Dictionary<string, GameObject> _boxTemplates = new Dictionary<string, GameObject>();
         private readonly List<LevelBuilder> _boxBuilders = new List<LevelBuilder>();
         private Transform _root;
-        private float _s;
+        private float _metersPerUnit;
         private int _layer;
         /// <summary>
         /// This is not reset by Clear, so the warning appears once per component.
@@ -77,7 +77,7 @@ namespace QuakeLoader.Unity
             Clear();
             World = world;
             _root = root;
-            _s = metersPerUnit;
+            _metersPerUnit = metersPerUnit;
             _layer = layer;
             if (Inv != null)
             {
@@ -178,7 +178,7 @@ namespace QuakeLoader.Unity
                     BoxCollider col = tg.AddComponent<BoxCollider>();
                     col.center = Q2L(b.Center);
                     // The size swaps Y and Z, as Q2L does.
-                    col.size = new Vector3(b.Size.X, b.Size.Z, b.Size.Y) * _s;
+                    col.size = new Vector3(b.Size.X, b.Size.Z, b.Size.Y) * _metersPerUnit;
                     tg.AddComponent<QuakeShootable>().Init(world, t);
                     shootable++;
                 }
@@ -294,9 +294,9 @@ namespace QuakeLoader.Unity
 
         private Vector3 Q2L(Vec3 q)
         {
-            // Map units have Z up and the game has Y up, so Y and Z are swapped and scaled by _s.
-            // For example, with _s = 0.025, (64, 0, 32) becomes (1.6, 0.8, 0).
-            return new Vector3(q.X, q.Z, q.Y) * _s;
+            // Map units have Z up and the game has Y up, so Y and Z are swapped and scaled by _metersPerUnit.
+            // For example, with _metersPerUnit = 0.025, (64, 0, 32) becomes (1.6, 0.8, 0).
+            return new Vector3(q.X, q.Z, q.Y) * _metersPerUnit;
         }
 
         private Vector3 Q2W(Vec3 q)
@@ -307,8 +307,8 @@ namespace QuakeLoader.Unity
 
         private Vec3 W2Q(Vector3 w)
         {
-            // _root must be set and _s must be nonzero.
-            Vector3 l = _root.InverseTransformPoint(w) / _s;
+            // _root must be set and _metersPerUnit must be nonzero.
+            Vector3 l = _root.InverseTransformPoint(w) / _metersPerUnit;
             return new Vec3(l.x, l.z, l.y);
         }
 
@@ -757,7 +757,7 @@ namespace QuakeLoader.Unity
             // Put it on the floor: find the ground under its center and rest its mins on it.
             Vec3 mid = new Vec3(it.Origin.X + (d.Mins.X + d.Maxs.X) * 0.5f, it.Origin.Y + (d.Mins.Y + d.Maxs.Y) * 0.5f, it.Origin.Z + d.Mins.Z + 4f);
             RaycastHit gh;
-            if (Physics.Raycast(Q2W(mid), Vector3.down, out gh, 256f * _s, 1 << _layer, UnityEngine.QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(Q2W(mid), Vector3.down, out gh, 256f * _metersPerUnit, 1 << _layer, UnityEngine.QueryTriggerInteraction.Ignore))
             {
                 // Origin is moved so the box's mins rest on the hit. For example, mins Z -24 on
                 // ground at Z 0 gives origin Z 24. This changes the item the simulation holds.
@@ -846,7 +846,7 @@ namespace QuakeLoader.Unity
             if (data != null && Palette != null)
             {
                 BspFile f = BspFile.Load(data);
-                BuildOptions opts = new BuildOptions { PageSize = 256, MetersPerUnit = _s };
+                BuildOptions opts = new BuildOptions { PageSize = 256, MetersPerUnit = _metersPerUnit };
                 if (BoxOptions != null)
                 {
                     opts.LightBoost = BoxOptions.LightBoost;
@@ -894,13 +894,13 @@ namespace QuakeLoader.Unity
             if (d.Kind == QItemKind.Armor)
             {
                 color = d.Skin == 2 ? new Color(0.8f, 0.15f, 0.1f) : d.Skin == 1 ? new Color(0.85f, 0.75f, 0.15f) : new Color(0.2f, 0.6f, 0.2f);
-                g.transform.localScale = new Vector3(28f, 20f, 16f) * _s;
+                g.transform.localScale = new Vector3(28f, 20f, 16f) * _metersPerUnit;
                 g.transform.localPosition = Q2L(it.Origin + new Vec3(0f, 0f, 14f));
             }
             else
             {
                 color = d.Powerup == QPowerup.Quad ? new Color(0.3f, 0.4f, 1f) : d.Powerup == QPowerup.Pent ? new Color(0.9f, 0.1f, 0.1f) : d.Powerup == QPowerup.Ring ? new Color(0.9f, 0.85f, 0.3f) : d.Powerup == QPowerup.Suit ? new Color(0.3f, 0.8f, 0.3f) : new Color(0.7f, 0.5f, 1f);
-                g.transform.localScale = Vector3.one * 22f * _s;
+                g.transform.localScale = Vector3.one * 22f * _metersPerUnit;
                 g.transform.localPosition = Q2L(it.Origin + new Vec3(0f, 0f, -6f));
             }
 
@@ -961,7 +961,7 @@ namespace QuakeLoader.Unity
             g.name = "Key_" + (k.Key == 2 ? "gold" : "silver");
             g.layer = layer;
             g.transform.SetParent(_root, false);
-            // The fallback cube is sized in metres, not scaled by _s, and sits 8 units below the
+            // The fallback cube is sized in metres, not scaled by _metersPerUnit, and sits 8 units below the
             // key's origin.
             g.transform.localScale = new Vector3(0.06f, 0.22f, 0.02f);
             g.transform.position = Q2W(new Vec3(k.Origin.X, k.Origin.Y, k.Origin.Z - 8f));
