@@ -227,14 +227,14 @@ namespace QuakeLoader.Unity
                 Monsters.Begin(world, world.Bsp, root, metersPerUnit, layer, rideables);
             }
 
-            int nd = 0, np = 0, nb = 0, ns = 0, ntr = 0;
+            int doors = 0, plats = 0, buttons = 0, secretDoors = 0, trains = 0;
             foreach (QMover m in world.Movers)
             {
                 // Each mover is counted under the first type it matches.
-                if (m is QDoor) { nd++; } else if (m is QPlat) { np++; } else if (m is QButton) { nb++; } else if (m is QSecretDoor) { ns++; } else if (m is QTrain) { ntr++; }
+                if (m is QDoor) { doors++; } else if (m is QPlat) { plats++; } else if (m is QButton) { buttons++; } else if (m is QSecretDoor) { secretDoors++; } else if (m is QTrain) { trains++; }
             }
             Log.LogInfo(string.Format("Entities: {0} doors, {1} secret doors, {2} plats, {3} buttons, {4} trains, {5} triggers, {6} keys, {7} secrets, {8} shootable.",
-                nd, ns, np, nb, ntr, world.Triggers.Count, world.KeyItems.Count, world.SecretsTotal, shootable));
+                doors, secretDoors, plats, buttons, trains, world.Triggers.Count, world.KeyItems.Count, world.SecretsTotal, shootable));
         }
 
         /// <summary>
