@@ -772,7 +772,7 @@ namespace QuakeLoader.Unity
                     return false;
                 }
 
-                Pouch.SpawnWeapon(it, Q2W(new Vec3(it.Origin.X, it.Origin.Y, it.Origin.Z)), it.E != null ? it.E.Float("angle", 0f) : 0f);
+                Pouch.SpawnWeapon(it, Q2W(it.Origin), it.E != null ? it.E.Float("angle", 0f) : 0f);
                 return true;
             }
 
