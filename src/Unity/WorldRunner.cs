@@ -949,16 +949,16 @@ namespace QuakeLoader.Unity
             // The model prefix is chosen by the level's game: m_ for Hipnotic, b_ for Rogue, w_
             // otherwise. Key 2 is gold and any other value is silver.
             string era = World != null && World.WorldType == QGame.Hipnotic ? "m_" : World != null && World.WorldType == QGame.Rogue ? "b_" : "w_";
-            GameObject model = MdlItem("progs/" + era + (k.Key == 2 ? "g_key" : "s_key") + ".mdl", 0, k.Origin);
+            GameObject model = MdlItem("progs/" + era + (k.Key == QuakeWorld.GoldKey ? "g_key" : "s_key") + ".mdl", 0, k.Origin);
             if (model != null)
             {
-                model.name = "Key_" + (k.Key == 2 ? "gold" : "silver");
+                model.name = "Key_" + (k.Key == QuakeWorld.GoldKey ? "gold" : "silver");
                 return model;
             }
 
             GameObject g = GameObject.CreatePrimitive(PrimitiveType.Cube);
             DestroyImmediate(g.GetComponent<Collider>());
-            g.name = "Key_" + (k.Key == 2 ? "gold" : "silver");
+            g.name = "Key_" + (k.Key == QuakeWorld.GoldKey ? "gold" : "silver");
             g.layer = layer;
             g.transform.SetParent(_root, false);
             // The fallback cube is sized in metres, not scaled by _metersPerUnit, and sits 8 units below the
@@ -966,7 +966,7 @@ namespace QuakeLoader.Unity
             g.transform.localScale = new Vector3(0.06f, 0.22f, 0.02f);
             g.transform.position = Q2W(new Vec3(k.Origin.X, k.Origin.Y, k.Origin.Z - 8f));
             Renderer r = g.GetComponent<Renderer>();
-            Color color = k.Key == 2 ? new Color(1f, 0.8f, 0.2f) : new Color(0.8f, 0.85f, 0.9f);
+            Color color = k.Key == QuakeWorld.GoldKey ? new Color(1f, 0.8f, 0.2f) : new Color(0.8f, 0.85f, 0.9f);
             r.sharedMaterial = QuakeFx.ColorMat(color);
             g.AddComponent<Spin>();
             return g;
