@@ -211,7 +211,7 @@ namespace QuakeLoader.Unity
                     }
                 }
             };
-            Action<bool, TNH_CharacterDef.LoadoutEntry> entry = (has, e) =>
+            Action<bool, TNH_CharacterDef.LoadoutEntry> addEntry = (has, e) =>
             {
                 if (!has || e == null)
                 {
@@ -232,12 +232,12 @@ namespace QuakeLoader.Unity
                     }
                 }
             };
-            entry(c.Has_Weapon_Primary, c.Weapon_Primary);
-            entry(c.Has_Weapon_Secondary, c.Weapon_Secondary);
-            entry(c.Has_Weapon_Tertiary, c.Weapon_Tertiary);
-            entry(c.Has_Item_Primary, c.Item_Primary);
-            entry(c.Has_Item_Secondary, c.Item_Secondary);
-            entry(c.Has_Item_Tertiary, c.Item_Tertiary);
+            addEntry(c.Has_Weapon_Primary, c.Weapon_Primary);
+            addEntry(c.Has_Weapon_Secondary, c.Weapon_Secondary);
+            addEntry(c.Has_Weapon_Tertiary, c.Weapon_Tertiary);
+            addEntry(c.Has_Item_Primary, c.Item_Primary);
+            addEntry(c.Has_Item_Secondary, c.Item_Secondary);
+            addEntry(c.Has_Item_Tertiary, c.Item_Tertiary);
             if (c.EquipmentPool != null && c.EquipmentPool.Entries != null)
             {
                 foreach (EquipmentPoolDef.PoolEntry e in c.EquipmentPool.Entries)
