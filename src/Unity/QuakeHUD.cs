@@ -519,7 +519,7 @@ namespace QuakeLoader.Unity
                    && power != FVRObject.OTagFirearmRoundPower.Ordnance;
         }
 
-        private static Func<FVRObject, bool> Slot(QuakeSlot s)
+        private static Func<FVRObject, bool> SlotRule(QuakeSlot s)
         {
             FVRObject.ObjectCategory want = s == QuakeSlot.Axe ? FVRObject.ObjectCategory.MeleeWeapon : FVRObject.ObjectCategory.Firearm;
             // The category check is needed because Fits tests only tags for the firearm slots, and
@@ -536,7 +536,7 @@ namespace QuakeLoader.Unity
         private static IEnumerable<KeyValuePair<string, Func<FVRObject, bool>>> CharacterFallbacks(QuakeSlot slot)
         {
             // The slot's own rule always comes first; slots without a case below have no fallback.
-            yield return Step(slot.ToString(), Slot(slot));
+            yield return Step(slot.ToString(), SlotRule(slot));
             switch (slot)
             {
                 case QuakeSlot.Shotgun:
@@ -545,16 +545,16 @@ namespace QuakeLoader.Unity
                     yield return Step("any shotgun", IsShotgun);
                     break;
                 case QuakeSlot.Nailgun:
-                    yield return Step("SuperNailgun", Slot(QuakeSlot.SuperNailgun));
+                    yield return Step("SuperNailgun", SlotRule(QuakeSlot.SuperNailgun));
                     yield return Step("any rifle / SMG", IsLongGun);
                     break;
                 case QuakeSlot.SuperNailgun:
-                    yield return Step("Thunderbolt", Slot(QuakeSlot.Thunderbolt));
-                    yield return Step("Nailgun", Slot(QuakeSlot.Nailgun));
+                    yield return Step("Thunderbolt", SlotRule(QuakeSlot.Thunderbolt));
+                    yield return Step("Nailgun", SlotRule(QuakeSlot.Nailgun));
                     yield return Step("any rifle / SMG", IsLongGun);
                     break;
                 case QuakeSlot.Thunderbolt:
-                    yield return Step("SuperNailgun", Slot(QuakeSlot.SuperNailgun));
+                    yield return Step("SuperNailgun", SlotRule(QuakeSlot.SuperNailgun));
                     yield return Step("any rifle / SMG", IsLongGun);
                     break;
                 case QuakeSlot.GrenadeLauncher:
