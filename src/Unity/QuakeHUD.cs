@@ -211,7 +211,7 @@ namespace QuakeLoader.Unity
                     }
                 }
             };
-            Action<bool, TNH_CharacterDef.LoadoutEntry> entry = (has, e) =>
+            Action<bool, TNH_CharacterDef.LoadoutEntry> addEntry = (has, e) =>
             {
                 if (!has || e == null)
                 {
@@ -232,12 +232,12 @@ namespace QuakeLoader.Unity
                     }
                 }
             };
-            entry(c.Has_Weapon_Primary, c.Weapon_Primary);
-            entry(c.Has_Weapon_Secondary, c.Weapon_Secondary);
-            entry(c.Has_Weapon_Tertiary, c.Weapon_Tertiary);
-            entry(c.Has_Item_Primary, c.Item_Primary);
-            entry(c.Has_Item_Secondary, c.Item_Secondary);
-            entry(c.Has_Item_Tertiary, c.Item_Tertiary);
+            addEntry(c.Has_Weapon_Primary, c.Weapon_Primary);
+            addEntry(c.Has_Weapon_Secondary, c.Weapon_Secondary);
+            addEntry(c.Has_Weapon_Tertiary, c.Weapon_Tertiary);
+            addEntry(c.Has_Item_Primary, c.Item_Primary);
+            addEntry(c.Has_Item_Secondary, c.Item_Secondary);
+            addEntry(c.Has_Item_Tertiary, c.Item_Tertiary);
             if (c.EquipmentPool != null && c.EquipmentPool.Entries != null)
             {
                 foreach (EquipmentPoolDef.PoolEntry e in c.EquipmentPool.Entries)
@@ -519,7 +519,7 @@ namespace QuakeLoader.Unity
                    && power != FVRObject.OTagFirearmRoundPower.Ordnance;
         }
 
-        private static Func<FVRObject, bool> Slot(QuakeSlot s)
+        private static Func<FVRObject, bool> SlotRule(QuakeSlot s)
         {
             FVRObject.ObjectCategory want = s == QuakeSlot.Axe ? FVRObject.ObjectCategory.MeleeWeapon : FVRObject.ObjectCategory.Firearm;
             // The category check is needed because Fits tests only tags for the firearm slots, and
@@ -536,7 +536,7 @@ namespace QuakeLoader.Unity
         private static IEnumerable<KeyValuePair<string, Func<FVRObject, bool>>> CharacterFallbacks(QuakeSlot slot)
         {
             // The slot's own rule always comes first; slots without a case below have no fallback.
-            yield return Step(slot.ToString(), Slot(slot));
+            yield return Step(slot.ToString(), SlotRule(slot));
             switch (slot)
             {
                 case QuakeSlot.Shotgun:
@@ -545,16 +545,16 @@ namespace QuakeLoader.Unity
                     yield return Step("any shotgun", IsShotgun);
                     break;
                 case QuakeSlot.Nailgun:
-                    yield return Step("SuperNailgun", Slot(QuakeSlot.SuperNailgun));
+                    yield return Step("SuperNailgun", SlotRule(QuakeSlot.SuperNailgun));
                     yield return Step("any rifle / SMG", IsLongGun);
                     break;
                 case QuakeSlot.SuperNailgun:
-                    yield return Step("Thunderbolt", Slot(QuakeSlot.Thunderbolt));
-                    yield return Step("Nailgun", Slot(QuakeSlot.Nailgun));
+                    yield return Step("Thunderbolt", SlotRule(QuakeSlot.Thunderbolt));
+                    yield return Step("Nailgun", SlotRule(QuakeSlot.Nailgun));
                     yield return Step("any rifle / SMG", IsLongGun);
                     break;
                 case QuakeSlot.Thunderbolt:
-                    yield return Step("SuperNailgun", Slot(QuakeSlot.SuperNailgun));
+                    yield return Step("SuperNailgun", SlotRule(QuakeSlot.SuperNailgun));
                     yield return Step("any rifle / SMG", IsLongGun);
                     break;
                 case QuakeSlot.GrenadeLauncher:

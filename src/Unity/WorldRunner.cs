@@ -60,7 +60,7 @@ namespace QuakeLoader.Unity
         private readonly Dictionary<string, GameObject> _boxTemplates = new Dictionary<string, GameObject>();
         private readonly List<LevelBuilder> _boxBuilders = new List<LevelBuilder>();
         private Transform _root;
-        private float _s;
+        private float _metersPerUnit;
         private int _layer;
         /// <summary>
         /// This is not reset by Clear, so the warning appears once per component.
@@ -77,7 +77,7 @@ namespace QuakeLoader.Unity
             Clear();
             World = world;
             _root = root;
-            _s = metersPerUnit;
+            _metersPerUnit = metersPerUnit;
             _layer = layer;
             if (Inv != null)
             {
@@ -178,7 +178,7 @@ namespace QuakeLoader.Unity
                     BoxCollider col = tg.AddComponent<BoxCollider>();
                     col.center = Q2L(b.Center);
                     // The size swaps Y and Z, as Q2L does.
-                    col.size = new Vector3(b.Size.X, b.Size.Z, b.Size.Y) * _s;
+                    col.size = new Vector3(b.Size.X, b.Size.Z, b.Size.Y) * _metersPerUnit;
                     tg.AddComponent<QuakeShootable>().Init(world, t);
                     shootable++;
                 }
@@ -227,14 +227,14 @@ namespace QuakeLoader.Unity
                 Monsters.Begin(world, world.Bsp, root, metersPerUnit, layer, rideables);
             }
 
-            int nd = 0, np = 0, nb = 0, ns = 0, ntr = 0;
+            int doors = 0, plats = 0, buttons = 0, secretDoors = 0, trains = 0;
             foreach (QMover m in world.Movers)
             {
                 // Each mover is counted under the first type it matches.
-                if (m is QDoor) { nd++; } else if (m is QPlat) { np++; } else if (m is QButton) { nb++; } else if (m is QSecretDoor) { ns++; } else if (m is QTrain) { ntr++; }
+                if (m is QDoor) { doors++; } else if (m is QPlat) { plats++; } else if (m is QButton) { buttons++; } else if (m is QSecretDoor) { secretDoors++; } else if (m is QTrain) { trains++; }
             }
             Log.LogInfo(string.Format("Entities: {0} doors, {1} secret doors, {2} plats, {3} buttons, {4} trains, {5} triggers, {6} keys, {7} secrets, {8} shootable.",
-                nd, ns, np, nb, ntr, world.Triggers.Count, world.KeyItems.Count, world.SecretsTotal, shootable));
+                doors, secretDoors, plats, buttons, trains, world.Triggers.Count, world.KeyItems.Count, world.SecretsTotal, shootable));
         }
 
         /// <summary>
@@ -294,9 +294,9 @@ namespace QuakeLoader.Unity
 
         private Vector3 Q2L(Vec3 q)
         {
-            // Map units have Z up and the game has Y up, so Y and Z are swapped and scaled by _s.
-            // For example, with _s = 0.025, (64, 0, 32) becomes (1.6, 0.8, 0).
-            return new Vector3(q.X, q.Z, q.Y) * _s;
+            // Map units have Z up and the game has Y up, so Y and Z are swapped and scaled by _metersPerUnit.
+            // For example, with _metersPerUnit = 0.025, (64, 0, 32) becomes (1.6, 0.8, 0).
+            return new Vector3(q.X, q.Z, q.Y) * _metersPerUnit;
         }
 
         private Vector3 Q2W(Vec3 q)
@@ -307,8 +307,8 @@ namespace QuakeLoader.Unity
 
         private Vec3 W2Q(Vector3 w)
         {
-            // _root must be set and _s must be nonzero.
-            Vector3 l = _root.InverseTransformPoint(w) / _s;
+            // _root must be set and _metersPerUnit must be nonzero.
+            Vector3 l = _root.InverseTransformPoint(w) / _metersPerUnit;
             return new Vec3(l.x, l.z, l.y);
         }
 
@@ -757,7 +757,7 @@ namespace QuakeLoader.Unity
             // Put it on the floor: find the ground under its center and rest its mins on it.
             Vec3 mid = new Vec3(it.Origin.X + (d.Mins.X + d.Maxs.X) * 0.5f, it.Origin.Y + (d.Mins.Y + d.Maxs.Y) * 0.5f, it.Origin.Z + d.Mins.Z + 4f);
             RaycastHit gh;
-            if (Physics.Raycast(Q2W(mid), Vector3.down, out gh, 256f * _s, 1 << _layer, UnityEngine.QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(Q2W(mid), Vector3.down, out gh, 256f * _metersPerUnit, 1 << _layer, UnityEngine.QueryTriggerInteraction.Ignore))
             {
                 // Origin is moved so the box's mins rest on the hit. For example, mins Z -24 on
                 // ground at Z 0 gives origin Z 24. This changes the item the simulation holds.
@@ -772,7 +772,7 @@ namespace QuakeLoader.Unity
                     return false;
                 }
 
-                Pouch.SpawnWeapon(it, Q2W(new Vec3(it.Origin.X, it.Origin.Y, it.Origin.Z)), it.E != null ? it.E.Float("angle", 0f) : 0f);
+                Pouch.SpawnWeapon(it, Q2W(it.Origin), it.E != null ? it.E.Float("angle", 0f) : 0f);
                 return true;
             }
 
@@ -846,7 +846,7 @@ namespace QuakeLoader.Unity
             if (data != null && Palette != null)
             {
                 BspFile f = BspFile.Load(data);
-                BuildOptions opts = new BuildOptions { PageSize = 256, MetersPerUnit = _s };
+                BuildOptions opts = new BuildOptions { PageSize = 256, MetersPerUnit = _metersPerUnit };
                 if (BoxOptions != null)
                 {
                     opts.LightBoost = BoxOptions.LightBoost;
@@ -894,13 +894,13 @@ namespace QuakeLoader.Unity
             if (d.Kind == QItemKind.Armor)
             {
                 color = d.Skin == 2 ? new Color(0.8f, 0.15f, 0.1f) : d.Skin == 1 ? new Color(0.85f, 0.75f, 0.15f) : new Color(0.2f, 0.6f, 0.2f);
-                g.transform.localScale = new Vector3(28f, 20f, 16f) * _s;
+                g.transform.localScale = new Vector3(28f, 20f, 16f) * _metersPerUnit;
                 g.transform.localPosition = Q2L(it.Origin + new Vec3(0f, 0f, 14f));
             }
             else
             {
                 color = d.Powerup == QPowerup.Quad ? new Color(0.3f, 0.4f, 1f) : d.Powerup == QPowerup.Pent ? new Color(0.9f, 0.1f, 0.1f) : d.Powerup == QPowerup.Ring ? new Color(0.9f, 0.85f, 0.3f) : d.Powerup == QPowerup.Suit ? new Color(0.3f, 0.8f, 0.3f) : new Color(0.7f, 0.5f, 1f);
-                g.transform.localScale = Vector3.one * 22f * _s;
+                g.transform.localScale = Vector3.one * 22f * _metersPerUnit;
                 g.transform.localPosition = Q2L(it.Origin + new Vec3(0f, 0f, -6f));
             }
 
@@ -948,25 +948,25 @@ namespace QuakeLoader.Unity
 
             // The model prefix is chosen by the level's game: m_ for Hipnotic, b_ for Rogue, w_
             // otherwise. Key 2 is gold and any other value is silver.
-            string era = World != null && World.WorldType == QGame.Hipnotic ? "m_" : World != null && World.WorldType == QGame.Rogue ? "b_" : "w_";
-            GameObject model = MdlItem("progs/" + era + (k.Key == 2 ? "g_key" : "s_key") + ".mdl", 0, k.Origin);
+            string prefix = World != null && World.WorldType == QGame.Hipnotic ? "m_" : World != null && World.WorldType == QGame.Rogue ? "b_" : "w_";
+            GameObject model = MdlItem("progs/" + prefix + (k.Key == QuakeWorld.GoldKey ? "g_key" : "s_key") + ".mdl", 0, k.Origin);
             if (model != null)
             {
-                model.name = "Key_" + (k.Key == 2 ? "gold" : "silver");
+                model.name = "Key_" + (k.Key == QuakeWorld.GoldKey ? "gold" : "silver");
                 return model;
             }
 
             GameObject g = GameObject.CreatePrimitive(PrimitiveType.Cube);
             DestroyImmediate(g.GetComponent<Collider>());
-            g.name = "Key_" + (k.Key == 2 ? "gold" : "silver");
+            g.name = "Key_" + (k.Key == QuakeWorld.GoldKey ? "gold" : "silver");
             g.layer = layer;
             g.transform.SetParent(_root, false);
-            // The fallback cube is sized in metres, not scaled by _s, and sits 8 units below the
+            // The fallback cube is sized in metres, not scaled by _metersPerUnit, and sits 8 units below the
             // key's origin.
             g.transform.localScale = new Vector3(0.06f, 0.22f, 0.02f);
             g.transform.position = Q2W(new Vec3(k.Origin.X, k.Origin.Y, k.Origin.Z - 8f));
             Renderer r = g.GetComponent<Renderer>();
-            Color color = k.Key == 2 ? new Color(1f, 0.8f, 0.2f) : new Color(0.8f, 0.85f, 0.9f);
+            Color color = k.Key == QuakeWorld.GoldKey ? new Color(1f, 0.8f, 0.2f) : new Color(0.8f, 0.85f, 0.9f);
             r.sharedMaterial = QuakeFx.ColorMat(color);
             g.AddComponent<Spin>();
             return g;
