@@ -46,9 +46,9 @@ namespace QuakeLoader.Quake
             List<Entity> keep = new List<Entity>();
             foreach (Entity e in ents)
             {
-                // worldspawn always passes; every other entity needs bit 2048 (256 << 3) clear in
+                // worldspawn always passes; every other entity needs bit 2048 clear in
                 // its spawnflags.
-                bool included = e.ClassName == "worldspawn" || (e.SpawnFlags & (256 << 3)) == 0;
+                bool included = e.ClassName == "worldspawn" || (e.SpawnFlags & 2048) == 0;
                 if (!included)
                 {
                     continue;
