@@ -267,7 +267,7 @@ namespace QuakeLoader.Quake
         private float _airFinished = 12f, _dmgTime, _painFinished, _drownDmg = 2f;
         private bool _inWater;
         private float _lastWet = -1f;
-        public int WaterType = -1; // empty
+        public int WaterType = QContents.Empty;
         /// <summary>
         /// True only while ApplyRemote or RemoteItemTaken runs; Report, ReportFired, ReportTaken
         /// and Say stay silent for that time.
@@ -796,15 +796,15 @@ namespace QuakeLoader.Quake
             WaterType = cont;
             // Depth rises one step per submerged sample: feet gives 1, the midpoint 2, the head 3;
             // with feet at 101 and head at 160 the midpoint is 130.5.
-            if (cont <= -3 && cont >= -5) // water, slime or lava
+            if (cont <= QContents.Water && cont >= QContents.Lava) // water, slime or lava
             {
                 WaterLevel = 1;
                 int mid = Bsp.PointContents(new Vec3(c.X, c.Y, (feet + head) * 0.5f));
-                if (mid >= -5 && mid <= -3)
+                if (mid >= QContents.Lava && mid <= QContents.Water)
                 {
                     WaterLevel = 2;
                     int top = Bsp.PointContents(new Vec3(c.X, c.Y, head));
-                    if (top >= -5 && top <= -3)
+                    if (top >= QContents.Lava && top <= QContents.Water)
                     {
                         WaterLevel = 3;
                     }
@@ -858,7 +858,7 @@ namespace QuakeLoader.Quake
             }
 
             _lastWet = Time;
-            if (WaterType == -5) // lava
+            if (WaterType == QContents.Lava)
             {
                 if (_dmgTime < Time)
                 {
@@ -868,7 +868,7 @@ namespace QuakeLoader.Quake
                     Damage(10f * WaterLevel, Random(2) == 0 ? "player/lburn1.wav" : "player/lburn2.wav");
                 }
             }
-            else if (WaterType == -4 && _dmgTime < Time && !suit) // slime
+            else if (WaterType == QContents.Slime && _dmgTime < Time && !suit)
             {
                 _dmgTime = Time + 1f;
                 Damage(4f * WaterLevel, Random(2) == 0 ? "player/lburn1.wav" : "player/lburn2.wav");
@@ -876,8 +876,8 @@ namespace QuakeLoader.Quake
 
             if (!_inWater)
             {
-                PlaySound(WaterType == -5 ? "player/inlava.wav"
-                    : WaterType == -4 ? "player/slimbrn2.wav" : "player/inh2o.wav", c);
+                PlaySound(WaterType == QContents.Lava ? "player/inlava.wav"
+                    : WaterType == QContents.Slime ? "player/slimbrn2.wav" : "player/inh2o.wav", c);
                 _inWater = true;
                 // Clearing _dmgTime lets the next tick in liquid burn at once even if an earlier
                 // dip left a later due time.
