@@ -345,7 +345,7 @@ namespace QuakeLoader.Quake
             if (i >= 0)
             {
                 // Always sent as act 0, a touch.
-                cb(i, 0);
+                cb(i, ActTouch);
             }
         }
 
