@@ -532,10 +532,10 @@ namespace QuakeLoader.Quake
             // Things when they arrive; they never get a number.
             if (_added.Count > 0)
             {
-                foreach (QItem ad in _added)
+                foreach (QItem pack in _added)
                 {
-                    Things.Add(ad);
-                    Items.Add(ad);
+                    Things.Add(pack);
+                    Items.Add(pack);
                 }
                 _added.Clear();
             }
