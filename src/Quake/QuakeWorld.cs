@@ -685,9 +685,6 @@ namespace QuakeLoader.Quake
                 {
                     Tell(it.Def.Apply(Inv, Time));
                     PlaySound(it.Def.Sound, PlayerPresent ? PlayerCenter : it.Origin);
-                }
-                if (!have)
-                {
                     UseTargets(it, true);
                     // A weapon is reported to the host only when its entity carries a target or
                     // killtarget.
