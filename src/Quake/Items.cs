@@ -99,7 +99,7 @@ namespace QuakeLoader.Quake
             Amount = amount,
             Model = "progs/backpack.mdl",
             Sound = "weapons/lock4.wav",
-            Mins = new Vec3(-16, -16, 0), Maxs = new Vec3(16, 16, 56),
+            Mins = ItemMin, Maxs = ItemMax,
         };
 
         private static ItemDef Health(string name, float heal, bool mega, string model, string sound) =>
