@@ -230,7 +230,7 @@ namespace QuakeLoader.Quake
                     // Only a door touching the most recently added part joins. Overlap with the
                     // group's union bounds is not enough.
                     if (!new Box(cur.Mins, cur.Maxs).Intersects(new Box(next.Mins, next.Maxs))) continue;
-                    if (next.Enemy != null) { w.Note((next?.ToString()) + ": cross connected doors"); continue; }
+                    if (next.Enemy != null) { w.Note(next + ": cross connected doors"); continue; }
                     cur.Enemy = next;
                     cur = next;
                     mins = new Vec3(Math.Min(mins.X, next.Mins.X), Math.Min(mins.Y, next.Mins.Y), Math.Min(mins.Z, next.Mins.Z));
