@@ -108,11 +108,11 @@ namespace QuakeLoader.Quake
         private static ItemDef Armor(string name, float type, float value, int skin) =>
             new ItemDef { Name = name, Kind = QItemKind.Armor, ArmorType = type, ArmorValue = value, Skin = skin, Model = "progs/armor.mdl", Sound = "items/armor1.wav", Mins = ItemMin, Maxs = ItemMax };
 
-        private static ItemDef AmmoBox(QAmmo t, int amount, string model) =>
-            new ItemDef { Name = QuakePlayer.AmmoNames[(int)t], Kind = QItemKind.Ammo, Ammo = t, Amount = amount, Model = model, Sound = "weapons/lock4.wav", Mins = BoxMin, Maxs = BoxMax };
+        private static ItemDef AmmoBox(QAmmo ammo, int amount, string model) =>
+            new ItemDef { Name = QuakePlayer.AmmoNames[(int)ammo], Kind = QItemKind.Ammo, Ammo = ammo, Amount = amount, Model = model, Sound = "weapons/lock4.wav", Mins = BoxMin, Maxs = BoxMax };
 
-        private static ItemDef Weapon(string name, int bit, QAmmo t, int amount, string model) =>
-            new ItemDef { Name = name, Kind = QItemKind.Weapon, WeaponBit = bit, Ammo = t, Amount = amount, Model = model, Sound = "weapons/pkup.wav", Mins = ItemMin, Maxs = ItemMax };
+        private static ItemDef Weapon(string name, int bit, QAmmo ammo, int amount, string model) =>
+            new ItemDef { Name = name, Kind = QItemKind.Weapon, WeaponBit = bit, Ammo = ammo, Amount = amount, Model = model, Sound = "weapons/pkup.wav", Mins = ItemMin, Maxs = ItemMax };
 
         /// <summary>pentagram, ring, quad, biosuit: bbox -16 -16 -24 / 16 16 32.</summary>
         private static readonly Vec3 PowMin = new Vec3(-16, -16, -24), PowMax = new Vec3(16, 16, 32);
