@@ -6,16 +6,16 @@ namespace QuakeLoader.Quake
     public sealed class MeshChunk
     {
         public const int MaxVerts = 65000;   // keeps a mesh under the 16-bit index limit
-        public readonly System.Collections.Generic.List<Vec3> Verts = new System.Collections.Generic.List<Vec3>();
-        public readonly System.Collections.Generic.List<float> Uvs = new System.Collections.Generic.List<float>();
+        public readonly List<Vec3> Verts = new List<Vec3>();
+        public readonly List<float> Uvs = new List<float>();
         /// <summary>
         /// Each value is an index into Verts, so it stays below MaxVerts when the chunk respects
         /// that limit.
         /// </summary>
-        public readonly System.Collections.Generic.List<int> Tris = new System.Collections.Generic.List<int>();
+        public readonly List<int> Tris = new List<int>();
         public string Material;
         /// <summary>Per-animation-frame UVs.</summary>
-        public System.Collections.Generic.List<float>[] FrameUvs;
+        public List<float>[] FrameUvs;
         public int AnimPrimary;
         public string AnimName;
     }
