@@ -206,7 +206,7 @@ namespace QuakeLoader.Quake
                         // The 65000-vertex cap stays under the 16-bit index limit of a Unity mesh.
                         // The map holds chunk-local indices, so it must be cleared whenever a new
                         // chunk starts.
-                        if (solidChunk == null || solidChunk.Verts.Count + vi.Length > 65000)
+                        if (solidChunk == null || solidChunk.Verts.Count + vi.Length > MeshChunk.MaxVerts)
                         { solidChunk = new MeshChunk(); mg.Collision.Add(solidChunk); map.Clear(); }
                         var ld = new int[vi.Length];
                         for (int i = 0; i < vi.Length; i++)
@@ -240,7 +240,7 @@ namespace QuakeLoader.Quake
                     string key = anim ? material + "|anim:" + job.AnimName : material;
                     // Each material key has one open chunk. When it would pass the cap, a new
                     // chunk replaces it in the dictionary and the full one stays in mg.Render.
-                    if (!chunks.TryGetValue(key, out ch) || ch.Verts.Count + vi.Length > 65000)
+                    if (!chunks.TryGetValue(key, out ch) || ch.Verts.Count + vi.Length > MeshChunk.MaxVerts)
                     {
                         ch = new MeshChunk { Material = material };
                         if (anim)
@@ -568,7 +568,7 @@ namespace QuakeLoader.Quake
                     int ci = tp != null ? tp[rowS + _si[x]] : (((_si[x] >> 3) ^ (si >> 3)) & 1) != 0 ? 15 : 0;
                     int r = pal[ci * 3], g = pal[ci * 3 + 1], b = pal[ci * 3 + 2];
                     // Palette indices 224 and above are fullbright and skip lighting.
-                    if (ci < 224 || tp == null)   // fullbright palette entries stay unlit
+                    if (ci < QuakePalette.FirstFullbright || tp == null)   // fullbright palette entries stay unlit
                     {
                         int fxq = _fx[x], fxq1 = 256 - fxq;
                         int l0 = _cx0[x], l1 = _cx1[x];

@@ -317,7 +317,7 @@ namespace QuakeLoader.Quake
                     int c = src[srcRow + u];
                     int o = (dstRow + u) * 4;
                     int r = pal.Rgb[c * 3], g = pal.Rgb[c * 3 + 1], b = pal.Rgb[c * 3 + 2];
-                    if (c < 224)
+                    if (c < QuakePalette.FirstFullbright)
                     {
                         r = Math.Min(255, r * mul >> 8);
                         g = Math.Min(255, g * mul >> 8);
