@@ -14,7 +14,7 @@ namespace QuakeLoader.Quake
         private readonly BspFile _bsp;
         private readonly QuakePalette _pal;
         private readonly BuildOptions _opt;
-        private readonly float _s;   // metres per unit
+        private readonly float _metersPerUnit;
         private LevelGeometry _geo;
         /// <summary>
         /// Built lazily on the first AnimOf call. The key is the texture name without its
@@ -30,7 +30,7 @@ namespace QuakeLoader.Quake
         public LevelGeometryBuilder(BspFile bsp, QuakePalette pal, BuildOptions opt)
         {
             _bsp = bsp; _pal = pal; _opt = opt ?? new BuildOptions();
-            _s = _opt.MetersPerUnit;
+            _metersPerUnit = _opt.MetersPerUnit;
         }
 
         // Q: x=right, y=forward, z=up. Unity: x=right, y=up, z=forward.
@@ -39,7 +39,7 @@ namespace QuakeLoader.Quake
             // Swapping Y and Z mirrors handedness, so polygon winding reverses in Unity space;
             // NeedsFlip decides per face whether to restore it. Positions are also scaled from
             // units to metres here.
-            return new Vec3(q.X * _s, q.Z * _s, q.Y * _s);
+            return new Vec3(q.X * _metersPerUnit, q.Z * _metersPerUnit, q.Y * _metersPerUnit);
         }
 
         /// All frames of a +0name/+1name... animation, in frame order, or null.
@@ -89,7 +89,7 @@ namespace QuakeLoader.Quake
 
         public LevelGeometry Build(string mapName, List<Entity> entities)
         {
-            var geo = new LevelGeometry { MapName = mapName, MetersPerUnit = _s, Entities = entities,
+            var geo = new LevelGeometry { MapName = mapName, MetersPerUnit = _metersPerUnit, Entities = entities,
                 ColoredLight = _bsp.LightingRgb != null };
             _geo = geo;
 
@@ -298,8 +298,8 @@ namespace QuakeLoader.Quake
             geo.Models.AddRange(meshes);
             var world = _bsp.Models.Length > 0 ? _bsp.Models[0] : default(Model);
             // Quake Z is Unity Y, so the world's vertical bounds become MinY and MaxY.
-            geo.MinY = world.Mins.Z * _s;
-            geo.MaxY = world.Maxs.Z * _s;
+            geo.MinY = world.Mins.Z * _metersPerUnit;
+            geo.MaxY = world.Maxs.Z * _metersPerUnit;
             Entity start = null;
             foreach (var name in new[] { "info_player_start", "info_player_start2", "info_player_coop", "info_player_deathmatch" })
             { foreach (var e in entities) if (e.ClassName == name) { start = e; break; } if (start != null) break; }
