@@ -386,7 +386,7 @@ namespace QuakeLoader.Quake
 
         private void Pack(List<SurfJob> jobs, LevelGeometry geo)
         {
-            int P = _opt.PageSize;
+            int pageSize = _opt.PageSize;
             var order = new List<SurfJob>(jobs);
             // Shelf packing: sorting by height and then width keeps each shelf's height close to
             // the height of its items.
@@ -396,15 +396,15 @@ namespace QuakeLoader.Quake
             {
                 // Cells larger than a page are clipped to the page, so only their top-left part
                 // gets baked.
-                if (j.W > P || j.H > P) { j.W = Math.Min(j.W, P); j.H = Math.Min(j.H, P); }
+                if (j.W > pageSize || j.H > pageSize) { j.W = Math.Min(j.W, pageSize); j.H = Math.Min(j.H, pageSize); }
                 // Starts a new shelf below the current one. On the very first job this only resets
                 // the cursor.
-                if (page < 0 || cx + j.W > P) { cx = 0; cy += rowH; rowH = 0; }
+                if (page < 0 || cx + j.W > pageSize) { cx = 0; cy += rowH; rowH = 0; }
                 // When the shelf does not fit vertically, a new page is opened at (0,0).
-                if (page < 0 || cy + j.H > P)
+                if (page < 0 || cy + j.H > pageSize)
                 {
                     page++; cx = 0; cy = 0; rowH = 0;
-                    geo.AtlasPages.Add(new RgbaImage { Name = geo.MapName + "_atlas" + page, Width = P, Height = P });
+                    geo.AtlasPages.Add(new RgbaImage { Name = geo.MapName + "_atlas" + page, Width = pageSize, Height = pageSize });
                     _pageJobs.Add(new List<SurfJob>());
                 }
                 j.Page = page; j.X = cx; j.Y = cy;
@@ -422,7 +422,7 @@ namespace QuakeLoader.Quake
                 // because the UVs divide by this final height.
                 int used = cy + rowH;
                 int h = 64; while (h < used) h *= 2;
-                if (h < P) geo.AtlasPages[geo.AtlasPages.Count - 1].Height = h;
+                if (h < pageSize) geo.AtlasPages[geo.AtlasPages.Count - 1].Height = h;
             }
         }
 
@@ -460,7 +460,7 @@ namespace QuakeLoader.Quake
         private float[] _acc = new float[0];
         private static void Grow(ref int[] a, int n) { if (a.Length < n) a = new int[Math.Max(n, a.Length * 2)]; }
 
-        private void Bake(SurfJob j, MipTex tex, int x0, int y0, int W, int H, int P, int PH, byte[] outPx)
+        private void Bake(SurfJob j, MipTex tex, int x0, int y0, int W, int H, int pageW, int pageH, byte[] outPx)
         {
             var face = _bsp.Faces[j.Face];
             byte[] pal = _pal.Rgb;
@@ -540,7 +540,7 @@ namespace QuakeLoader.Quake
             {
                 int py = y0 + y;
                 // Rows past the page height are skipped, which covers the shrunk last page.
-                if (py >= PH) break;
+                if (py >= pageH) break;
                 float wt = j.TexMinT + (y - 1 + 0.5f) / detail;
                 int si = ((int)Math.Floor(wt) % th + th) % th;
                 float fy = (wt - j.TexMinT) / 16;
@@ -560,7 +560,7 @@ namespace QuakeLoader.Quake
                 }
 
                 int rowS = si * tw;
-                int p = ((PH - 1 - py) * P + x0) * 4;   // RGBA, bottom-up rows
+                int p = ((pageH - 1 - py) * pageW + x0) * 4;   // RGBA, bottom-up rows
                 for (int x = 0; x < W; x++)
                 {
                     // A face with no pixel data gets an 8x8 checkerboard of palette indices 15 and
