@@ -348,19 +348,19 @@ namespace QuakeLoader.Quake
         /// the 16-unit lightmap grid: minimum corner and extent per axis.
         private void Extents(int face, TexInfo ti, out int minS, out int minT, out int extS, out int extT)
         {
-            double lo = double.MaxValue, lt = double.MaxValue, hs = double.MinValue, ht = double.MinValue;
+            double ls = double.MaxValue, lt = double.MaxValue, hs = double.MinValue, ht = double.MinValue;
             foreach (int v in _bsp.FaceVertexIndices(face))
             {
                 var q = _bsp.Vertices[v];
                 double s = q.X * ti.S.X + q.Y * ti.S.Y + q.Z * ti.S.Z + ti.SOfs;
                 double t = q.X * ti.T.X + q.Y * ti.T.Y + q.Z * ti.T.Z + ti.TOfs;
-                if (s < lo) lo = s;
+                if (s < ls) ls = s;
                 if (s > hs) hs = s;
                 if (t < lt) lt = t;
                 if (t > ht) ht = t;
             }
             // Example: s spanning 10..70 gives is0=0 and is1=5, so minS=0 and extS=80.
-            int is0 = (int)Math.Floor(lo / 16), is1 = (int)Math.Ceiling(hs / 16);
+            int is0 = (int)Math.Floor(ls / 16), is1 = (int)Math.Ceiling(hs / 16);
             int it0 = (int)Math.Floor(lt / 16), it1 = (int)Math.Ceiling(ht / 16);
             minS = is0 * 16; minT = it0 * 16;
             extS = (is1 - is0) * 16; extT = (it1 - it0) * 16;
