@@ -289,8 +289,8 @@ namespace QuakeLoader.Quake
         /// <summary>
         /// A negative _rotNext means no rot is scheduled. Tick acts only when it is at least 0.
         /// </summary>
-        private const float NotInitialised = -1f;
-        private float _rotNext = NotInitialised;   // Megahealth rot schedule
+        private const float NotScheduled = -1f;
+        private float _rotNext = NotScheduled;   // Megahealth rot schedule
 
         /// <summary>Raised after every state change.</summary>
         public event Action Changed;
@@ -306,7 +306,7 @@ namespace QuakeLoader.Quake
             Weapons = ItShotgun | ItAxe;
             // Runes and MaxHealth are left unchanged by Reset.
             QuadUntil = PentUntil = RingUntil = SuitUntil = 0;
-            _rotNext = NotInitialised;
+            _rotNext = NotScheduled;
             Raise();
         }
 
@@ -318,7 +318,7 @@ namespace QuakeLoader.Quake
             // still be 50.
             if (Health > MaxHealth) { Health = MaxHealth; HealthChanged = true; }
             if (Health < 50) { Health = 50; HealthChanged = true; }
-            _rotNext = NotInitialised;
+            _rotNext = NotScheduled;
             Raise();
         }
 
@@ -345,7 +345,7 @@ namespace QuakeLoader.Quake
             Health = _pHealth; HealthChanged = true;
             ArmorType = _pType; ArmorValue = _pValue; Weapons = _pWeapons;
             // Powerups and megahealth rot are never saved. They are always cleared on restore.
-            QuadUntil = PentUntil = RingUntil = SuitUntil = 0; _rotNext = NotInitialised;
+            QuadUntil = PentUntil = RingUntil = SuitUntil = 0; _rotNext = NotScheduled;
             Raise();
         }
 
@@ -435,7 +435,7 @@ namespace QuakeLoader.Quake
                     Health -= 1; HealthChanged = true; _rotNext = time + 1.0f;
                     Raise();
                 }
-                else _rotNext = -1f;
+                else _rotNext = NotScheduled;
             }
             string warn = null;
             // All four powerups are checked every tick. When several warn on the same tick, the
