@@ -14,7 +14,7 @@ namespace QuakeLoader.Quake
         private readonly BspFile _bsp;
         private readonly QuakePalette _pal;
         private readonly BuildOptions _opt;
-        private readonly float _s;   // metres per unit
+        private readonly float _metersPerUnit;
         private LevelGeometry _geo;
         /// <summary>
         /// Built lazily on the first AnimOf call. The key is the texture name without its
@@ -30,7 +30,7 @@ namespace QuakeLoader.Quake
         public LevelGeometryBuilder(BspFile bsp, QuakePalette pal, BuildOptions opt)
         {
             _bsp = bsp; _pal = pal; _opt = opt ?? new BuildOptions();
-            _s = _opt.MetersPerUnit;
+            _metersPerUnit = _opt.MetersPerUnit;
         }
 
         // Q: x=right, y=forward, z=up. Unity: x=right, y=up, z=forward.
@@ -39,7 +39,7 @@ namespace QuakeLoader.Quake
             // Swapping Y and Z mirrors handedness, so polygon winding reverses in Unity space;
             // NeedsFlip decides per face whether to restore it. Positions are also scaled from
             // units to metres here.
-            return new Vec3(q.X * _s, q.Z * _s, q.Y * _s);
+            return new Vec3(q.X * _metersPerUnit, q.Z * _metersPerUnit, q.Y * _metersPerUnit);
         }
 
         /// All frames of a +0name/+1name... animation, in frame order, or null.
@@ -89,7 +89,7 @@ namespace QuakeLoader.Quake
 
         public LevelGeometry Build(string mapName, List<Entity> entities)
         {
-            var geo = new LevelGeometry { MapName = mapName, MetersPerUnit = _s, Entities = entities,
+            var geo = new LevelGeometry { MapName = mapName, MetersPerUnit = _metersPerUnit, Entities = entities,
                 ColoredLight = _bsp.LightingRgb != null };
             _geo = geo;
 
@@ -206,7 +206,7 @@ namespace QuakeLoader.Quake
                         // The 65000-vertex cap stays under the 16-bit index limit of a Unity mesh.
                         // The map holds chunk-local indices, so it must be cleared whenever a new
                         // chunk starts.
-                        if (solidChunk == null || solidChunk.Verts.Count + vi.Length > 65000)
+                        if (solidChunk == null || solidChunk.Verts.Count + vi.Length > MeshChunk.MaxVerts)
                         { solidChunk = new MeshChunk(); mg.Collision.Add(solidChunk); map.Clear(); }
                         var ld = new int[vi.Length];
                         for (int i = 0; i < vi.Length; i++)
@@ -240,7 +240,7 @@ namespace QuakeLoader.Quake
                     string key = anim ? material + "|anim:" + job.AnimName : material;
                     // Each material key has one open chunk. When it would pass the cap, a new
                     // chunk replaces it in the dictionary and the full one stays in mg.Render.
-                    if (!chunks.TryGetValue(key, out ch) || ch.Verts.Count + vi.Length > 65000)
+                    if (!chunks.TryGetValue(key, out ch) || ch.Verts.Count + vi.Length > MeshChunk.MaxVerts)
                     {
                         ch = new MeshChunk { Material = material };
                         if (anim)
@@ -298,8 +298,8 @@ namespace QuakeLoader.Quake
             geo.Models.AddRange(meshes);
             var world = _bsp.Models.Length > 0 ? _bsp.Models[0] : default(Model);
             // Quake Z is Unity Y, so the world's vertical bounds become MinY and MaxY.
-            geo.MinY = world.Mins.Z * _s;
-            geo.MaxY = world.Maxs.Z * _s;
+            geo.MinY = world.Mins.Z * _metersPerUnit;
+            geo.MaxY = world.Maxs.Z * _metersPerUnit;
             Entity start = null;
             foreach (var name in new[] { "info_player_start", "info_player_start2", "info_player_coop", "info_player_deathmatch" })
             { foreach (var e in entities) if (e.ClassName == name) { start = e; break; } if (start != null) break; }
@@ -348,19 +348,19 @@ namespace QuakeLoader.Quake
         /// the 16-unit lightmap grid: minimum corner and extent per axis.
         private void Extents(int face, TexInfo ti, out int minS, out int minT, out int extS, out int extT)
         {
-            double lo = double.MaxValue, lt = double.MaxValue, hs = double.MinValue, ht = double.MinValue;
+            double ls = double.MaxValue, lt = double.MaxValue, hs = double.MinValue, ht = double.MinValue;
             foreach (int v in _bsp.FaceVertexIndices(face))
             {
                 var q = _bsp.Vertices[v];
                 double s = q.X * ti.S.X + q.Y * ti.S.Y + q.Z * ti.S.Z + ti.SOfs;
                 double t = q.X * ti.T.X + q.Y * ti.T.Y + q.Z * ti.T.Z + ti.TOfs;
-                if (s < lo) lo = s;
+                if (s < ls) ls = s;
                 if (s > hs) hs = s;
                 if (t < lt) lt = t;
                 if (t > ht) ht = t;
             }
             // Example: s spanning 10..70 gives is0=0 and is1=5, so minS=0 and extS=80.
-            int is0 = (int)Math.Floor(lo / 16), is1 = (int)Math.Ceiling(hs / 16);
+            int is0 = (int)Math.Floor(ls / 16), is1 = (int)Math.Ceiling(hs / 16);
             int it0 = (int)Math.Floor(lt / 16), it1 = (int)Math.Ceiling(ht / 16);
             minS = is0 * 16; minT = it0 * 16;
             extS = (is1 - is0) * 16; extT = (it1 - it0) * 16;
@@ -386,7 +386,7 @@ namespace QuakeLoader.Quake
 
         private void Pack(List<SurfJob> jobs, LevelGeometry geo)
         {
-            int P = _opt.PageSize;
+            int pageSize = _opt.PageSize;
             var order = new List<SurfJob>(jobs);
             // Shelf packing: sorting by height and then width keeps each shelf's height close to
             // the height of its items.
@@ -396,15 +396,15 @@ namespace QuakeLoader.Quake
             {
                 // Cells larger than a page are clipped to the page, so only their top-left part
                 // gets baked.
-                if (j.W > P || j.H > P) { j.W = Math.Min(j.W, P); j.H = Math.Min(j.H, P); }
+                if (j.W > pageSize || j.H > pageSize) { j.W = Math.Min(j.W, pageSize); j.H = Math.Min(j.H, pageSize); }
                 // Starts a new shelf below the current one. On the very first job this only resets
                 // the cursor.
-                if (page < 0 || cx + j.W > P) { cx = 0; cy += rowH; rowH = 0; }
+                if (page < 0 || cx + j.W > pageSize) { cx = 0; cy += rowH; rowH = 0; }
                 // When the shelf does not fit vertically, a new page is opened at (0,0).
-                if (page < 0 || cy + j.H > P)
+                if (page < 0 || cy + j.H > pageSize)
                 {
                     page++; cx = 0; cy = 0; rowH = 0;
-                    geo.AtlasPages.Add(new RgbaImage { Name = geo.MapName + "_atlas" + page, Width = P, Height = P });
+                    geo.AtlasPages.Add(new RgbaImage { Name = geo.MapName + "_atlas" + page, Width = pageSize, Height = pageSize });
                     _pageJobs.Add(new List<SurfJob>());
                 }
                 j.Page = page; j.X = cx; j.Y = cy;
@@ -422,7 +422,7 @@ namespace QuakeLoader.Quake
                 // because the UVs divide by this final height.
                 int used = cy + rowH;
                 int h = 64; while (h < used) h *= 2;
-                if (h < P) geo.AtlasPages[geo.AtlasPages.Count - 1].Height = h;
+                if (h < pageSize) geo.AtlasPages[geo.AtlasPages.Count - 1].Height = h;
             }
         }
 
@@ -460,7 +460,7 @@ namespace QuakeLoader.Quake
         private float[] _acc = new float[0];
         private static void Grow(ref int[] a, int n) { if (a.Length < n) a = new int[Math.Max(n, a.Length * 2)]; }
 
-        private void Bake(SurfJob j, MipTex tex, int x0, int y0, int W, int H, int P, int PH, byte[] outPx)
+        private void Bake(SurfJob j, MipTex tex, int x0, int y0, int W, int H, int pageW, int pageH, byte[] outPx)
         {
             var face = _bsp.Faces[j.Face];
             byte[] pal = _pal.Rgb;
@@ -540,7 +540,7 @@ namespace QuakeLoader.Quake
             {
                 int py = y0 + y;
                 // Rows past the page height are skipped, which covers the shrunk last page.
-                if (py >= PH) break;
+                if (py >= pageH) break;
                 float wt = j.TexMinT + (y - 1 + 0.5f) / detail;
                 int si = ((int)Math.Floor(wt) % th + th) % th;
                 float fy = (wt - j.TexMinT) / 16;
@@ -560,7 +560,7 @@ namespace QuakeLoader.Quake
                 }
 
                 int rowS = si * tw;
-                int p = ((PH - 1 - py) * P + x0) * 4;   // RGBA, bottom-up rows
+                int p = ((pageH - 1 - py) * pageW + x0) * 4;   // RGBA, bottom-up rows
                 for (int x = 0; x < W; x++)
                 {
                     // A face with no pixel data gets an 8x8 checkerboard of palette indices 15 and
@@ -568,7 +568,7 @@ namespace QuakeLoader.Quake
                     int ci = tp != null ? tp[rowS + _si[x]] : (((_si[x] >> 3) ^ (si >> 3)) & 1) != 0 ? 15 : 0;
                     int r = pal[ci * 3], g = pal[ci * 3 + 1], b = pal[ci * 3 + 2];
                     // Palette indices 224 and above are fullbright and skip lighting.
-                    if (ci < 224 || tp == null)   // fullbright palette entries stay unlit
+                    if (ci < QuakePalette.FirstFullbright || tp == null)   // fullbright palette entries stay unlit
                     {
                         int fxq = _fx[x], fxq1 = 256 - fxq;
                         int l0 = _cx0[x], l1 = _cx1[x];
