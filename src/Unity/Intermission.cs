@@ -205,8 +205,9 @@ namespace QuakeLoader.Unity
                 scr.Draw(time, secrets, totalSecrets, kills, totalKills);
                 bool blend;
                 Shader shader = FindShader(out blend);
-                byte[] rgba = GfxWad.ToRgba(scr.Pixels, 320, 176, pal, 255);
-                _tex = new Texture2D(320, 176, TextureFormat.RGBA32, false);
+                byte[] rgba = GfxWad.ToRgba(scr.Pixels, IntermissionScreen.Width, IntermissionScreen.Height,
+                    pal, IntermissionScreen.Clear);
+                _tex = new Texture2D(IntermissionScreen.Width, IntermissionScreen.Height, TextureFormat.RGBA32, false);
                 _tex.name = "QuakeIntermission";
                 _tex.filterMode = FilterMode.Point;
                 _tex.wrapMode = TextureWrapMode.Clamp;
@@ -223,7 +224,7 @@ namespace QuakeLoader.Unity
                 if (_mat.HasProperty("_Color")) _mat.color = Color.white;
 
                 // Height keeps the 320:176 ratio: a width of 1.6 m gives 0.88 m.
-                _mesh = QuakeGfx.Quad(Width, Width * 176f / 320f);
+                _mesh = QuakeGfx.Quad(Width, Width * IntermissionScreen.Height / IntermissionScreen.Width);
                 _panel.AddComponent<MeshFilter>().sharedMesh = _mesh;
                 MeshRenderer mr = _panel.AddComponent<MeshRenderer>();
                 mr.sharedMaterial = _mat;
