@@ -38,7 +38,7 @@ namespace QuakeLoader.Unity
         Material _mat;
         Mesh _mesh;
         bool _holding;
-        Vector3 _hold;
+        Vector3 _holdPos;
         Quaternion _holdRot;
 
         // ---- API ---------------------------------------------------------------
@@ -96,7 +96,7 @@ namespace QuakeLoader.Unity
             {
                 // Taken after the two frames above, so the pose being held is the one after the
                 // teleport.
-                _hold = GM.CurrentMovementManager.transform.position;
+                _holdPos = GM.CurrentMovementManager.transform.position;
                 _holdRot = GM.CurrentMovementManager.transform.rotation;
                 _holding = true;
             }
@@ -153,11 +153,11 @@ namespace QuakeLoader.Unity
             if (loco.transform.rotation != _holdRot)
             {
                 // The rotation changed: take the new pose as the one to hold.
-                _hold = loco.transform.position;
+                _holdPos = loco.transform.position;
                 _holdRot = loco.transform.rotation;
             }
-            else if ((loco.transform.position - _hold).sqrMagnitude > 1e-8f)
-                loco.transform.position = _hold;
+            else if ((loco.transform.position - _holdPos).sqrMagnitude > 1e-8f)
+                loco.transform.position = _holdPos;
             // Zeroed on every call, so locomotion input cannot build up speed while held.
             LocoVel(loco) = Vector3.zero;
         }
@@ -171,9 +171,9 @@ namespace QuakeLoader.Unity
             foreach (FVRViveHand h in loco.Hands)
             {
                 if (h == null) continue;
-                HandInput i = h.Input;
-                if (i.TriggerDown || i.AXButtonDown || i.BYButtonDown ||
-                    i.TouchpadDown || i.Secondary2AxisInputDown) return true;
+                HandInput input = h.Input;
+                if (input.TriggerDown || input.AXButtonDown || input.BYButtonDown ||
+                    input.TouchpadDown || input.Secondary2AxisInputDown) return true;
             }
             return false;
         }
