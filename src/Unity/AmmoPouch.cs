@@ -625,7 +625,7 @@ namespace QuakeLoader.Unity
             if (hasBar)
             {
                 // Keeps the bar's 320:48 aspect; 0.28 m wide gives 0.042 m deep.
-                float barHeight = BarWidth * 48f / 320f;
+                float barHeight = BarWidth * StatusBar.Height / StatusBar.Width;
                 GameObject bar = new GameObject("StatusBar");
                 bar.transform.SetParent(_pouch.transform, false);
                 // Sits just above the top face and against the back edge with 6 mm margin, so the
@@ -672,7 +672,7 @@ namespace QuakeLoader.Unity
             {
                 // With a bar, the text is shifted forward by half the bar's depth so the two do
                 // not overlap.
-                float barDepth = hasBar ? BarWidth * 48f / 320f + 0.006f : 0f;
+                float barDepth = hasBar ? BarWidth * StatusBar.Height / StatusBar.Width + 0.006f : 0f;
                 counter.transform.localPosition = new Vector3(0f, boxSize.y / 2f + 0.0005f, barDepth / 2f);
                 _quakeText = counter.AddComponent<QuakeText>();
                 _quakeText.CharSize = 0.0105f;
