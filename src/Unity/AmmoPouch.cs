@@ -1615,7 +1615,7 @@ namespace QuakeLoader.Unity
         /// the given rounds of the chosen class. Rounds that did not fit go back to the count
         /// unless the magazine is free; returns null when the item is not a magazine.
         /// </summary>
-        private FVRFireArmMagazine SpawnMagazine(FVRObject magObj, int rounds, Vector3 pos, Quaternion rot, QAmmo type, bool free = false)
+        private FVRFireArmMagazine SpawnMagazine(FVRObject magObj, int rounds, Vector3 pos, Quaternion rot, QAmmo ammo, bool free = false)
         {
             GameObject prefab = magObj.GetGameObject();
             if (prefab == null)
@@ -1634,7 +1634,7 @@ namespace QuakeLoader.Unity
             int leftOver = rounds - mag.m_numRounds;
             if (leftOver > 0 && !free)
             {
-                Player.Add(type, leftOver);
+                Player.Add(ammo, leftOver);
             }
             return mag;
         }
