@@ -2496,11 +2496,11 @@ namespace QuakeLoader.Unity
                 return Vector3.zero;
             }
             Vector3 center = root.InverseTransformPoint(bounds.center);
-            if (!(center.sqrMagnitude > 1f))
+            if (center.sqrMagnitude > 1f)
             {
-                return center;
+                return Vector3.zero;
             }
-            return Vector3.zero;
+            return center;
         }
 
         private void Float(WeaponPickup w)
