@@ -2503,22 +2503,22 @@ namespace QuakeLoader.Unity
             return center;
         }
 
-        private void Float(WeaponPickup w)
+        private void Float(WeaponPickup pickup)
         {
             // Phase times 57.3 turns radians to degrees, so the phase offsets the spin angle as
             // well as the bob.
-            Quaternion rotation = Quaternion.AngleAxis(Time.time * SpinDegreesPerSecond + w.Phase * 57.3f, Vector3.up) * w.Lie;
+            Quaternion rotation = Quaternion.AngleAxis(Time.time * SpinDegreesPerSecond + pickup.Phase * 57.3f, Vector3.up) * pickup.Lie;
             // Bobs 0.04 m up and down, about once every 3.1 s, and shifts back by the scaled
             // rotated centre so the mesh centre stays on the hover point.
-            Vector3 position = w.Hover + Vector3.up * (Mathf.Sin(Time.time * 2f + w.Phase) * BobMeters)
-                - rotation * Vector3.Scale(w.LocalCenter, w.Gun.transform.lossyScale);
-            w.Gun.transform.SetPositionAndRotation(position, rotation);
+            Vector3 position = pickup.Hover + Vector3.up * (Mathf.Sin(Time.time * 2f + pickup.Phase) * BobMeters)
+                - rotation * Vector3.Scale(pickup.LocalCenter, pickup.Gun.transform.lossyScale);
+            pickup.Gun.transform.SetPositionAndRotation(position, rotation);
             // A body that is not kinematic has its velocity cleared so physics does not drift it
             // between frames.
-            if (w.Body != null && !w.Body.isKinematic)
+            if (pickup.Body != null && !pickup.Body.isKinematic)
             {
-                w.Body.velocity = Vector3.zero;
-                w.Body.angularVelocity = Vector3.zero;
+                pickup.Body.velocity = Vector3.zero;
+                pickup.Body.angularVelocity = Vector3.zero;
             }
         }
 
