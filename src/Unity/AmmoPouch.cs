@@ -625,7 +625,7 @@ namespace QuakeLoader.Unity
             if (hasBar)
             {
                 // Keeps the bar's 320:48 aspect; 0.28 m wide gives 0.042 m deep.
-                float barHeight = BarWidth * 48f / 320f;
+                float barHeight = BarWidth * StatusBar.Height / StatusBar.Width;
                 GameObject bar = new GameObject("StatusBar");
                 bar.transform.SetParent(_pouch.transform, false);
                 // Sits just above the top face and against the back edge with 6 mm margin, so the
@@ -672,7 +672,7 @@ namespace QuakeLoader.Unity
             {
                 // With a bar, the text is shifted forward by half the bar's depth so the two do
                 // not overlap.
-                float barDepth = hasBar ? BarWidth * 48f / 320f + 0.006f : 0f;
+                float barDepth = hasBar ? BarWidth * StatusBar.Height / StatusBar.Width + 0.006f : 0f;
                 counter.transform.localPosition = new Vector3(0f, boxSize.y / 2f + 0.0005f, barDepth / 2f);
                 _quakeText = counter.AddComponent<QuakeText>();
                 _quakeText.CharSize = 0.0105f;
@@ -1615,7 +1615,7 @@ namespace QuakeLoader.Unity
         /// the given rounds of the chosen class. Rounds that did not fit go back to the count
         /// unless the magazine is free; returns null when the item is not a magazine.
         /// </summary>
-        private FVRFireArmMagazine SpawnMagazine(FVRObject magObj, int rounds, Vector3 pos, Quaternion rot, QAmmo type, bool free = false)
+        private FVRFireArmMagazine SpawnMagazine(FVRObject magObj, int rounds, Vector3 pos, Quaternion rot, QAmmo ammo, bool free = false)
         {
             GameObject prefab = magObj.GetGameObject();
             if (prefab == null)
@@ -1634,7 +1634,7 @@ namespace QuakeLoader.Unity
             int leftOver = rounds - mag.m_numRounds;
             if (leftOver > 0 && !free)
             {
-                Player.Add(type, leftOver);
+                Player.Add(ammo, leftOver);
             }
             return mag;
         }
@@ -2496,29 +2496,29 @@ namespace QuakeLoader.Unity
                 return Vector3.zero;
             }
             Vector3 center = root.InverseTransformPoint(bounds.center);
-            if (!(center.sqrMagnitude > 1f))
+            if (center.sqrMagnitude > 1f)
             {
-                return center;
+                return Vector3.zero;
             }
-            return Vector3.zero;
+            return center;
         }
 
-        private void Float(WeaponPickup w)
+        private void Float(WeaponPickup pickup)
         {
             // Phase times 57.3 turns radians to degrees, so the phase offsets the spin angle as
             // well as the bob.
-            Quaternion rotation = Quaternion.AngleAxis(Time.time * SpinDegreesPerSecond + w.Phase * 57.3f, Vector3.up) * w.Lie;
+            Quaternion rotation = Quaternion.AngleAxis(Time.time * SpinDegreesPerSecond + pickup.Phase * 57.3f, Vector3.up) * pickup.Lie;
             // Bobs 0.04 m up and down, about once every 3.1 s, and shifts back by the scaled
             // rotated centre so the mesh centre stays on the hover point.
-            Vector3 position = w.Hover + Vector3.up * (Mathf.Sin(Time.time * 2f + w.Phase) * BobMeters)
-                - rotation * Vector3.Scale(w.LocalCenter, w.Gun.transform.lossyScale);
-            w.Gun.transform.SetPositionAndRotation(position, rotation);
+            Vector3 position = pickup.Hover + Vector3.up * (Mathf.Sin(Time.time * 2f + pickup.Phase) * BobMeters)
+                - rotation * Vector3.Scale(pickup.LocalCenter, pickup.Gun.transform.lossyScale);
+            pickup.Gun.transform.SetPositionAndRotation(position, rotation);
             // A body that is not kinematic has its velocity cleared so physics does not drift it
             // between frames.
-            if (w.Body != null && !w.Body.isKinematic)
+            if (pickup.Body != null && !pickup.Body.isKinematic)
             {
-                w.Body.velocity = Vector3.zero;
-                w.Body.angularVelocity = Vector3.zero;
+                pickup.Body.velocity = Vector3.zero;
+                pickup.Body.angularVelocity = Vector3.zero;
             }
         }
 

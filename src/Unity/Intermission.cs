@@ -38,7 +38,7 @@ namespace QuakeLoader.Unity
         Material _mat;
         Mesh _mesh;
         bool _holding;
-        Vector3 _hold;
+        Vector3 _holdPos;
         Quaternion _holdRot;
 
         // ---- API ---------------------------------------------------------------
@@ -96,7 +96,7 @@ namespace QuakeLoader.Unity
             {
                 // Taken after the two frames above, so the pose being held is the one after the
                 // teleport.
-                _hold = GM.CurrentMovementManager.transform.position;
+                _holdPos = GM.CurrentMovementManager.transform.position;
                 _holdRot = GM.CurrentMovementManager.transform.rotation;
                 _holding = true;
             }
@@ -153,11 +153,11 @@ namespace QuakeLoader.Unity
             if (loco.transform.rotation != _holdRot)
             {
                 // The rotation changed: take the new pose as the one to hold.
-                _hold = loco.transform.position;
+                _holdPos = loco.transform.position;
                 _holdRot = loco.transform.rotation;
             }
-            else if ((loco.transform.position - _hold).sqrMagnitude > 1e-8f)
-                loco.transform.position = _hold;
+            else if ((loco.transform.position - _holdPos).sqrMagnitude > 1e-8f)
+                loco.transform.position = _holdPos;
             // Zeroed on every call, so locomotion input cannot build up speed while held.
             LocoVel(loco) = Vector3.zero;
         }
@@ -171,9 +171,9 @@ namespace QuakeLoader.Unity
             foreach (FVRViveHand h in loco.Hands)
             {
                 if (h == null) continue;
-                HandInput i = h.Input;
-                if (i.TriggerDown || i.AXButtonDown || i.BYButtonDown ||
-                    i.TouchpadDown || i.Secondary2AxisInputDown) return true;
+                HandInput input = h.Input;
+                if (input.TriggerDown || input.AXButtonDown || input.BYButtonDown ||
+                    input.TouchpadDown || input.Secondary2AxisInputDown) return true;
             }
             return false;
         }
@@ -205,8 +205,9 @@ namespace QuakeLoader.Unity
                 scr.Draw(time, secrets, totalSecrets, kills, totalKills);
                 bool blend;
                 Shader shader = FindShader(out blend);
-                byte[] rgba = GfxWad.ToRgba(scr.Pixels, 320, 176, pal, 255);
-                _tex = new Texture2D(320, 176, TextureFormat.RGBA32, false);
+                byte[] rgba = GfxWad.ToRgba(scr.Pixels, IntermissionScreen.Width, IntermissionScreen.Height,
+                    pal, IntermissionScreen.Clear);
+                _tex = new Texture2D(IntermissionScreen.Width, IntermissionScreen.Height, TextureFormat.RGBA32, false);
                 _tex.name = "QuakeIntermission";
                 _tex.filterMode = FilterMode.Point;
                 _tex.wrapMode = TextureWrapMode.Clamp;
@@ -223,7 +224,7 @@ namespace QuakeLoader.Unity
                 if (_mat.HasProperty("_Color")) _mat.color = Color.white;
 
                 // Height keeps the 320:176 ratio: a width of 1.6 m gives 0.88 m.
-                _mesh = QuakeGfx.Quad(Width, Width * 176f / 320f);
+                _mesh = QuakeGfx.Quad(Width, Width * IntermissionScreen.Height / IntermissionScreen.Width);
                 _panel.AddComponent<MeshFilter>().sharedMesh = _mesh;
                 MeshRenderer mr = _panel.AddComponent<MeshRenderer>();
                 mr.sharedMaterial = _mat;
