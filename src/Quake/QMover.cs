@@ -165,8 +165,8 @@ namespace QuakeLoader.Quake
                 case 4: _noise1 = "doors/ddoor2.wav"; _noise2 = "doors/ddoor1.wav"; break;
             }
             // key sounds follow the world type
-            var keyTry = W.WorldType == 1 ? "doors/runetry.wav" : W.WorldType == 2 ? "doors/basetry.wav" : "doors/medtry.wav";
-            var keyUse = W.WorldType == 1 ? "doors/runeuse.wav" : W.WorldType == 2 ? "doors/baseuse.wav" : "doors/meduse.wav";
+            var keyTry = W.WorldType == QGame.Metal ? "doors/runetry.wav" : W.WorldType == QGame.Base ? "doors/basetry.wav" : "doors/medtry.wav";
+            var keyUse = W.WorldType == QGame.Metal ? "doors/runeuse.wav" : W.WorldType == QGame.Base ? "doors/baseuse.wav" : "doors/meduse.wav";
             _noise3 = keyTry; _noise4 = keyUse;
 
             // Flag 16 needs the silver key, 8 the gold key, and gold wins if both are set. Flag 32

@@ -14,7 +14,7 @@ namespace QuakeLoader.Quake
     /// <summary>worldtype values that pick the key models (m_, b_) and key names.</summary>
     public static class QGame
     {
-        public const int Hipnotic = 1, Rogue = 2;
+        public const int Metal = 1, Base = 2;
     }
 
     /// <summary>A brush trigger. Its Kind comes from the classname in Init.</summary>
@@ -254,7 +254,7 @@ namespace QuakeLoader.Quake
             if ((W.Keys & Key) != 0) return;    // already held
             W.Keys |= Key;
             W.Tell("You got the " + QuakeWorld.KeyName(Key, W.WorldType));
-            W.PlaySound(W.WorldType == 1 ? "misc/runekey.wav" : W.WorldType == 2 ? "misc/basekey.wav" : "misc/medkey.wav", W.PlayerCenter);
+            W.PlaySound(W.WorldType == QGame.Metal ? "misc/runekey.wav" : W.WorldType == QGame.Base ? "misc/basekey.wav" : "misc/medkey.wav", W.PlayerCenter);
             W.UseTargets(this, true);
             W.KeyPicked?.Invoke(this);
             W.Remove(this);

@@ -1083,8 +1083,8 @@ namespace QuakeLoader.Quake
             // give plain "key".
             switch (worldType)
             {
-                case 2: return colour + " keycard";
-                case 1: return colour + " runekey";
+                case QGame.Base: return colour + " keycard";
+                case QGame.Metal: return colour + " runekey";
                 default: return colour + " key";
             }
         }

@@ -560,7 +560,7 @@ namespace QuakeLoader.Unity
 
         public string Name;
         public QuakeLoader.Quake.MdlFile File;
-        public QuakeLoader.Quake.MdlMesh Layout;
+        public QuakeLoader.Quake.MdlMesh Mesh;
         /// <summary>[frame][vertex] in model-local meters.</summary>
         public Vector3[][] Frames;
         public Vector2[] Uv;
@@ -585,7 +585,7 @@ namespace QuakeLoader.Unity
             Material cached;
             if (_mats.TryGetValue(key, out cached) && cached != null) return cached;
 
-            byte[] pixels = Layout.ShadedSkin(skin, MdlLibrary.Palette, LevelBrightness(level));
+            byte[] pixels = Mesh.ShadedSkin(skin, MdlLibrary.Palette, LevelBrightness(level));
             Texture2D tex = new Texture2D(File.SkinWidth, File.SkinHeight, TextureFormat.RGBA32, false)
             {
                 name = Name + "_" + skin + "_" + level,
@@ -681,7 +681,7 @@ namespace QuakeLoader.Unity
                 {
                     QuakeLoader.Quake.MdlFile f = QuakeLoader.Quake.MdlFile.Load(bytes);
                     QuakeLoader.Quake.MdlMesh mesh = new QuakeLoader.Quake.MdlMesh(f);
-                    a = new MdlAsset { Name = name, File = f, Layout = mesh };
+                    a = new MdlAsset { Name = name, File = f, Mesh = mesh };
 
                     int n = mesh.Source.Length;
                     // fv holds interleaved x,y,z and is reused for every frame; each frame is

@@ -45,7 +45,7 @@ namespace QuakeLoader.Unity
             m._buf = (Vector3[])asset.Frames[0].Clone();
             m._mesh.vertices = m._buf;
             m._mesh.uv = asset.Uv;
-            m._mesh.triangles = asset.Layout.Tris;
+            m._mesh.triangles = asset.Mesh.Tris;
 
             var b = asset.Bounds;
             // Bounds are widened for other frames and spin. For example, a size magnitude of 2

@@ -948,7 +948,7 @@ namespace QuakeLoader.Unity
 
             // The model prefix is chosen by the level's game: m_ for Hipnotic, b_ for Rogue, w_
             // otherwise. Key 2 is gold and any other value is silver.
-            string prefix = World != null && World.WorldType == QGame.Hipnotic ? "m_" : World != null && World.WorldType == QGame.Rogue ? "b_" : "w_";
+            string prefix = World != null && World.WorldType == QGame.Metal ? "m_" : World != null && World.WorldType == QGame.Base ? "b_" : "w_";
             GameObject model = MdlItem("progs/" + prefix + (k.Key == QuakeWorld.GoldKey ? "g_key" : "s_key") + ".mdl", 0, k.Origin);
             if (model != null)
             {
